@@ -6,7 +6,6 @@ using System.Web.UI;
 using System.Web;
 using Microsoft.SharePoint.Utilities;
 using System.Web.UI.HtmlControls;
-using Jaldevex.CascadedLookup.Properties;
 using Jaldevex.Common;
 using System.Xml.Serialization;
 using Microsoft.SharePoint.Administration;

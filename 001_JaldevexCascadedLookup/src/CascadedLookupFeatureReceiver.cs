@@ -1,7 +1,6 @@
 using System.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Jaldevex.CascadedLookup.Properties;
 using Jaldevex.Common;
 using System.Web.UI;
 using System.Web.Configuration;

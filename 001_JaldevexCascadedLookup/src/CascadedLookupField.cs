@@ -161,7 +161,7 @@ namespace Jaldevex.CascadedLookup
                 value = FixFieldControlValue(fieldParent, value, !(fieldFilter is SPFieldLookup));
 
                 // 2. build the filter
-                result = QueryBuilder.BuildQueryOperand(fieldFilter, value, QueryBuilder.ArithmeticOperator.Equals, true);
+                result = QueryBuilder.BuildQueryOperand(fieldFilter, value, QueryBuilder.ArithmeticOperator.Eq, true);
             }
             return result;
         }

@@ -6,7 +6,6 @@ using Microsoft.SharePoint;
 using Jaldevex.Common;
 using System.Web.Script.Serialization;
 using System.Xml.Serialization;
-using Microsoft.SharePoint.Client;
 using System.Web;
 
 namespace Jaldevex.CascadedLookup 

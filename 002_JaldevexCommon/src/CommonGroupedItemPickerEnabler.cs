@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Text;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Utilities.Schema;
 using Microsoft.SharePoint.WebControls;
 using System.Web.UI.HtmlControls;
 

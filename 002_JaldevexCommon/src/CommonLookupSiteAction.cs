@@ -34,7 +34,7 @@ namespace Jaldevex.Common
                 }
                 else
                 {
-                    return SPFieldType.LookupMulti.ToString();
+                    return "LookupMulti";
                 }
             }
 

@@ -3,7 +3,6 @@ using System.Net.Mail;
 using System.IO;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebControls; 
 
 

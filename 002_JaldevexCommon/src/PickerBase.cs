@@ -180,7 +180,7 @@ namespace Jaldevex.Common
                 if (this.ViewState["AllowChoose"] != null)
                     return (ESPObjectType)(this.ViewState["AllowChoose"]);
                 else
-                    return ESPObjectType.MEDIA;
+                    return ESPObjectType.SPFile;
             }
             set
             {

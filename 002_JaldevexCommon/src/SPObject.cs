@@ -5,7 +5,7 @@ using System.Web.UI;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Jaldevex.Common.Common.JavaScriptSerializer;
+using static Jaldevex.Common.Common.JavaScriptSerializer;
 
 namespace Jaldevex.Common
 {

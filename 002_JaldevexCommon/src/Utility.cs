@@ -14,7 +14,6 @@ using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using System.Web;
-using Microsoft.SharePoint.Workflow;
 using System.Net;
 using System.Web.UI;
 using System.Web.Configuration;

@@ -131,7 +131,7 @@ namespace Jaldevex.Common.AD
             {
                 // The flag is read from userAccountControl; a missing attribute gives 0, which
                 // means not disabled.
-                return 0 != ((int)UserAccountFlags & (int)UserAccountFlag.ACCOUNTDISABLE);
+                return 0 != ((int)UserAccountFlags & (int)UserAccountFlag.ADS_UF_ACCOUNTDISABLE);
             }
         }
 
@@ -231,7 +231,7 @@ namespace Jaldevex.Common.AD
             {
                 // The computed attribute is refreshed on every read, because a constructed
                 // attribute is not part of the default cached property set.
-                return 0 != ((int)UserAccountComputedFlags & (int)UserAccountFlag.PASSWORD_EXPIRED);
+                return 0 != ((int)UserAccountComputedFlags & (int)UserAccountFlag.ADS_UF_PASSWORD_EXPIRED);
             }
         }
 

@@ -7,7 +7,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using System.Text;
 
-using Microsoft.SharePoint.SoapServer;
 using Microsoft.SharePoint.SoapServer.SoapXml;
 
 namespace Jaldevex.Common.SOAP

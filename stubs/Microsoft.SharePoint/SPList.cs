@@ -1,0 +1,654 @@
+// Stand-in for SharePoint 2010's lists, items, views, queries, folders, files, content types and
+// feature receivers (Microsoft.SharePoint): not SharePoint, only the types and members this project
+// calls, held in memory.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Text;
+using System.Xml;
+
+namespace Microsoft.SharePoint
+{
+    public enum PAGETYPE { PAGE_INVALID = -1, PAGE_DEFAULTVIEW = 0, PAGE_NORMALVIEW = 1, PAGE_DIALOGVIEW = 2, PAGE_VIEW = 3, PAGE_DISPLAYFORM = 4, PAGE_DISPLAYFORMDIALOG = 5, PAGE_EDITFORM = 6, PAGE_EDITFORMDIALOG = 7, PAGE_NEWFORM = 8, PAGE_NEWFORMDIALOG = 9 }
+
+    public enum SPBaseType { UnspecifiedBaseType = -1, GenericList = 0, DocumentLibrary = 1, Unused = 2, DiscussionBoard = 3, Survey = 4, Issue = 5 }
+
+    public enum SPListTemplateType { InvalidType = -1, NoListTemplate = 0, GenericList = 100, DocumentLibrary = 101, Survey = 102, Links = 103, Announcements = 104, Contacts = 105, Events = 106, Tasks = 107, DiscussionBoard = 108, PictureLibrary = 109 }
+
+    public enum SPViewScope { Default = 0, Recursive = 1, RecursiveAll = 2, FilesOnly = 3 }
+
+    public class SPList
+    {
+        private readonly List<SPListItem> _items = new List<SPListItem>();
+        private int _nextId = 1;
+
+        internal SPList(SPWeb web, string title, string description, SPListTemplateType templateType)
+        {
+            ParentWeb = web;
+            ID = Guid.NewGuid();
+            Title = title;
+            Description = description;
+            BaseTemplate = templateType;
+            BaseType = templateType == SPListTemplateType.DocumentLibrary || templateType == SPListTemplateType.PictureLibrary ? SPBaseType.DocumentLibrary : SPBaseType.GenericList;
+            string folderUrl = BaseType == SPBaseType.DocumentLibrary ? title : "Lists/" + title;
+            RootFolder = new SPFolder(web, this, folderUrl);
+            Fields = new SPFieldCollection(this, web);
+            Fields.AddBuiltIn("ID", "ID", SPFieldType.Counter);
+            Fields.AddBuiltIn("Title", "Title", SPFieldType.Text);
+            Views = new SPViewCollection(this);
+            Views.Add("All Items", null, "", 30, true, true);
+            Forms = new SPFormCollection(this);
+            ContentTypes = new SPContentTypeCollection();
+            EnableAttachments = BaseType != SPBaseType.DocumentLibrary;
+        }
+
+        public Guid ID { get; private set; }
+        public string Title { get; set; }
+        public string Description { get; set; }
+        public SPWeb ParentWeb { get; private set; }
+        public SPBaseType BaseType { get; private set; }
+        public SPListTemplateType BaseTemplate { get; private set; }
+        public SPFieldCollection Fields { get; private set; }
+        public SPViewCollection Views { get; private set; }
+        public SPView DefaultView { get { return Views.Count > 0 ? Views[0] : null; } }
+        public SPFolder RootFolder { get; private set; }
+        public SPFormCollection Forms { get; private set; }
+        public SPContentTypeCollection ContentTypes { get; private set; }
+        public bool ContentTypesEnabled { get; set; }
+        public bool AllowContentTypes { get { return true; } }
+        public bool EnableAttachments { get; set; }
+        public bool Hidden { get; set; }
+        public bool HasExternalDataSource { get { return false; } }
+        public string ImageUrl { get { return BaseType == SPBaseType.DocumentLibrary ? "/_layouts/images/itdl.png" : "/_layouts/images/itgen.png"; } }
+        public string DefaultViewUrl { get { return RootFolder.ServerRelativeUrl + "/AllItems.aspx"; } }
+
+        public string SchemaXmlInCurrentUICulture
+        {
+            get
+            {
+                StringBuilder sb = new StringBuilder();
+                sb.AppendFormat("<List ID=\"{0}\" Title=\"{1}\" BaseType=\"{2}\"><Fields>", ID.ToString("B"), System.Security.SecurityElement.Escape(Title), (int)BaseType);
+                foreach (SPField field in Fields) sb.Append(field.SchemaXml);
+                sb.Append("</Fields></List>");
+                return sb.ToString();
+            }
+        }
+
+        public SPListItemCollection Items { get { return new SPListItemCollection(this, _items); } }
+
+        internal SPListItem AddItem()
+        {
+            return new SPListItem(this, 0);
+        }
+
+        internal void Store(SPListItem item)
+        {
+            if (item.ID == 0)
+            {
+                item.AssignId(_nextId++);
+                _items.Add(item);
+            }
+        }
+
+        internal void RemoveItem(SPListItem item) { _items.Remove(item); }
+
+        public SPListItem GetItemById(int id)
+        {
+            SPListItem item = _items.Find(i => i.ID == id);
+            if (item == null) throw new ArgumentException("Item does not exist. It may have been deleted by another user.");
+            return item;
+        }
+
+        /// <summary>CAML evaluation comes with the job that needs it.</summary>
+        public SPListItemCollection GetItems(SPQuery query) { throw new NotImplementedException("SPList.GetItems(SPQuery) is not part of the stand-in yet."); }
+
+        public bool DoesUserHavePermissions(SPBasePermissions permissionMask) { return true; }
+
+        public void Update() { }
+    }
+
+    public class SPListCollection : IEnumerable
+    {
+        private readonly SPWeb _web;
+        private readonly List<SPList> _lists = new List<SPList>();
+
+        internal SPListCollection(SPWeb web) { _web = web; }
+
+        public int Count { get { return _lists.Count; } }
+        public bool ListsForCurrentUser { get; set; }
+        public bool IncludeRootFolder { get; set; }
+        public SPList this[int index] { get { return _lists[index]; } }
+
+        public SPList this[Guid uniqueID]
+        {
+            get
+            {
+                SPList list = _lists.Find(l => l.ID == uniqueID);
+                if (list == null) throw new SPException("List does not exist.");
+                return list;
+            }
+        }
+
+        public SPList this[string strListName]
+        {
+            get
+            {
+                SPList list = _lists.Find(l => string.Equals(l.Title, strListName, StringComparison.OrdinalIgnoreCase));
+                if (list == null) throw new ArgumentException("List '" + strListName + "' does not exist.");
+                return list;
+            }
+        }
+
+        public SPList GetList(Guid uniqueID, bool bFetchMetadata) { return this[uniqueID]; }
+        public SPList GetList(Guid uniqueID, bool bFetchMetadata, bool bFetchSecurityData) { return this[uniqueID]; }
+
+        public Guid Add(string title, string description, SPListTemplateType templateType)
+        {
+            SPList list = new SPList(_web, title, description, templateType);
+            _lists.Add(list);
+            return list.ID;
+        }
+
+        public IEnumerator GetEnumerator() { return _lists.GetEnumerator(); }
+    }
+
+    public class SPFieldCollection : IEnumerable
+    {
+        private readonly List<SPField> _fields = new List<SPField>();
+
+        internal SPFieldCollection(SPList list, SPWeb web) { List = list; Web = web; }
+
+        public SPList List { get; private set; }
+        public SPWeb Web { get; private set; }
+        public int Count { get { return _fields.Count; } }
+        public SPField this[int index] { get { return _fields[index]; } }
+
+        public SPField this[Guid id]
+        {
+            get
+            {
+                SPField field = _fields.Find(f => f.Id == id);
+                if (field == null) throw new ArgumentException("Value does not fall within the expected range.");
+                return field;
+            }
+        }
+
+        public SPField this[string strDisplayName]
+        {
+            get
+            {
+                SPField field = _fields.Find(f => f.Title == strDisplayName) ?? _fields.Find(f => f.InternalName == strDisplayName);
+                if (field == null) throw new ArgumentException("Value does not fall within the expected range.");
+                return field;
+            }
+        }
+
+        public bool ContainsField(string strName) { return _fields.Exists(f => f.InternalName == strName || f.Title == strName); }
+
+        public SPField GetField(string strName) { return this[strName]; }
+
+        public SPField GetFieldByInternalName(string strName)
+        {
+            SPField field = _fields.Find(f => f.InternalName == strName);
+            if (field == null) throw new ArgumentException("Value does not fall within the expected range.");
+            return field;
+        }
+
+        internal void Attach(SPField field) { _fields.Add(field); }
+
+        internal void AddBuiltIn(string internalName, string title, SPFieldType type)
+        {
+            SPField field = new SPField(this, internalName);
+            field.Type = type;
+            field.Title = title;
+            field.Id = Guid.NewGuid();
+            if (type == SPFieldType.Counter) field.ReadOnlyField = true;
+            _fields.Add(field);
+        }
+
+        public string Add(string strDisplayName, SPFieldType type, bool bRequired)
+        {
+            SPField field = type == SPFieldType.Text ? new SPFieldText(this, strDisplayName) : new SPField(this, strDisplayName);
+            field.Type = type;
+            field.Required = bRequired;
+            return Add(field);
+        }
+
+        public string AddLookup(string displayName, Guid lookupListId, bool bRequired)
+        {
+            SPFieldLookup field = new SPFieldLookup(this, displayName);
+            field.Type = SPFieldType.Lookup;
+            field.LookupList = lookupListId.ToString("B");
+            field.LookupWebId = Web.ID;
+            field.Required = bRequired;
+            return Add(field);
+        }
+
+        /// <summary>Adds the field under an internal name made unique from its display name.</summary>
+        public string Add(SPField field)
+        {
+            string name = field.InternalName ?? field.Title.Replace(" ", "_x0020_");
+            string unique = name;
+            for (int i = 0; ContainsInternalName(unique); i++) unique = name + i;
+            field.InternalName = unique;
+            field.Id = Guid.NewGuid();
+            field.Collection = this;
+            _fields.Add(field);
+            field.OnAdded(SPAddFieldOptions.Default);
+            return unique;
+        }
+
+        private bool ContainsInternalName(string name) { return _fields.Exists(f => f.InternalName == name); }
+
+        internal void Replace(SPField field)
+        {
+            int index = _fields.FindIndex(f => f.Id == field.Id);
+            if (index >= 0) _fields[index] = field;
+        }
+
+        internal void Remove(SPField field) { _fields.RemoveAll(f => f.Id == field.Id); }
+
+        public void Delete(string strName) { GetFieldByInternalName(strName).Delete(); }
+
+        /// <summary>Field creation from XML and by type name come with the field-type registry.</summary>
+        public string AddFieldAsXml(string strXml, bool addToDefaultView, SPAddFieldOptions op) { throw new NotImplementedException("SPFieldCollection.AddFieldAsXml is not part of the stand-in yet."); }
+
+        public SPField CreateNewField(string typeName, string displayName) { throw new NotImplementedException("SPFieldCollection.CreateNewField is not part of the stand-in yet."); }
+
+        public IEnumerator GetEnumerator() { return _fields.ToArray().GetEnumerator(); }
+    }
+
+    public class SPListItem
+    {
+        private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
+
+        internal SPListItem(SPList list, int id)
+        {
+            ParentList = list;
+            ID = id;
+            Attachments = new SPAttachmentCollection();
+        }
+
+        internal void AssignId(int id) { ID = id; _values["ID"] = id; }
+
+        public int ID { get; private set; }
+        public SPList ParentList { get; private set; }
+        public SPWeb Web { get { return ParentList.ParentWeb; } }
+        public SPFieldCollection Fields { get { return ParentList.Fields; } }
+        public SPFolder Folder { get; internal set; }
+        public SPFile File { get; internal set; }
+        public string Title { get { object title = this["Title"]; return title == null ? null : title.ToString(); } }
+        public string Name { get { return Title; } }
+        public Guid UniqueId { get; internal set; }
+        public SPAttachmentCollection Attachments { get; private set; }
+
+        private string Key(string fieldName)
+        {
+            foreach (SPField field in ParentList.Fields)
+                if (field.InternalName == fieldName) return fieldName;
+            foreach (SPField field in ParentList.Fields)
+                if (field.Title == fieldName) return field.InternalName;
+            throw new ArgumentException("Value does not fall within the expected range.");
+        }
+
+        public object this[string fieldName]
+        {
+            get { object value; return _values.TryGetValue(Key(fieldName), out value) ? value : null; }
+            set { _values[Key(fieldName)] = value is SPFieldLookupValue || value is SPFieldLookupValueCollection ? value.ToString() : value; }
+        }
+
+        public object this[Guid fieldId]
+        {
+            get { return this[ParentList.Fields[fieldId].InternalName]; }
+            set { this[ParentList.Fields[fieldId].InternalName] = value; }
+        }
+
+        public object this[int index]
+        {
+            get { return this[ParentList.Fields[index].InternalName]; }
+            set { this[ParentList.Fields[index].InternalName] = value; }
+        }
+
+        public void Update() { ParentList.Store(this); }
+        public void SystemUpdate(bool incrementListItemVersion) { Update(); }
+        public void Delete() { ParentList.RemoveItem(this); }
+    }
+
+    public class SPListItemCollection : IEnumerable
+    {
+        private readonly SPList _list;
+        private readonly List<SPListItem> _items;
+
+        internal SPListItemCollection(SPList list, List<SPListItem> items) { _list = list; _items = items; }
+
+        public int Count { get { return _items.Count; } }
+        public SPList List { get { return _list; } }
+        public SPListItem this[int index] { get { return _items[index]; } }
+        public SPListItem Add() { return _list.AddItem(); }
+
+        public SPListItem GetItemById(int id)
+        {
+            SPListItem item = _items.Find(i => i.ID == id);
+            if (item == null) throw new ArgumentException("Item does not exist. It may have been deleted by another user.");
+            return item;
+        }
+
+        /// <summary>The items as a table comes with the CAML job that reads it.</summary>
+        public DataTable GetDataTable() { throw new NotImplementedException("SPListItemCollection.GetDataTable is not part of the stand-in yet."); }
+
+        public IEnumerator GetEnumerator() { return _items.ToArray().GetEnumerator(); }
+    }
+
+    public class SPAttachmentCollection : IEnumerable
+    {
+        private readonly List<KeyValuePair<string, byte[]>> _files = new List<KeyValuePair<string, byte[]>>();
+
+        public int Count { get { return _files.Count; } }
+        public string this[int index] { get { return _files[index].Key; } }
+        public void Add(string leafName, byte[] data) { _files.Add(new KeyValuePair<string, byte[]>(leafName, data)); }
+        public IEnumerator GetEnumerator() { foreach (KeyValuePair<string, byte[]> file in _files) yield return file.Key; }
+    }
+
+    public class SPQuery
+    {
+        public SPQuery() { }
+        public SPQuery(SPView view) { Query = view.Query; ViewFields = view.ViewFields.SchemaXml; RowLimit = view.RowLimit; }
+
+        public string Query { get; set; }
+        public string ViewFields { get; set; }
+        public string ViewAttributes { get; set; }
+        public uint RowLimit { get; set; }
+        public SPFolder Folder { get; set; }
+    }
+
+    public class SPView
+    {
+        internal SPView(SPList list, string title, string query, uint rowLimit)
+        {
+            ParentList = list;
+            ID = Guid.NewGuid();
+            Title = title;
+            Query = query;
+            RowLimit = rowLimit;
+            ViewFields = new SPViewFieldCollection();
+        }
+
+        public Guid ID { get; private set; }
+        public string Title { get; set; }
+        public string Query { get; set; }
+        public uint RowLimit { get; set; }
+        public SPList ParentList { get; private set; }
+        public SPViewScope Scope { get; set; }
+        public bool Hidden { get; set; }
+        public bool PersonalView { get { return false; } }
+        public string ViewData { get; set; }
+        public SPViewFieldCollection ViewFields { get; private set; }
+        public string Url { get { return ParentList.RootFolder.Url + "/" + Title.Replace(" ", "") + ".aspx"; } }
+        public void Update() { }
+    }
+
+    public class SPViewCollection : IEnumerable
+    {
+        private readonly SPList _list;
+        private readonly List<SPView> _views = new List<SPView>();
+
+        internal SPViewCollection(SPList list) { _list = list; }
+
+        public int Count { get { return _views.Count; } }
+        public SPView this[int index] { get { return _views[index]; } }
+
+        public SPView this[Guid guid]
+        {
+            get
+            {
+                SPView view = _views.Find(v => v.ID == guid);
+                if (view == null) throw new ArgumentException("Value does not fall within the expected range.");
+                return view;
+            }
+        }
+
+        public SPView Add(string strViewName, System.Collections.Specialized.StringCollection strCollViewFields, string strQuery, uint iRowLimit, bool bPaged, bool bMakeViewDefault)
+        {
+            SPView view = new SPView(_list, strViewName, strQuery, iRowLimit);
+            if (strCollViewFields != null) foreach (string name in strCollViewFields) view.ViewFields.Add(name);
+            if (bMakeViewDefault) _views.Insert(0, view); else _views.Add(view);
+            return view;
+        }
+
+        public IEnumerator GetEnumerator() { return _views.GetEnumerator(); }
+    }
+
+    public class SPViewFieldCollection : IEnumerable
+    {
+        private readonly List<string> _names = new List<string>();
+
+        public int Count { get { return _names.Count; } }
+        public string this[int index] { get { return _names[index]; } }
+        public void Add(string strField) { _names.Add(strField); }
+        public bool Exists(string strField) { return _names.Contains(strField); }
+
+        public string SchemaXml
+        {
+            get
+            {
+                StringBuilder sb = new StringBuilder("<ViewFields>");
+                foreach (string name in _names) sb.AppendFormat("<FieldRef Name=\"{0}\" />", System.Security.SecurityElement.Escape(name));
+                return sb.Append("</ViewFields>").ToString();
+            }
+        }
+
+        public override string ToString() { return SchemaXml; }
+        public IEnumerator GetEnumerator() { return _names.GetEnumerator(); }
+    }
+
+    public class SPForm
+    {
+        internal SPForm(string serverRelativeUrl) { ServerRelativeUrl = serverRelativeUrl; }
+        public string ServerRelativeUrl { get; private set; }
+        public string Url { get { return ServerRelativeUrl; } }
+    }
+
+    /// <summary>A list's item forms: NewForm.aspx, EditForm.aspx and DispForm.aspx under its root folder.</summary>
+    public class SPFormCollection
+    {
+        private readonly SPList _list;
+
+        internal SPFormCollection(SPList list) { _list = list; }
+
+        public SPForm this[PAGETYPE type]
+        {
+            get
+            {
+                string page;
+                switch (type)
+                {
+                    case PAGETYPE.PAGE_NEWFORM: case PAGETYPE.PAGE_NEWFORMDIALOG: page = "NewForm.aspx"; break;
+                    case PAGETYPE.PAGE_EDITFORM: case PAGETYPE.PAGE_EDITFORMDIALOG: page = "EditForm.aspx"; break;
+                    case PAGETYPE.PAGE_DISPLAYFORM: case PAGETYPE.PAGE_DISPLAYFORMDIALOG: page = "DispForm.aspx"; break;
+                    case PAGETYPE.PAGE_DEFAULTVIEW: page = "AllItems.aspx"; break;
+                    default: return null;
+                }
+                return new SPForm(_list.RootFolder.ServerRelativeUrl + "/" + page);
+            }
+        }
+    }
+
+    public class SPFolder
+    {
+        private readonly List<SPFolder> _subFolders = new List<SPFolder>();
+        private readonly List<SPFile> _files = new List<SPFile>();
+
+        internal SPFolder(SPWeb web, SPList list, string url)
+        {
+            ParentWeb = web;
+            List = list;
+            Url = url;
+            UniqueId = Guid.NewGuid();
+            Properties = new Hashtable();
+        }
+
+        internal SPList List { get; private set; }
+        public SPWeb ParentWeb { get; private set; }
+        public string Url { get; private set; }
+        public string Name { get { return Url == null ? null : Url.Substring(Url.LastIndexOf('/') + 1); } }
+        public string ServerRelativeUrl { get { return ParentWeb.ServerRelativeUrl.TrimEnd('/') + "/" + Url; } }
+        public Guid UniqueId { get; private set; }
+        public bool Exists { get { return List != null; } }
+        public Guid ParentListId { get { return List == null ? Guid.Empty : List.ID; } }
+        public SPFolder ParentFolder { get; private set; }
+        public SPListItem Item { get; internal set; }
+        public Hashtable Properties { get; private set; }
+        public SPFolderCollection SubFolders { get { return new SPFolderCollection(this, _subFolders); } }
+        public SPFileCollection Files { get { return new SPFileCollection(this, _files); } }
+        public SPList ContainingDocumentLibrary { get { return List != null && List.BaseType == SPBaseType.DocumentLibrary ? List : null; } }
+
+        internal SPFolder AddFolder(string name)
+        {
+            SPFolder folder = new SPFolder(ParentWeb, List, Url + "/" + name);
+            folder.ParentFolder = this;
+            _subFolders.Add(folder);
+            return folder;
+        }
+
+        internal SPFile AddFile(string name, byte[] content)
+        {
+            SPFile file = new SPFile(this, Url + "/" + name) { Content = content };
+            _files.Add(file);
+            return file;
+        }
+
+        internal SPFolder Find(Guid id)
+        {
+            if (UniqueId == id) return this;
+            foreach (SPFolder folder in _subFolders) { SPFolder found = folder.Find(id); if (found != null) return found; }
+            return null;
+        }
+
+        internal SPFile FindFile(Guid id)
+        {
+            SPFile file = _files.Find(f => f.UniqueId == id);
+            if (file != null) return file;
+            foreach (SPFolder folder in _subFolders) { file = folder.FindFile(id); if (file != null) return file; }
+            return null;
+        }
+
+        internal object FindByUrl(string serverRelativeUrl)
+        {
+            if (string.Equals(ServerRelativeUrl, serverRelativeUrl, StringComparison.OrdinalIgnoreCase)) return this;
+            SPFile file = _files.Find(f => string.Equals(f.ServerRelativeUrl, serverRelativeUrl, StringComparison.OrdinalIgnoreCase));
+            if (file != null) return file;
+            foreach (SPFolder folder in _subFolders) { object found = folder.FindByUrl(serverRelativeUrl); if (found != null) return found; }
+            return null;
+        }
+    }
+
+    public class SPFolderCollection : IEnumerable
+    {
+        private readonly SPFolder _parent;
+        private readonly List<SPFolder> _folders;
+
+        internal SPFolderCollection(SPFolder parent, List<SPFolder> folders) { _parent = parent; _folders = folders; }
+
+        public int Count { get { return _folders.Count; } }
+        public SPFolder this[int index] { get { return _folders[index]; } }
+        public SPFolder Add(string strUrl) { return _parent.AddFolder(strUrl.Substring(strUrl.LastIndexOf('/') + 1)); }
+        public IEnumerator GetEnumerator() { return _folders.GetEnumerator(); }
+    }
+
+    public class SPFile
+    {
+        internal SPFile(SPFolder parent, string url)
+        {
+            ParentFolder = parent;
+            Url = url;
+            UniqueId = Guid.NewGuid();
+        }
+
+        internal byte[] Content { get; set; }
+        public SPFolder ParentFolder { get; private set; }
+        public string Url { get; private set; }
+        public string Name { get { return Url == null ? null : Url.Substring(Url.LastIndexOf('/') + 1); } }
+        public string ServerRelativeUrl { get { return ParentFolder == null ? Url : ParentFolder.ParentWeb.ServerRelativeUrl.TrimEnd('/') + "/" + Url; } }
+        public Guid UniqueId { get; private set; }
+        public bool Exists { get { return ParentFolder != null; } }
+        public string ProgID { get { return string.Empty; } }
+        public Stream OpenBinaryStream() { return new MemoryStream(Content ?? new byte[0], false); }
+    }
+
+    public class SPFileCollection : IEnumerable
+    {
+        private readonly SPFolder _parent;
+        private readonly List<SPFile> _files;
+
+        internal SPFileCollection(SPFolder parent, List<SPFile> files) { _parent = parent; _files = files; }
+
+        public int Count { get { return _files.Count; } }
+        public SPFile this[int index] { get { return _files[index]; } }
+        public SPFile Add(string urlOfFile, byte[] file, bool overwrite) { return _parent.AddFile(urlOfFile.Substring(urlOfFile.LastIndexOf('/') + 1), file); }
+        public IEnumerator GetEnumerator() { return _files.GetEnumerator(); }
+    }
+
+    public struct SPContentTypeId
+    {
+        private readonly string _id;
+        public SPContentTypeId(string id) { _id = id; }
+        public override string ToString() { return _id; }
+    }
+
+    public class SPContentType
+    {
+        public SPContentType(SPContentTypeId id, string name)
+        {
+            Id = id;
+            Name = name;
+            FieldLinks = new SPFieldLinkCollection();
+        }
+
+        public SPContentTypeId Id { get; private set; }
+        public string Name { get; set; }
+        public SPFieldLinkCollection FieldLinks { get; private set; }
+        public SPFieldCollection Fields { get; internal set; }
+        public void Update() { }
+    }
+
+    public class SPContentTypeCollection : IEnumerable
+    {
+        private readonly List<SPContentType> _types = new List<SPContentType>();
+
+        public int Count { get { return _types.Count; } }
+        public SPContentType this[int index] { get { return _types[index]; } }
+        public SPContentType this[SPContentTypeId id] { get { return _types.Find(t => t.Id.ToString() == id.ToString()); } }
+        public SPContentType Add(SPContentType contentType) { _types.Add(contentType); return contentType; }
+        public IEnumerator GetEnumerator() { return _types.GetEnumerator(); }
+    }
+
+    public class SPItemEventProperties
+    {
+        public string WebUrl { get; set; }
+        public string RelativeWebUrl { get; set; }
+        public SPWeb OpenWeb() { return new SPSite(WebUrl).OpenWeb(RelativeWebUrl); }
+    }
+
+    public class SPFeatureReceiver
+    {
+        public virtual void FeatureActivated(SPFeatureReceiverProperties properties) { }
+        public virtual void FeatureDeactivating(SPFeatureReceiverProperties properties) { }
+        public virtual void FeatureInstalled(SPFeatureReceiverProperties properties) { }
+        public virtual void FeatureUninstalling(SPFeatureReceiverProperties properties) { }
+    }
+
+    public class SPFeature
+    {
+        public SPFeature(Guid definitionId, object parent) { DefinitionId = definitionId; Parent = parent; }
+        public Guid DefinitionId { get; private set; }
+        public object Parent { get; private set; }
+    }
+
+    public class SPFeatureReceiverProperties
+    {
+        public SPFeatureReceiverProperties(SPFeature feature) { Feature = feature; }
+        public SPFeature Feature { get; private set; }
+    }
+}

@@ -1,0 +1,16 @@
+// Stand-in for SharePoint 2010's code access security attribute: not SharePoint, only what this
+// project uses.
+using System;
+using System.Security;
+using System.Security.Permissions;
+
+namespace Microsoft.SharePoint.Security
+{
+    [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
+    public sealed class SharePointPermissionAttribute : CodeAccessSecurityAttribute
+    {
+        public SharePointPermissionAttribute(SecurityAction action) : base(action) { }
+        public bool ObjectModel { get; set; }
+        public override IPermission CreatePermission() { return null; }
+    }
+}

@@ -1,0 +1,308 @@
+// Stand-in for SharePoint 2010's web controls (Microsoft.SharePoint.WebControls): not SharePoint,
+// only the types and members this project calls, on Mono's real System.Web controls.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+
+namespace Microsoft.SharePoint.WebControls
+{
+    public enum SPControlMode { Invalid = 0, Display = 1, Edit = 2, New = 3 }
+
+    public interface IFieldEditor
+    {
+        bool DisplayAsNewSection { get; }
+        void InitializeWithField(SPField field);
+        void OnSaveChange(SPField field, bool isNewField);
+    }
+
+    public class SPControl : Control
+    {
+        public static SPWeb GetContextWeb(HttpContext context)
+        {
+            SPContext spContext = context == null ? null : context.Items["Microsoft.SharePoint.SPContext"] as SPContext;
+            return spContext == null ? null : spContext.Web;
+        }
+    }
+
+    public class TemplateContainer : Control, INamingContainer
+    {
+    }
+
+    public class TemplateBasedControl : SPControl, INamingContainer
+    {
+        private TemplateContainer _container;
+
+        protected virtual string DefaultTemplateName { get { return null; } }
+
+        public TemplateContainer TemplateContainer
+        {
+            get { EnsureChildControls(); return _container; }
+        }
+
+        protected override void CreateChildControls()
+        {
+            _container = new TemplateContainer();
+            Controls.Add(_container);
+        }
+    }
+
+    public class FormComponent : TemplateBasedControl
+    {
+        private SPContext _itemContext;
+        private SPControlMode _controlMode = SPControlMode.Invalid;
+
+        public SPContext ItemContext
+        {
+            get { return _itemContext ?? SPContext.Current; }
+            set { _itemContext = value; }
+        }
+
+        public SPControlMode ControlMode
+        {
+            get { return _controlMode; }
+            set { _controlMode = value; }
+        }
+
+        public SPList List { get { return ItemContext == null ? null : ItemContext.List; } }
+        public SPListItem ListItem { get { return ItemContext == null ? null : ItemContext.ListItem; } }
+        public SPWeb Web { get { return ItemContext == null ? null : ItemContext.Web; } }
+        protected bool InDesign { get { return DesignMode; } }
+    }
+
+    public class FieldMetadata : FormComponent
+    {
+        private SPField _field;
+
+        public string FieldName { get; set; }
+
+        public SPField Field
+        {
+            get
+            {
+                if (_field == null && List != null && !string.IsNullOrEmpty(FieldName))
+                    _field = List.Fields.GetFieldByInternalName(FieldName);
+                return _field;
+            }
+        }
+    }
+
+    public class BaseFieldControl : FieldMetadata, IValidator
+    {
+        private object _itemFieldValue;
+        private bool _isValid = true;
+
+        public virtual object Value { get; set; }
+
+        public virtual object ItemFieldValue
+        {
+            get { return _itemFieldValue ?? (ListItem != null && Field != null ? ListItem[Field.InternalName] : null); }
+            set { _itemFieldValue = value; }
+        }
+
+        public short TabIndex { get; set; }
+        public bool IsFieldValueCached { get { return false; } }
+        protected bool CanCacheRenderedFieldValue { get; set; }
+
+        public virtual void Validate() { IsValid = true; }
+        public bool IsValid { get { return _isValid; } set { _isValid = value; } }
+        public string ErrorMessage { get; set; }
+    }
+
+    public class LookupField : BaseFieldControl
+    {
+    }
+
+    public class MultipleLookupField : BaseFieldControl
+    {
+        private readonly List<int> _itemIds = new List<int>();
+
+        protected List<int> ItemIds { get { return _itemIds; } }
+    }
+
+    public class EncodedLiteral : Literal
+    {
+    }
+
+    public class SPHtmlSelect : HtmlSelect
+    {
+        public int Width { get; set; }
+        public int Height { get; set; }
+    }
+
+    /// <summary>Candidates and chosen items of a two-list picker.</summary>
+    public class GroupedItemPicker : Control
+    {
+        private readonly List<string[]> _candidates = new List<string[]>();
+        private readonly List<string> _selectedIds = new List<string>();
+
+        public void AddItem(string key, string text, string description, string group) { _candidates.Add(new[] { key, text, description, group }); }
+
+        public void AddSelectedItem(string key, string text)
+        {
+            if (!_selectedIds.Contains(key)) _selectedIds.Add(key);
+        }
+
+        public void Clear() { _candidates.Clear(); _selectedIds.Clear(); }
+
+        public IList SelectedIds { get { return _selectedIds; } }
+    }
+
+    public class InputFormControl : UserControl
+    {
+        public string LabelText { get; set; }
+        [PersistenceMode(PersistenceMode.InnerProperty), TemplateInstance(TemplateInstance.Single)]
+        public ITemplate Template_Control { get; set; }
+    }
+
+    public class InputFormSection : UserControl
+    {
+        public string Title { get; set; }
+        public string Description { get; set; }
+        public bool Collapsible { get; set; }
+        public bool Collapsed { get; set; }
+        [PersistenceMode(PersistenceMode.InnerProperty), TemplateInstance(TemplateInstance.Single)]
+        public ITemplate Template_InputFormControls { get; set; }
+    }
+
+    public class UnsecuredLayoutsPageBase : Page
+    {
+        /// <summary>The fields ordered by title in the web's culture.</summary>
+        public static ArrayList SortFields(SPFieldCollection fields, System.Globalization.CultureInfo culture)
+        {
+            ArrayList sorted = new ArrayList();
+            foreach (SPField field in fields) sorted.Add(field);
+            sorted.Sort(Comparer<object>.Create((a, b) => string.Compare(((SPField)a).Title, ((SPField)b).Title, true, culture)));
+            return sorted;
+        }
+
+        public SPWeb Web { get { return SPContext.Current == null ? null : SPContext.Current.Web; } }
+    }
+
+    public class LayoutsPageBase : UnsecuredLayoutsPageBase
+    {
+        protected object PageTarget { get; set; }
+    }
+
+    public class DialogMaster : MasterPage
+    {
+        public Button OkButton { get; set; }
+    }
+
+    public class PickerEntity
+    {
+        public string Key { get; set; }
+        public string DisplayText { get; set; }
+        public string Description { get; set; }
+        public bool IsResolved { get; set; }
+    }
+
+    public class PickerQueryControlBase : Control
+    {
+        public PickerDialog PickerDialog { get; internal set; }
+        protected virtual int IssueQuery(string search, string groupName, int pageIndex, int pageSize) { return 0; }
+    }
+
+    public class SimpleQueryControl : PickerQueryControlBase
+    {
+        private readonly ArrayList _searchColumnNames = new ArrayList();
+
+        public ArrayList SearchColumnNames { get { return _searchColumnNames; } }
+        public virtual PickerEntity GetEntity(DataRow dr) { return null; }
+    }
+
+    public class PickerResultControlBase : Control
+    {
+    }
+
+    public class TableResultControl : PickerResultControlBase
+    {
+        private readonly ArrayList _columnNames = new ArrayList();
+        private readonly ArrayList _columnDisplayNames = new ArrayList();
+        private readonly ArrayList _columnWidths = new ArrayList();
+
+        public ArrayList ColumnNames { get { return _columnNames; } }
+        public ArrayList ColumnDisplayNames { get { return _columnDisplayNames; } }
+        public ArrayList ColumnWidths { get { return _columnWidths; } }
+    }
+
+    /// <summary>The picker dialog page: a query control, a result control and an editor.</summary>
+    public class PickerDialog : Page
+    {
+        public PickerDialog(PickerQueryControlBase query, PickerResultControlBase result, EntityEditorWithPicker editor)
+        {
+            QueryControl = query;
+            ResultControl = result;
+            EditorControl = editor;
+            query.PickerDialog = this;
+        }
+
+        public PickerQueryControlBase QueryControl { get; private set; }
+        public PickerResultControlBase ResultControl { get; private set; }
+        public EntityEditorWithPicker EditorControl { get; private set; }
+        public DataTable Results { get; set; }
+        public string CustomProperty { get { return Request == null ? null : Request.Form["CustomProperty"] ?? Request.QueryString["CustomProperty"]; } }
+    }
+
+    public class EntityEditor : SPControl
+    {
+        private readonly ArrayList _entities = new ArrayList();
+
+        public bool MultiSelect { get; set; }
+        public bool ValidatorEnabled { get; set; }
+        public string CustomProperty { get; set; }
+        public ArrayList Entities { get { return _entities; } }
+
+        public ArrayList ResolvedEntities
+        {
+            get
+            {
+                ArrayList resolved = new ArrayList();
+                foreach (PickerEntity entity in _entities) if (entity.IsResolved) resolved.Add(entity);
+                return resolved;
+            }
+        }
+
+        public void UpdateEntities(ArrayList entities)
+        {
+            _entities.Clear();
+            foreach (PickerEntity entity in entities) _entities.Add(ValidateEntity(entity));
+        }
+
+        public virtual PickerEntity ValidateEntity(PickerEntity needsValidation) { return needsValidation; }
+        protected virtual PickerEntity[] ResolveErrorBySearch(string unresolvedText) { return new PickerEntity[0]; }
+        protected virtual int DefaultRows { get { return 1; } }
+    }
+
+    public class EntityEditorWithPicker : EntityEditor
+    {
+        public Type PickerDialogType { get; set; }
+        protected virtual bool DefaultPlaceButtonsUnderEntityEditor { get { return false; } }
+    }
+
+    public class PeopleEditor : EntityEditorWithPicker
+    {
+    }
+
+    public class FormField : BaseFieldControl
+    {
+    }
+
+    public class SPDataSource : DataSourceControl
+    {
+        public SPList List { get; set; }
+        protected override DataSourceView GetView(string viewName) { throw new NotImplementedException(); }
+    }
+
+    public class ScriptLink : Control
+    {
+        public static void Register(Page page, string name, bool localizable)
+        {
+            page.ClientScript.RegisterClientScriptInclude(typeof(ScriptLink), name, "/_layouts/" + name);
+        }
+    }
+}
