@@ -4,6 +4,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Configuration;
+using System.Globalization;
+using System.IO;
+using System.Xml.Linq;
 
 namespace Microsoft.SharePoint.Administration
 {
@@ -16,16 +20,48 @@ namespace Microsoft.SharePoint.Administration
         public virtual void Update() { }
     }
 
+    /// <summary>
+    /// The farm. Its property bag is kept in the file named by the appSetting FarmPropertiesFile
+    /// (relative to the application's folder), loaded on first use and saved by Update; without
+    /// that setting it lives in memory only.
+    /// </summary>
     public class SPFarm : SPPersistedObject
     {
-        private static readonly SPFarm LocalFarm = new SPFarm();
+        private static readonly Lazy<SPFarm> LocalFarm = new Lazy<SPFarm>(Load);
 
-        public static SPFarm Local { get { return LocalFarm; } }
+        public static SPFarm Local { get { return LocalFarm.Value; } }
 
         public SPServiceCollection Services { get { return new SPServiceCollection(); } }
 
-        /// <summary>Keeping the farm's property bag across restarts comes with the job that needs it.</summary>
-        public override void Update() { throw new NotImplementedException("SPFarm.Update is not part of the stand-in yet."); }
+        private static string PropertiesFile
+        {
+            get
+            {
+                string setting = ConfigurationManager.AppSettings["FarmPropertiesFile"];
+                return string.IsNullOrEmpty(setting) ? null : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, setting);
+            }
+        }
+
+        private static SPFarm Load()
+        {
+            SPFarm farm = new SPFarm();
+            string file = PropertiesFile;
+            if (file != null && File.Exists(file))
+                foreach (XElement property in XElement.Load(file).Elements("Property"))
+                    farm.Properties[(string)property.Attribute("Key")] = (string)property.Attribute("Value");
+            return farm;
+        }
+
+        public override void Update()
+        {
+            string file = PropertiesFile;
+            if (file == null) return;
+            XElement root = new XElement("Properties");
+            foreach (DictionaryEntry entry in Properties)
+                root.Add(new XElement("Property", new XAttribute("Key", entry.Key), new XAttribute("Value", Convert.ToString(entry.Value, CultureInfo.InvariantCulture))));
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            root.Save(file);
+        }
     }
 
     public class SPServer : SPPersistedObject

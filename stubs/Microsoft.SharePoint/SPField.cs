@@ -147,7 +147,10 @@ namespace Microsoft.SharePoint
         public virtual string GetValidatedString(object value) { return value == null ? null : value.ToString(); }
         public virtual object DefaultValueTyped { get { return DefaultValue; } }
         public virtual Type FieldValueType { get { return typeof(string); } }
-        public virtual BaseFieldControl FieldRenderingControl { get { return null; } }
+        public virtual BaseFieldControl FieldRenderingControl
+        {
+            get { return Type == SPFieldType.Text ? new TextField { FieldName = InternalName } : null; }
+        }
 
         public virtual void OnAdded(SPAddFieldOptions op) { }
         public virtual void OnUpdated() { }
@@ -172,6 +175,17 @@ namespace Microsoft.SharePoint
         public SPFieldLookup(SPFieldCollection fields, string typeName, string displayName) : base(fields, typeName, displayName) { }
 
         public virtual bool AllowMultipleValues { get { return BoolAttr("Mult"); } set { SetBoolAttr("Mult", value); } }
+
+        public override BaseFieldControl FieldRenderingControl { get { return new LookupField { FieldName = InternalName }; } }
+
+        /// <summary>The looked-up texts, separated by "; ".</summary>
+        public override string GetFieldValueAsText(object value)
+        {
+            if (value == null) return string.Empty;
+            List<string> texts = new List<string>();
+            foreach (SPFieldLookupValue lookup in new SPFieldLookupValueCollection(value.ToString())) texts.Add(lookup.LookupValue);
+            return string.Join("; ", texts.ToArray());
+        }
         public string LookupList { get { return Attr("List"); } set { SetAttr("List", value); } }
         public string LookupField { get { return Attr("ShowField") ?? "Title"; } set { SetAttr("ShowField", value); } }
 

@@ -62,9 +62,10 @@ namespace Microsoft.SharePoint.WebControls
             set { _itemContext = value; }
         }
 
+        /// <summary>Set on the control, or else the mode of the request's form.</summary>
         public SPControlMode ControlMode
         {
-            get { return _controlMode; }
+            get { return _controlMode == SPControlMode.Invalid && ItemContext != null ? ItemContext.FormContext.FormMode : _controlMode; }
             set { _controlMode = value; }
         }
 
@@ -91,12 +92,36 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 
+    /// <summary>
+    /// A field on an item form: it joins its form context's FieldControlCollection, takes its mode
+    /// from the form, its stored value from the context item, renders an input when editing and the
+    /// value's HTML when displaying.
+    /// </summary>
     public class BaseFieldControl : FieldMetadata, IValidator
     {
         private object _itemFieldValue;
         private bool _isValid = true;
 
         public virtual object Value { get; set; }
+
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            if (ItemContext != null) ItemContext.FormContext.FieldControlCollection.Add(this);
+            if (Page != null) Page.Validators.Add(this);
+        }
+
+        protected override void Render(HtmlTextWriter writer)
+        {
+            if (ControlMode == SPControlMode.Display)
+            {
+                writer.Write(Field.GetFieldValueAsHtml(ItemFieldValue));
+                return;
+            }
+            base.Render(writer);
+            if (!IsValid)
+                writer.Write("<br/><span class=\"ms-formvalidation\">" + HttpUtility.HtmlEncode(ErrorMessage) + "</span>");
+        }
 
         public virtual object ItemFieldValue
         {
@@ -108,13 +133,80 @@ namespace Microsoft.SharePoint.WebControls
         public bool IsFieldValueCached { get { return false; } }
         protected bool CanCacheRenderedFieldValue { get; set; }
 
-        public virtual void Validate() { IsValid = true; }
+        public virtual void Validate()
+        {
+            IsValid = !(ControlMode != SPControlMode.Display && Field.Required && string.IsNullOrEmpty(Convert.ToString(Value)));
+            ErrorMessage = IsValid ? null : SPResource.GetString("MissingRequiredField");
+        }
         public bool IsValid { get { return _isValid; } set { _isValid = value; } }
         public string ErrorMessage { get; set; }
     }
 
+    public class TextField : BaseFieldControl
+    {
+        private TextBox _textBox;
+
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            if (!Page.IsPostBack) Value = ItemFieldValue;
+        }
+
+        protected override void CreateChildControls()
+        {
+            base.CreateChildControls();
+            if (ControlMode == SPControlMode.Display) return;
+            _textBox = new TextBox { ID = "TextField", MaxLength = 255 };
+            Controls.Add(_textBox);
+        }
+
+        public override object Value
+        {
+            get { EnsureChildControls(); return _textBox == null || _textBox.Text.Length == 0 ? null : _textBox.Text; }
+            set { EnsureChildControls(); if (_textBox != null) _textBox.Text = Convert.ToString(value); }
+        }
+    }
+
+    /// <summary>A single-value lookup: a drop-down of the lookup list's items, "(None)" first when optional.</summary>
     public class LookupField : BaseFieldControl
     {
+        private DropDownList _dropDown;
+
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            if (!Page.IsPostBack) Value = ItemFieldValue;
+        }
+
+        protected override void CreateChildControls()
+        {
+            base.CreateChildControls();
+            if (ControlMode == SPControlMode.Display) return;
+            SPFieldLookup field = (SPFieldLookup)Field;
+            _dropDown = new DropDownList { ID = "Lookup" };
+            if (!field.Required) _dropDown.Items.Add(new ListItem(SPResource.GetString("LookupFieldNoneOption"), "0"));
+            SPList list = Web.Site.OpenWeb(field.LookupWebId == Guid.Empty ? Web.ID : field.LookupWebId).Lists[new Guid(field.LookupList)];
+            foreach (SPListItem item in list.Items)
+                _dropDown.Items.Add(new ListItem(Convert.ToString(item[field.LookupField]), item.ID.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            Controls.Add(_dropDown);
+        }
+
+        public override object Value
+        {
+            get
+            {
+                EnsureChildControls();
+                if (_dropDown == null || _dropDown.SelectedItem == null || _dropDown.SelectedValue == "0") return null;
+                return new SPFieldLookupValue(int.Parse(_dropDown.SelectedValue, System.Globalization.CultureInfo.InvariantCulture), _dropDown.SelectedItem.Text);
+            }
+            set
+            {
+                EnsureChildControls();
+                SPFieldLookupValue lookup = value as SPFieldLookupValue ?? new SPFieldLookupValue(Convert.ToString(value));
+                if (_dropDown != null && _dropDown.Items.FindByValue(lookup.LookupId.ToString(System.Globalization.CultureInfo.InvariantCulture)) != null)
+                    _dropDown.SelectedValue = lookup.LookupId.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            }
+        }
     }
 
     public class MultipleLookupField : BaseFieldControl

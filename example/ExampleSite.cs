@@ -1,0 +1,63 @@
+using System.IO;
+using System.Web;
+using Microsoft.SharePoint;
+
+namespace Jaldevex.Example
+{
+    /// <summary>
+    /// The example's one site: the lists and items to try the product on, and the product's features
+    /// activated from their Feature.xml.
+    /// </summary>
+    internal static class ExampleSite
+    {
+        internal static SPWeb Web { get; private set; }
+
+        /// <summary>Runs once in the ASP.NET application domain before the first request.</summary>
+        internal static void Start(string url)
+        {
+            SPSite site = SPSite.Create(url, "Jaldevex Cascaded Lookup example");
+            Web = site.RootWeb;
+
+            SPList countries = AddList("Countries");
+            SPList cities = AddList("Cities");
+            cities.Fields.AddLookup("Country", countries.ID, false);
+            AddList("Orders");
+
+            string[][] data =
+            {
+                new[] { "France", "Paris", "Lyon", "Marseille" },
+                new[] { "Germany", "Berlin", "Munich", "Hamburg" },
+                new[] { "Italy", "Rome", "Milan", "Naples" },
+            };
+            foreach (string[] country in data)
+            {
+                SPListItem countryItem = AddItem(countries, country[0]);
+                for (int i = 1; i < country.Length; i++)
+                {
+                    SPListItem city = cities.Items.Add();
+                    city["Title"] = country[i];
+                    city["Country"] = new SPFieldLookupValue(countryItem.ID, country[0]);
+                    city.Update();
+                }
+            }
+
+            foreach (string featureXml in Directory.GetFiles(Path.Combine(HttpRuntime.AppDomainAppPath, "FEATURES"), "Feature.xml", SearchOption.AllDirectories))
+            {
+                FeatureActivation.Activate(featureXml, site);
+            }
+        }
+
+        private static SPList AddList(string title)
+        {
+            return Web.Lists[Web.Lists.Add(title, "", SPListTemplateType.GenericList)];
+        }
+
+        private static SPListItem AddItem(SPList list, string title)
+        {
+            SPListItem item = list.Items.Add();
+            item["Title"] = title;
+            item.Update();
+            return item;
+        }
+    }
+}

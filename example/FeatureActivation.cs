@@ -1,0 +1,37 @@
+using System;
+using System.Xml.Linq;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+
+namespace Jaldevex.Example
+{
+    /// <summary>
+    /// Activates a feature as SharePoint does: from its Feature.xml (Id, Scope, ReceiverAssembly,
+    /// ReceiverClass), handing the receiver the feature and its parent for the scope.
+    /// </summary>
+    public static class FeatureActivation
+    {
+        public static void Activate(string featureXmlPath, SPSite site)
+        {
+            XElement feature = XElement.Load(featureXmlPath);
+            string receiverClass = (string)feature.Attribute("ReceiverClass");
+            if (string.IsNullOrEmpty(receiverClass))
+            {
+                return;
+            }
+
+            object parent;
+            switch ((string)feature.Attribute("Scope"))
+            {
+                case "Farm": parent = SPFarm.Local; break;
+                case "WebApplication": parent = site.WebApplication; break;
+                case "Site": parent = site; break;
+                default: parent = site.RootWeb; break;
+            }
+
+            Type receiverType = Type.GetType(receiverClass + ", " + (string)feature.Attribute("ReceiverAssembly"), true);
+            SPFeatureReceiver receiver = (SPFeatureReceiver)Activator.CreateInstance(receiverType);
+            receiver.FeatureActivated(new SPFeatureReceiverProperties(new SPFeature(new Guid((string)feature.Attribute("Id")), parent)));
+        }
+    }
+}

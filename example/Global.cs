@@ -1,0 +1,36 @@
+using System;
+using System.Text.RegularExpressions;
+using System.Web;
+using Microsoft.SharePoint;
+
+namespace Jaldevex.Example
+{
+    /// <summary>
+    /// Gives each request its SharePoint context and serves a list's pages
+    /// (/Lists/&lt;title&gt;/AllItems.aspx, NewForm.aspx, EditForm.aspx, DispForm.aspx).
+    /// </summary>
+    public class Global : HttpApplication
+    {
+        private static readonly Regex ListPage = new Regex(@"/Lists/([^/]+)/(AllItems|NewForm|EditForm|DispForm)\.aspx$", RegexOptions.IgnoreCase);
+
+        protected void Application_BeginRequest(object sender, EventArgs e)
+        {
+            SPContext.Current = new SPContext(ExampleSite.Web);
+            if (Request.Path == "/")
+            {
+                Context.RewritePath("~/Default.aspx");
+                return;
+            }
+            Match match = ListPage.Match(Request.Path);
+            if (match.Success)
+            {
+                string query = "List=" + HttpUtility.UrlEncode(match.Groups[1].Value) + "&Form=" + match.Groups[2].Value;
+                if (Request.QueryString.Count > 0)
+                {
+                    query += "&" + Request.QueryString;
+                }
+                Context.RewritePath(match.Groups[2].Value == "AllItems" ? "~/ListView.aspx" : "~/ListForm.aspx", null, query);
+            }
+        }
+    }
+}

@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.WebControls;
+
+namespace Jaldevex.Example
+{
+    /// <summary>The home page: the web's lists.</summary>
+    public class HomePage : Page
+    {
+        protected PlaceHolder Lists;
+
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            foreach (SPList list in SPContext.Current.Web.Lists)
+            {
+                Lists.Controls.Add(new LiteralControl("<li><a href=\"" + HttpUtility.HtmlAttributeEncode(list.DefaultViewUrl) + "\">" + HttpUtility.HtmlEncode(list.Title) + "</a></li>"));
+            }
+        }
+    }
+
+    /// <summary>A list's items: each field's value through field.GetFieldValueAsHtml.</summary>
+    public class ListViewPage : Page
+    {
+        protected Literal Heading;
+        protected HyperLink NewItem;
+        protected PlaceHolder Items;
+
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            SPList list = SPContext.Current.Web.Lists[Request.QueryString["List"]];
+            Heading.Text = HttpUtility.HtmlEncode(list.Title);
+            NewItem.NavigateUrl = list.Forms[PAGETYPE.PAGE_NEWFORM].ServerRelativeUrl;
+
+            List<SPField> fields = new List<SPField>();
+            Table table = new Table { CssClass = "ms-listviewtable" };
+            TableRow header = new TableRow();
+            foreach (SPField field in list.Fields)
+            {
+                if (!field.Hidden)
+                {
+                    fields.Add(field);
+                    header.Cells.Add(new TableHeaderCell { Text = HttpUtility.HtmlEncode(field.Title) });
+                }
+            }
+            table.Rows.Add(header);
+
+            string displayForm = list.Forms[PAGETYPE.PAGE_DISPLAYFORM].ServerRelativeUrl;
+            foreach (SPListItem item in list.Items)
+            {
+                TableRow row = new TableRow();
+                foreach (SPField field in fields)
+                {
+                    string html = field.GetFieldValueAsHtml(item[field.InternalName]);
+                    if (field.InternalName == "ID")
+                    {
+                        html = "<a href=\"" + displayForm + "?ID=" + item.ID.ToString(CultureInfo.InvariantCulture) + "\">" + html + "</a>";
+                    }
+                    row.Cells.Add(new TableCell { Text = html });
+                }
+                table.Rows.Add(row);
+            }
+            Items.Controls.Add(table);
+        }
+    }
+
+    /// <summary>
+    /// A list's new, edit and display item form: one form context for the request, one field
+    /// control per visible field, and Save, which validates every control and writes its Value
+    /// into the item.
+    /// </summary>
+    public class ListFormPage : Page
+    {
+        protected Literal Heading;
+        protected PlaceHolder Fields;
+        protected Button Save;
+        protected HyperLink Edit;
+
+        private readonly List<BaseFieldControl> _controls = new List<BaseFieldControl>();
+        private SPList _list;
+        private SPListItem _item;
+
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            SPContext context = SPContext.Current;
+            _list = context.Web.Lists[Request.QueryString["List"]];
+            string form = Request.QueryString["Form"];
+            SPControlMode mode = form == "NewForm" ? SPControlMode.New : form == "EditForm" ? SPControlMode.Edit : SPControlMode.Display;
+            _item = mode == SPControlMode.New ? _list.Items.Add() : _list.GetItemById(int.Parse(Request.QueryString["ID"], CultureInfo.InvariantCulture));
+            context.List = _list;
+            context.ListItem = _item;
+            context.FormContext.FormMode = mode;
+
+            Heading.Text = HttpUtility.HtmlEncode(_list.Title);
+            Table table = new Table { CssClass = "ms-formtable" };
+            foreach (SPField field in _list.Fields)
+            {
+                BaseFieldControl control = field.Hidden || field.ReadOnlyField ? null : field.FieldRenderingControl;
+                if (control == null)
+                {
+                    continue;
+                }
+                control.ID = "Field_" + field.InternalName;
+                TableRow row = new TableRow();
+                row.Cells.Add(new TableCell { Text = HttpUtility.HtmlEncode(field.Title) + (field.Required ? " *" : ""), CssClass = "ms-formlabel" });
+                TableCell cell = new TableCell { CssClass = "ms-formbody" };
+                cell.Controls.Add(control);
+                row.Cells.Add(cell);
+                table.Rows.Add(row);
+                _controls.Add(control);
+            }
+            Fields.Controls.Add(table);
+
+            Save.Visible = mode != SPControlMode.Display;
+            Save.Click += OnSave;
+            Edit.Visible = mode == SPControlMode.Display;
+            Edit.NavigateUrl = _list.Forms[PAGETYPE.PAGE_EDITFORM].ServerRelativeUrl + "?ID=" + _item.ID.ToString(CultureInfo.InvariantCulture);
+        }
+
+        private void OnSave(object sender, EventArgs e)
+        {
+            bool valid = true;
+            foreach (BaseFieldControl control in _controls)
+            {
+                control.Validate();
+                valid &= control.IsValid;
+            }
+            if (!valid)
+            {
+                return;
+            }
+            foreach (BaseFieldControl control in _controls)
+            {
+                _item[control.FieldName] = control.Value;
+            }
+            _item.Update();
+            Response.Redirect(_list.DefaultViewUrl);
+        }
+    }
+}

@@ -1,0 +1,15 @@
+<%@ Page Language="C#" Inherits="Jaldevex.Example.ListFormPage" %>
+<!DOCTYPE html>
+<html>
+<head runat="server"><title>Item</title></head>
+<body>
+    <form id="aspnetForm" runat="server">
+        <asp:ScriptManager ID="ScriptManager" runat="server" />
+        <p><a href="/">Home</a></p>
+        <h1><asp:Literal ID="Heading" runat="server" /></h1>
+        <asp:PlaceHolder ID="Fields" runat="server" />
+        <asp:Button ID="Save" runat="server" Text="Save" />
+        <asp:HyperLink ID="Edit" runat="server" Text="Edit item" />
+    </form>
+</body>
+</html>
