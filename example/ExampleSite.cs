@@ -1,5 +1,6 @@
 using System.IO;
 using System.Web;
+using Jaldevex.CascadedLookup;
 using Microsoft.SharePoint;
 
 namespace Jaldevex.Example
@@ -21,7 +22,9 @@ namespace Jaldevex.Example
             SPList countries = AddList("Countries");
             SPList cities = AddList("Cities");
             cities.Fields.AddLookup("Country", countries.ID, false);
-            AddList("Orders");
+            SPList orders = AddList("Orders");
+            AddCascadedLookup(orders, "Country", countries, null);
+            AddCascadedLookup(orders, "City", cities, "Country");
 
             string[][] data =
             {
@@ -50,6 +53,21 @@ namespace Jaldevex.Example
         private static SPList AddList(string title)
         {
             return Web.Lists[Web.Lists.Add(title, "", SPListTemplateType.GenericList)];
+        }
+
+        /// <summary>A cascaded lookup column, added through the product's field type as the column editor adds it.</summary>
+        private static void AddCascadedLookup(SPList list, string title, SPList lookupList, string parentAndFilterColumn)
+        {
+            CascadedLookupField field = (CascadedLookupField)list.Fields.CreateNewField("Jaldevex.CascadedLookup", title);
+            field.LookupWebId = Web.ID;
+            field.LookupList = lookupList.ID.ToString("B");
+            field.LookupField = "Title";
+            if (parentAndFilterColumn != null)
+            {
+                field.CascadedLookupParentColumnName = parentAndFilterColumn;
+                field.CascadedLookupFilterColumnName = parentAndFilterColumn;
+            }
+            list.Fields.Add(field);
         }
 
         private static SPListItem AddItem(SPList list, string title)

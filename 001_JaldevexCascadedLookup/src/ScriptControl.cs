@@ -5,6 +5,8 @@ using Jaldevex.Common;
 using System.Collections.Generic;
 using Microsoft.SharePoint;
 
+[assembly: WebResource("Jaldevex.CascadedLookup.Layouts.Jaldevex.CascadedLookup.cascadedlookup.js", "text/javascript")]
+
 namespace Jaldevex.CascadedLookup
 {
     internal class ScriptControl

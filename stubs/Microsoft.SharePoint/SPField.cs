@@ -33,12 +33,18 @@ namespace Microsoft.SharePoint
     public class SPField
     {
         private readonly XmlDocument _doc = new XmlDocument();
-        private readonly Dictionary<string, object> _customProperties = new Dictionary<string, object>();
         private SPFieldCollection _fields;
 
+        /// <summary>A field on the schema its collection holds for the name, or a new one of that name.</summary>
         public SPField(SPFieldCollection fields, string fieldName)
         {
             _fields = fields;
+            string schema = fields == null ? null : fields.SchemaOf(fieldName);
+            if (schema != null)
+            {
+                _doc.LoadXml(schema);
+                return;
+            }
             _doc.LoadXml("<Field />");
             Element.SetAttribute("Name", fieldName);
             Element.SetAttribute("StaticName", fieldName);
@@ -103,14 +109,7 @@ namespace Microsoft.SharePoint
         /// <summary>The field type by its base type: a custom type reports the type it derives from.</summary>
         public SPFieldType Type
         {
-            get
-            {
-                SPFieldType type;
-                string name = TypeAsString;
-                if (name == "LookupMulti") return SPFieldType.Lookup;
-                if (name != null && Enum.TryParse(name, out type)) return type;
-                return SPFieldType.Invalid;
-            }
+            get { return SPFieldTypes.BaseType(TypeAsString); }
             set { SetAttr("Type", value.ToString()); }
         }
 
@@ -131,15 +130,43 @@ namespace Microsoft.SharePoint
             }
         }
 
+        /// <summary>Custom properties live in the schema, each with its CLR type, as SharePoint keeps them.</summary>
+        private XmlElement CustomProperty(string propertyName, bool create)
+        {
+            XmlElement properties = (XmlElement)Element.SelectSingleNode("Customization/ArrayOfProperty");
+            if (properties == null && create)
+            {
+                XmlElement customization = (XmlElement)Element.SelectSingleNode("Customization") ?? (XmlElement)Element.AppendChild(_doc.CreateElement("Customization"));
+                properties = (XmlElement)customization.AppendChild(_doc.CreateElement("ArrayOfProperty"));
+            }
+            if (properties == null) return null;
+            foreach (XmlElement property in properties.SelectNodes("Property"))
+                if (property["Name"] != null && property["Name"].InnerText == propertyName) return property;
+            if (!create) return null;
+            XmlElement added = (XmlElement)properties.AppendChild(_doc.CreateElement("Property"));
+            added.AppendChild(_doc.CreateElement("Name")).InnerText = propertyName;
+            added.AppendChild(_doc.CreateElement("Value"));
+            return added;
+        }
+
         public object GetCustomProperty(string propertyName)
         {
-            object value;
-            return _customProperties.TryGetValue(propertyName, out value) ? value : null;
+            XmlElement property = CustomProperty(propertyName, false);
+            if (property == null) return null;
+            XmlElement value = property["Value"];
+            return Convert.ChangeType(value.InnerText, System.Type.GetType(value.GetAttribute("Type")), CultureInfo.InvariantCulture);
         }
 
         public void SetCustomProperty(string propertyName, object propertyValue)
         {
-            _customProperties[propertyName] = propertyValue;
+            XmlElement property = CustomProperty(propertyName, propertyValue != null);
+            if (propertyValue == null)
+            {
+                if (property != null) property.ParentNode.RemoveChild(property);
+                return;
+            }
+            property["Value"].SetAttribute("Type", propertyValue.GetType().FullName);
+            property["Value"].InnerText = Convert.ToString(propertyValue, CultureInfo.InvariantCulture);
         }
 
         public virtual string GetFieldValueAsText(object value) { return value == null ? string.Empty : value.ToString(); }

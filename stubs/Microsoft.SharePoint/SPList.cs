@@ -101,8 +101,8 @@ namespace Microsoft.SharePoint
             return item;
         }
 
-        /// <summary>CAML evaluation comes with the job that needs it.</summary>
-        public SPListItemCollection GetItems(SPQuery query) { throw new NotImplementedException("SPList.GetItems(SPQuery) is not part of the stand-in yet."); }
+        /// <summary>The items the query's CAML selects, in its order (see SPQueryEvaluator).</summary>
+        public SPListItemCollection GetItems(SPQuery query) { return SPQueryEvaluator.GetItems(this, _items, query); }
 
         public bool DoesUserHavePermissions(SPBasePermissions permissionMask) { return true; }
 
@@ -157,8 +157,31 @@ namespace Microsoft.SharePoint
     public class SPFieldCollection : IEnumerable
     {
         private readonly List<SPField> _fields = new List<SPField>();
+        private readonly Dictionary<string, string> _schemas = new Dictionary<string, string>();
 
         internal SPFieldCollection(SPList list, SPWeb web) { List = list; Web = web; }
+
+        /// <summary>The schema a field is being built on, read by SPField's constructor.</summary>
+        internal string SchemaOf(string fieldName)
+        {
+            string schema;
+            return fieldName != null && _schemas.TryGetValue(fieldName, out schema) ? schema : null;
+        }
+
+        private SPField Build(string schema, string fieldName)
+        {
+            _schemas[fieldName] = schema;
+            try
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.LoadXml(schema);
+                return SPFieldTypes.Create(this, doc.DocumentElement.GetAttribute("Type"), fieldName);
+            }
+            finally
+            {
+                _schemas.Remove(fieldName);
+            }
+        }
 
         public SPList List { get; private set; }
         public SPWeb Web { get; private set; }
@@ -210,16 +233,14 @@ namespace Microsoft.SharePoint
 
         public string Add(string strDisplayName, SPFieldType type, bool bRequired)
         {
-            SPField field = type == SPFieldType.Text ? new SPFieldText(this, strDisplayName) : new SPField(this, strDisplayName);
-            field.Type = type;
+            SPField field = CreateNewField(type.ToString(), strDisplayName);
             field.Required = bRequired;
             return Add(field);
         }
 
         public string AddLookup(string displayName, Guid lookupListId, bool bRequired)
         {
-            SPFieldLookup field = new SPFieldLookup(this, displayName);
-            field.Type = SPFieldType.Lookup;
+            SPFieldLookup field = (SPFieldLookup)CreateNewField(SPFieldType.Lookup.ToString(), displayName);
             field.LookupList = lookupListId.ToString("B");
             field.LookupWebId = Web.ID;
             field.Required = bRequired;
@@ -229,18 +250,22 @@ namespace Microsoft.SharePoint
         /// <summary>Adds the field under an internal name made unique from its display name.</summary>
         public string Add(SPField field)
         {
-            string name = field.InternalName ?? field.Title.Replace(" ", "_x0020_");
-            string unique = name;
-            for (int i = 0; ContainsInternalName(unique); i++) unique = name + i;
-            field.InternalName = unique;
+            string name = UniqueName(field.InternalName ?? field.Title);
+            field.InternalName = name;
             field.Id = Guid.NewGuid();
             field.Collection = this;
             _fields.Add(field);
             field.OnAdded(SPAddFieldOptions.Default);
-            return unique;
+            return name;
         }
 
-        private bool ContainsInternalName(string name) { return _fields.Exists(f => f.InternalName == name); }
+        private string UniqueName(string title)
+        {
+            string name = title.Replace(" ", "_x0020_");
+            string unique = name;
+            for (int i = 0; _fields.Exists(f => f.InternalName == unique); i++) unique = name + i;
+            return unique;
+        }
 
         internal void Replace(SPField field)
         {
@@ -252,10 +277,31 @@ namespace Microsoft.SharePoint
 
         public void Delete(string strName) { GetFieldByInternalName(strName).Delete(); }
 
-        /// <summary>Field creation from XML and by type name come with the field-type registry.</summary>
-        public string AddFieldAsXml(string strXml, bool addToDefaultView, SPAddFieldOptions op) { throw new NotImplementedException("SPFieldCollection.AddFieldAsXml is not part of the stand-in yet."); }
+        /// <summary>Adds a field of the class its Type names, built on the schema; returns its internal name.</summary>
+        public string AddFieldAsXml(string strXml, bool addToDefaultView, SPAddFieldOptions op)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(strXml);
+            XmlElement schema = doc.DocumentElement;
+            string name = UniqueName(schema.HasAttribute("Name") ? schema.GetAttribute("Name") : schema.GetAttribute("DisplayName"));
+            schema.SetAttribute("Name", name);
+            schema.SetAttribute("StaticName", name);
+            schema.SetAttribute("ID", Guid.NewGuid().ToString("B"));
+            SPField field = Build(schema.OuterXml, name);
+            field.Collection = this;
+            _fields.Add(field);
+            field.OnAdded(op);
+            return name;
+        }
 
-        public SPField CreateNewField(string typeName, string displayName) { throw new NotImplementedException("SPFieldCollection.CreateNewField is not part of the stand-in yet."); }
+        /// <summary>A new, not yet added field of the class for the type.</summary>
+        public SPField CreateNewField(string typeName, string displayName)
+        {
+            XmlElement schema = new XmlDocument().CreateElement("Field");
+            schema.SetAttribute("Type", typeName);
+            schema.SetAttribute("DisplayName", displayName);
+            return Build(schema.OuterXml, displayName);
+        }
 
         public IEnumerator GetEnumerator() { return _fields.ToArray().GetEnumerator(); }
     }
@@ -296,7 +342,24 @@ namespace Microsoft.SharePoint
         public object this[string fieldName]
         {
             get { object value; return _values.TryGetValue(Key(fieldName), out value) ? value : null; }
-            set { _values[Key(fieldName)] = value is SPFieldLookupValue || value is SPFieldLookupValueCollection ? value.ToString() : value; }
+            set
+            {
+                string key = Key(fieldName);
+                SPFieldLookup lookup = ParentList.Fields.GetFieldByInternalName(key) as SPFieldLookup;
+                _values[key] = lookup != null ? LookupValue(lookup, value) : value;
+            }
+        }
+
+        /// <summary>A lookup value as SharePoint stores it, "id;#text": an id alone gets its item's text.</summary>
+        private string LookupValue(SPFieldLookup lookup, object value)
+        {
+            if (value == null || value is SPFieldLookupValue || value is SPFieldLookupValueCollection) return value == null ? null : value.ToString();
+            string text = value.ToString();
+            int id;
+            if (!int.TryParse(text, out id)) return text;
+            SPWeb web = lookup.LookupWebId == Guid.Empty ? Web : Web.Site.OpenWeb(lookup.LookupWebId);
+            object shown = web.Lists[new Guid(lookup.LookupList)].GetItemById(id)[lookup.LookupField];
+            return new SPFieldLookupValue(id, Convert.ToString(shown)).ToString();
         }
 
         public object this[Guid fieldId]
@@ -320,8 +383,10 @@ namespace Microsoft.SharePoint
     {
         private readonly SPList _list;
         private readonly List<SPListItem> _items;
+        private readonly List<string> _viewFields;
 
         internal SPListItemCollection(SPList list, List<SPListItem> items) { _list = list; _items = items; }
+        internal SPListItemCollection(SPList list, List<SPListItem> items, List<string> viewFields) : this(list, items) { _viewFields = viewFields; }
 
         public int Count { get { return _items.Count; } }
         public SPList List { get { return _list; } }
@@ -335,8 +400,8 @@ namespace Microsoft.SharePoint
             return item;
         }
 
-        /// <summary>The items as a table comes with the CAML job that reads it.</summary>
-        public DataTable GetDataTable() { throw new NotImplementedException("SPListItemCollection.GetDataTable is not part of the stand-in yet."); }
+        /// <summary>One column per view field of the query (all fields without them), one row per item; null when empty.</summary>
+        public DataTable GetDataTable() { return SPQueryEvaluator.GetDataTable(_list, _items, _viewFields); }
 
         public IEnumerator GetEnumerator() { return _items.ToArray().GetEnumerator(); }
     }

@@ -44,8 +44,10 @@ namespace Microsoft.SharePoint.WebControls
             get { EnsureChildControls(); return _container; }
         }
 
+        /// <summary>A control with a rendering template gets the container the template goes into.</summary>
         protected override void CreateChildControls()
         {
+            if (DefaultTemplateName == null) return;
             _container = new TemplateContainer();
             Controls.Add(_container);
         }
@@ -118,7 +120,10 @@ namespace Microsoft.SharePoint.WebControls
                 writer.Write(Field.GetFieldValueAsHtml(ItemFieldValue));
                 return;
             }
+            writer.AddAttribute(HtmlTextWriterAttribute.Id, ClientID);
+            writer.RenderBeginTag(HtmlTextWriterTag.Span);
             base.Render(writer);
+            writer.RenderEndTag();
             if (!IsValid)
                 writer.Write("<br/><span class=\"ms-formvalidation\">" + HttpUtility.HtmlEncode(ErrorMessage) + "</span>");
         }
