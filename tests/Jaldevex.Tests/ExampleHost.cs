@@ -60,10 +60,10 @@ namespace Jaldevex.Tests
                 form[hidden.Groups[1].Value] = HttpUtility.HtmlDecode(hidden.Groups[2].Value);
             }
             form.Add(fields);
-            string action = HttpUtility.HtmlDecode(Regex.Match(page, "<form method=\"post\" action=\"([^\"]*)\"").Groups[1].Value);
+            string action = HttpUtility.HtmlDecode(Regex.Match(page, "<form method=\"post\" action=\"([^\"]*)\"").Groups[1].Value).TrimStart('.', '/');
             using (WebClient client = new WebClient { Encoding = Encoding.UTF8 })
             {
-                return Encoding.UTF8.GetString(client.UploadValues(Url + action, form));
+                return Encoding.UTF8.GetString(client.UploadValues(Url + "/" + action, form));
             }
         }
 

@@ -1,4 +1,6 @@
 using System.Collections.Specialized;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Jaldevex.Tests
@@ -12,6 +14,12 @@ namespace Jaldevex.Tests
             _host = host;
         }
 
+        private static string Options(string page, string select)
+        {
+            string list = Regex.Match(page, "<select name=\"" + Regex.Escape(select) + "\".*?</select>", RegexOptions.Singleline).Value;
+            return string.Join(",", Regex.Matches(list, "<option[^>]*>([^<]*)</option>").Cast<Match>().Select(m => m.Groups[1].Value));
+        }
+
         [Fact]
         public void NewFormRoundTripsAnItem()
         {
@@ -20,6 +28,20 @@ namespace Jaldevex.Tests
             string view = _host.PostBack(form, new NameValueCollection { { "Field_Title$TextField", "Toulouse" }, { "Field_Country$Lookup", "1" }, { "Save", "Save" } });
 
             Assert.Contains("<td>Toulouse</td><td>France</td>", view);
+        }
+
+        [Fact]
+        public void ChoosingTheCountryNarrowsTheCitiesAndSaveStoresBoth()
+        {
+            string form = _host.Get("/Lists/Orders/NewForm.aspx");
+            Assert.Equal("(None)", Options(form, "Field_City$Lookup"));
+
+            // What cascadedlookup.js does when the parent changes: post back to the child's content.
+            form = _host.PostBack(form, new NameValueCollection { { "__EVENTTARGET", "Field_City$_Content" }, { "Field_Country$Lookup", "2" }, { "Field_City$Lookup", "0" } });
+            Assert.Equal("(None),Berlin,Hamburg,Munich", Options(form, "Field_City$Lookup"));
+
+            string view = _host.PostBack(form, new NameValueCollection { { "Field_Title$TextField", "Order 1" }, { "Field_Country$Lookup", "2" }, { "Field_City$Lookup", "5" }, { "Save", "Save" } });
+            Assert.Contains("<td>Order 1</td><td>Germany</td><td>Munich</td>", view);
         }
     }
 }
