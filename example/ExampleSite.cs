@@ -23,8 +23,9 @@ namespace Jaldevex.Example
             SPList cities = AddList("Cities");
             cities.Fields.AddLookup("Country", countries.ID, false);
             SPList orders = AddList("Orders");
-            AddCascadedLookup(orders, "Country", countries, null);
-            AddCascadedLookup(orders, "City", cities, "Country");
+            AddCascadedLookup(orders, "Country", countries, null, false);
+            AddCascadedLookup(orders, "City", cities, "Country", false);
+            AddCascadedLookup(orders, "Cities visited", cities, "Country", true);
 
             string[][] data =
             {
@@ -56,7 +57,7 @@ namespace Jaldevex.Example
         }
 
         /// <summary>A cascaded lookup column, added through the product's field type as the column editor adds it.</summary>
-        private static void AddCascadedLookup(SPList list, string title, SPList lookupList, string parentAndFilterColumn)
+        private static void AddCascadedLookup(SPList list, string title, SPList lookupList, string parentAndFilterColumn, bool multiple)
         {
             CascadedLookupField field = (CascadedLookupField)list.Fields.CreateNewField("Jaldevex.CascadedLookup", title);
             field.LookupWebId = Web.ID;
@@ -67,6 +68,7 @@ namespace Jaldevex.Example
                 field.CascadedLookupParentColumnName = parentAndFilterColumn;
                 field.CascadedLookupFilterColumnName = parentAndFilterColumn;
             }
+            field.AllowMultipleValues = multiple;
             list.Fields.Add(field);
         }
 

@@ -87,7 +87,7 @@ namespace Jaldevex.Common
 			}
 
 			/// <summary>
-			/// Splits only on "|t", then turns "||" back into "|". A trailing empty token is
+			/// Splits on "|t" outside escaped "||" pairs, then turns "||" back into "|". A trailing empty token is
 			/// dropped; a leading empty token is kept.
 			/// </summary>
 			public static string[] GetTokens(string s)
@@ -101,7 +101,11 @@ namespace Jaldevex.Common
 					for (int iCur = 0; iCur < s.Length - 1; iCur++)
 					{
 						// Save the current starting point.
-						if (s[iCur] == '|' && s[iCur + 1] == 't')
+						if (s[iCur] == '|' && s[iCur + 1] == '|')
+						{
+							iCur++;
+						}
+						else if (s[iCur] == '|' && s[iCur + 1] == 't')
 						{
 							tokens.Add(s.Substring(iStart + 2, iCur - (iStart + 2)).Replace("||", "|"));
 							iStart = iCur;

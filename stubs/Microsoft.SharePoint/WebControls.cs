@@ -29,7 +29,7 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 
-    public class TemplateContainer : Control, INamingContainer
+    public class TemplateContainer : Control
     {
     }
 
@@ -47,7 +47,7 @@ namespace Microsoft.SharePoint.WebControls
         /// <summary>A control with a rendering template gets the container the template goes into.</summary>
         protected override void CreateChildControls()
         {
-            if (DefaultTemplateName == null) return;
+            if (string.IsNullOrEmpty(DefaultTemplateName)) return;
             _container = new TemplateContainer();
             Controls.Add(_container);
         }
@@ -106,6 +106,13 @@ namespace Microsoft.SharePoint.WebControls
 
         public virtual object Value { get; set; }
 
+        /// <summary>A form opened for editing shows the item's value.</summary>
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            if (!Page.IsPostBack && ControlMode != SPControlMode.Display) Value = ItemFieldValue;
+        }
+
         protected override void OnInit(EventArgs e)
         {
             base.OnInit(e);
@@ -151,18 +158,14 @@ namespace Microsoft.SharePoint.WebControls
     {
         private TextBox _textBox;
 
-        protected override void OnLoad(EventArgs e)
-        {
-            base.OnLoad(e);
-            if (!Page.IsPostBack) Value = ItemFieldValue;
-        }
+        protected override string DefaultTemplateName { get { return "TextField"; } }
 
         protected override void CreateChildControls()
         {
             base.CreateChildControls();
-            if (ControlMode == SPControlMode.Display) return;
+            if (ControlMode == SPControlMode.Display || TemplateContainer == null) return;
             _textBox = new TextBox { ID = "TextField", MaxLength = 255 };
-            Controls.Add(_textBox);
+            TemplateContainer.Controls.Add(_textBox);
         }
 
         public override object Value
@@ -172,28 +175,27 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 
-    /// <summary>A single-value lookup: a drop-down of the lookup list's items, "(None)" first when optional.</summary>
+    /// <summary>
+    /// A single-value lookup: its template is a drop-down of the lookup list's items, "(None)" first
+    /// when optional.
+    /// </summary>
     public class LookupField : BaseFieldControl
     {
         private DropDownList _dropDown;
 
-        protected override void OnLoad(EventArgs e)
-        {
-            base.OnLoad(e);
-            if (!Page.IsPostBack) Value = ItemFieldValue;
-        }
+        protected override string DefaultTemplateName { get { return "LookupField"; } }
 
         protected override void CreateChildControls()
         {
             base.CreateChildControls();
-            if (ControlMode == SPControlMode.Display) return;
+            if (ControlMode == SPControlMode.Display || TemplateContainer == null) return;
             SPFieldLookup field = (SPFieldLookup)Field;
             _dropDown = new DropDownList { ID = "Lookup" };
             if (!field.Required) _dropDown.Items.Add(new ListItem(SPResource.GetString("LookupFieldNoneOption"), "0"));
             SPList list = Web.Site.OpenWeb(field.LookupWebId == Guid.Empty ? Web.ID : field.LookupWebId).Lists[new Guid(field.LookupList)];
             foreach (SPListItem item in list.Items)
                 _dropDown.Items.Add(new ListItem(Convert.ToString(item[field.LookupField]), item.ID.ToString(System.Globalization.CultureInfo.InvariantCulture)));
-            Controls.Add(_dropDown);
+            TemplateContainer.Controls.Add(_dropDown);
         }
 
         public override object Value

@@ -43,5 +43,31 @@ namespace Jaldevex.Tests
             string view = _host.PostBack(form, new NameValueCollection { { "Field_Title$TextField", "Order 1" }, { "Field_Country$Lookup", "2" }, { "Field_City$Lookup", "5" }, { "Save", "Save" } });
             Assert.Contains("<td>Order 1</td><td>Germany</td><td>Munich</td>", view);
         }
+
+        private static string Hidden(string page, string name)
+        {
+            return System.Web.HttpUtility.HtmlDecode(Regex.Match(page, "name=\"" + Regex.Escape(name) + "\" type=\"hidden\" value=\"([^\"]*)\"").Groups[1].Value);
+        }
+
+        [Fact]
+        public void PickerOffersTheCountrysCitiesAndSaveStoresAllChosen()
+        {
+            string form = _host.PostBack(_host.Get("/Lists/Orders/NewForm.aspx"), new NameValueCollection { { "__EVENTTARGET", "Field_Cities_x0020_visited$_Content" }, { "Field_Country$Lookup", "1" }, { "Field_City$Lookup", "0" } });
+            Assert.Equal("2|tLyon|t |t |t3|tMarseille|t |t |t1|tParis|t |t ", Hidden(form, "Field_Cities_x0020_visited$MultiLookupPicker$data"));
+
+            // What the picker's script posts for the chosen Lyon and Paris.
+            string view = _host.PostBack(form, new NameValueCollection { { "Field_Title$TextField", "Trip" }, { "Field_Country$Lookup", "1" }, { "Field_City$Lookup", "0" }, { "Field_Cities_x0020_visited$MultiLookupPicker", "2|tLyon|t1|tParis" }, { "Save", "Save" } });
+            Assert.Contains("<td>Trip</td><td>France</td><td></td><td>Lyon; Paris</td>", view);
+        }
+
+        [Fact]
+        public void ChosenCitiesNoLongerOfferedAreDropped()
+        {
+            string form = _host.Get("/Lists/Orders/NewForm.aspx");
+
+            string view = _host.PostBack(form, new NameValueCollection { { "Field_Title$TextField", "Dropped" }, { "Field_Country$Lookup", "2" }, { "Field_City$Lookup", "0" }, { "Field_Cities_x0020_visited$MultiLookupPicker", "2|tLyon|t4|tBerlin" }, { "Save", "Save" } });
+
+            Assert.Contains("<td>Dropped</td><td>Germany</td><td></td><td>Berlin</td>", view);
+        }
     }
 }
