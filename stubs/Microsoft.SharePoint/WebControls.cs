@@ -145,7 +145,10 @@ namespace Microsoft.SharePoint.WebControls
         public bool IsFieldValueCached { get { return false; } }
         protected bool CanCacheRenderedFieldValue { get; set; }
 
-        public virtual void Validate()
+        public virtual void Validate() { }
+
+        /// <summary>The check of the text and lookup controls: a required field needs a value.</summary>
+        protected void ValidateRequired()
         {
             IsValid = !(ControlMode != SPControlMode.Display && Field.Required && string.IsNullOrEmpty(Convert.ToString(Value)));
             ErrorMessage = IsValid ? null : SPResource.GetString("MissingRequiredField");
@@ -159,6 +162,8 @@ namespace Microsoft.SharePoint.WebControls
         private TextBox _textBox;
 
         protected override string DefaultTemplateName { get { return "TextField"; } }
+
+        public override void Validate() { ValidateRequired(); }
 
         protected override void CreateChildControls()
         {
@@ -184,6 +189,8 @@ namespace Microsoft.SharePoint.WebControls
         private DropDownList _dropDown;
 
         protected override string DefaultTemplateName { get { return "LookupField"; } }
+
+        public override void Validate() { ValidateRequired(); }
 
         protected override void CreateChildControls()
         {
