@@ -6,7 +6,7 @@ using Microsoft.SharePoint.Administration;
 namespace Jaldevex.Example
 {
     /// <summary>
-    /// Activates a feature as SharePoint does: from its Feature.xml (Id, Scope, ReceiverAssembly,
+    /// Activates a feature as SharePoint does: from its Feature.xml (Scope, ReceiverAssembly,
     /// ReceiverClass), handing the receiver the feature and its parent for the scope.
     /// </summary>
     public static class FeatureActivation
@@ -31,7 +31,7 @@ namespace Jaldevex.Example
 
             Type receiverType = Type.GetType(receiverClass + ", " + (string)feature.Attribute("ReceiverAssembly"), true);
             SPFeatureReceiver receiver = (SPFeatureReceiver)Activator.CreateInstance(receiverType);
-            receiver.FeatureActivated(new SPFeatureReceiverProperties(new SPFeature(new Guid((string)feature.Attribute("Id")), parent)));
+            receiver.FeatureActivated(new SPFeatureReceiverProperties(new SPFeature(parent)));
         }
     }
 }

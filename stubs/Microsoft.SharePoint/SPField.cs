@@ -81,11 +81,9 @@ namespace Microsoft.SharePoint
         }
 
         public string InternalName { get { return Attr("Name"); } internal set { SetAttr("Name", value); SetAttr("StaticName", value); } }
-        public string StaticName { get { return Attr("StaticName"); } set { SetAttr("StaticName", value); } }
         public string Title { get { return Attr("DisplayName"); } set { SetAttr("DisplayName", value); } }
         public string TypeAsString { get { return Attr("Type"); } }
         public string Group { get { return Attr("Group"); } set { SetAttr("Group", value); } }
-        public string Description { get { return Attr("Description"); } set { SetAttr("Description", value); } }
         public string Direction { get { return Attr("Direction") ?? "none"; } set { SetAttr("Direction", value); } }
         public string RelatedField { get { return Attr("RelatedField"); } set { SetAttr("RelatedField", value); } }
         public bool Required { get { return BoolAttr("Required"); } set { SetBoolAttr("Required", value); } }
@@ -181,7 +179,6 @@ namespace Microsoft.SharePoint
 
         public virtual void OnAdded(SPAddFieldOptions op) { }
         public virtual void OnUpdated() { }
-        public virtual void OnDeleting() { }
 
         public virtual void Update()
         {
@@ -191,7 +188,6 @@ namespace Microsoft.SharePoint
 
         public void Delete()
         {
-            OnDeleting();
             if (_fields != null) _fields.Remove(this);
         }
     }

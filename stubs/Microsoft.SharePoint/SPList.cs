@@ -29,7 +29,6 @@ namespace Microsoft.SharePoint
             ParentWeb = web;
             ID = Guid.NewGuid();
             Title = title;
-            Description = description;
             BaseTemplate = templateType;
             BaseType = templateType == SPListTemplateType.DocumentLibrary || templateType == SPListTemplateType.PictureLibrary ? SPBaseType.DocumentLibrary : SPBaseType.GenericList;
             string folderUrl = BaseType == SPBaseType.DocumentLibrary ? title : "Lists/" + title;
@@ -46,7 +45,6 @@ namespace Microsoft.SharePoint
 
         public Guid ID { get; private set; }
         public string Title { get; set; }
-        public string Description { get; set; }
         public SPWeb ParentWeb { get; private set; }
         public SPBaseType BaseType { get; private set; }
         public SPListTemplateType BaseTemplate { get; private set; }
@@ -91,8 +89,6 @@ namespace Microsoft.SharePoint
                 _items.Add(item);
             }
         }
-
-        internal void RemoveItem(SPListItem item) { _items.Remove(item); }
 
         public SPListItem GetItemById(int id)
         {
@@ -324,10 +320,6 @@ namespace Microsoft.SharePoint
         public SPWeb Web { get { return ParentList.ParentWeb; } }
         public SPFieldCollection Fields { get { return ParentList.Fields; } }
         public SPFolder Folder { get; internal set; }
-        public SPFile File { get; internal set; }
-        public string Title { get { object title = this["Title"]; return title == null ? null : title.ToString(); } }
-        public string Name { get { return Title; } }
-        public Guid UniqueId { get; internal set; }
         public SPAttachmentCollection Attachments { get; private set; }
 
         private string Key(string fieldName)
@@ -375,8 +367,6 @@ namespace Microsoft.SharePoint
         }
 
         public void Update() { ParentList.Store(this); }
-        public void SystemUpdate(bool incrementListItemVersion) { Update(); }
-        public void Delete() { ParentList.RemoveItem(this); }
     }
 
     public class SPListItemCollection : IEnumerable
@@ -418,9 +408,6 @@ namespace Microsoft.SharePoint
 
     public class SPQuery
     {
-        public SPQuery() { }
-        public SPQuery(SPView view) { Query = view.Query; ViewFields = view.ViewFields.SchemaXml; RowLimit = view.RowLimit; }
-
         public string Query { get; set; }
         public string ViewFields { get; set; }
         public string ViewAttributes { get; set; }
@@ -706,8 +693,7 @@ namespace Microsoft.SharePoint
 
     public class SPFeature
     {
-        public SPFeature(Guid definitionId, object parent) { DefinitionId = definitionId; Parent = parent; }
-        public Guid DefinitionId { get; private set; }
+        public SPFeature(object parent) { Parent = parent; }
         public object Parent { get; private set; }
     }
 

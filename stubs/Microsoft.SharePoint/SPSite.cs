@@ -138,7 +138,6 @@ namespace Microsoft.SharePoint
         public SPGroupCollection SiteGroups { get; private set; }
         public SPRegionalSettings RegionalSettings { get; private set; }
         public SPContentTypeCollection ContentTypes { get; private set; }
-        public SPContentTypeCollection AvailableContentTypes { get { return ContentTypes; } }
         public CultureInfo Locale { get { return CultureInfo.GetCultureInfo((int)RegionalSettings.LocaleId); } }
         public uint Language { get { return 1033; } }
         public SPList SiteUserInfoList { get { return null; } }
@@ -359,7 +358,6 @@ namespace Microsoft.SharePoint
         public SPSite Site { get { return Web.Site; } }
         public SPList List { get; set; }
         public SPListItem ListItem { get; set; }
-        public int ItemId { get { return ListItem == null ? 0 : ListItem.ID; } }
         public SPRegionalSettings RegionalSettings { get { return Web.RegionalSettings; } }
         public SPViewContext ViewContext { get; set; }
         public SPFormContext FormContext { get { return _formContext; } }

@@ -343,13 +343,11 @@ namespace Microsoft.SharePoint.WebControls
         {
             QueryControl = query;
             ResultControl = result;
-            EditorControl = editor;
             query.PickerDialog = this;
         }
 
         public PickerQueryControlBase QueryControl { get; private set; }
         public PickerResultControlBase ResultControl { get; private set; }
-        public EntityEditorWithPicker EditorControl { get; private set; }
         public DataTable Results { get; set; }
         public string CustomProperty { get { return Request == null ? null : Request.Form["CustomProperty"] ?? Request.QueryString["CustomProperty"]; } }
     }
