@@ -1,6 +1,7 @@
 using System;
 using System.Text.RegularExpressions;
 using System.Web;
+using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 
 namespace Jaldevex.Example
@@ -16,6 +17,7 @@ namespace Jaldevex.Example
         protected void Application_BeginRequest(object sender, EventArgs e)
         {
             SPContext.Current = new SPContext(ExampleSite.Web);
+            Request.Browser.Adapters[typeof(DropDownList)] = typeof(DropDownListAdapter);
             if (Request.Path == "/")
             {
                 Context.RewritePath("~/Default.aspx");

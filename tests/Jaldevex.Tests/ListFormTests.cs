@@ -44,6 +44,19 @@ namespace Jaldevex.Tests
             Assert.Contains("<td>Order 1</td><td>Germany</td><td>Munich</td>", view);
         }
 
+        [Fact]
+        public void CitiesWithTheSameNameShowOnce()
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                _host.PostBack(_host.Get("/Lists/Cities/NewForm.aspx"), new NameValueCollection { { "Field_Title$TextField", "Lille" }, { "Field_Country$Lookup", "1" }, { "Save", "Save" } });
+            }
+
+            string form = _host.PostBack(_host.Get("/Lists/Orders/NewForm.aspx"), new NameValueCollection { { "__EVENTTARGET", "Field_City$_Content" }, { "Field_Country$Lookup", "1" }, { "Field_City$Lookup", "0" } });
+
+            Assert.Single(Regex.Matches(Options(form, "Field_City$Lookup"), "Lille"));
+        }
+
         private static string Hidden(string page, string name)
         {
             return System.Web.HttpUtility.HtmlDecode(Regex.Match(page, "name=\"" + Regex.Escape(name) + "\" type=\"hidden\" value=\"([^\"]*)\"").Groups[1].Value);
@@ -52,12 +65,12 @@ namespace Jaldevex.Tests
         [Fact]
         public void PickerOffersTheCountrysCitiesAndSaveStoresAllChosen()
         {
-            string form = _host.PostBack(_host.Get("/Lists/Orders/NewForm.aspx"), new NameValueCollection { { "__EVENTTARGET", "Field_Cities_x0020_visited$_Content" }, { "Field_Country$Lookup", "1" }, { "Field_City$Lookup", "0" } });
-            Assert.Equal("2|tLyon|t |t |t3|tMarseille|t |t |t1|tParis|t |t ", Hidden(form, "Field_Cities_x0020_visited$MultiLookupPicker$data"));
+            string form = _host.PostBack(_host.Get("/Lists/Orders/NewForm.aspx"), new NameValueCollection { { "__EVENTTARGET", "Field_Cities_x0020_visited$_Content" }, { "Field_Country$Lookup", "3" }, { "Field_City$Lookup", "0" } });
+            Assert.Equal("8|tMilan|t |t |t9|tNaples|t |t |t7|tRome|t |t ", Hidden(form, "Field_Cities_x0020_visited$MultiLookupPicker$data"));
 
-            // What the picker's script posts for the chosen Lyon and Paris.
-            string view = _host.PostBack(form, new NameValueCollection { { "Field_Title$TextField", "Trip" }, { "Field_Country$Lookup", "1" }, { "Field_City$Lookup", "0" }, { "Field_Cities_x0020_visited$MultiLookupPicker", "2|tLyon|t1|tParis" }, { "Save", "Save" } });
-            Assert.Contains("<td>Trip</td><td>France</td><td></td><td>Lyon; Paris</td>", view);
+            // What the picker's script posts for the chosen Milan and Rome.
+            string view = _host.PostBack(form, new NameValueCollection { { "Field_Title$TextField", "Trip" }, { "Field_Country$Lookup", "3" }, { "Field_City$Lookup", "0" }, { "Field_Cities_x0020_visited$MultiLookupPicker", "8|tMilan|t7|tRome" }, { "Save", "Save" } });
+            Assert.Contains("<td>Trip</td><td>Italy</td><td></td><td>Milan; Rome</td>", view);
         }
 
         [Fact]
