@@ -219,6 +219,12 @@ namespace Microsoft.SharePoint
         }
 
         public string PrimaryFieldId { get { return Attr("FieldRef"); } set { SetAttr("FieldRef", value); } }
+
+        /// <summary>The looked-up list, in its own web or else in the given one.</summary>
+        internal SPList LookupListFrom(SPWeb web)
+        {
+            return (LookupWebId == Guid.Empty ? web : web.Site.OpenWeb(LookupWebId)).Lists[new Guid(LookupList)];
+        }
         public bool IsDependentLookup { get { return !string.IsNullOrEmpty(PrimaryFieldId); } }
         public bool CountRelated { get { return BoolAttr("CountRelated"); } set { SetBoolAttr("CountRelated", value); } }
         public bool PrependId { get { return BoolAttr("PrependId"); } set { SetBoolAttr("PrependId", value); } }

@@ -90,12 +90,7 @@ namespace Microsoft.SharePoint
             }
         }
 
-        public SPListItem GetItemById(int id)
-        {
-            SPListItem item = _items.Find(i => i.ID == id);
-            if (item == null) throw new ArgumentException("Item does not exist. It may have been deleted by another user.");
-            return item;
-        }
+        public SPListItem GetItemById(int id) { return Items.GetItemById(id); }
 
         /// <summary>The items the query's CAML selects, in its order (see SPQueryEvaluator).</summary>
         public SPListItemCollection GetItems(SPQuery query) { return SPQueryEvaluator.GetItems(this, _items, query); }
@@ -184,36 +179,25 @@ namespace Microsoft.SharePoint
         public int Count { get { return _fields.Count; } }
         public SPField this[int index] { get { return _fields[index]; } }
 
-        public SPField this[Guid id]
-        {
-            get
-            {
-                SPField field = _fields.Find(f => f.Id == id);
-                if (field == null) throw new ArgumentException("Value does not fall within the expected range.");
-                return field;
-            }
-        }
+        public SPField this[Guid id] { get { return Existing(_fields.Find(f => f.Id == id)); } }
 
         public SPField this[string strDisplayName]
         {
-            get
-            {
-                SPField field = _fields.Find(f => f.Title == strDisplayName) ?? _fields.Find(f => f.InternalName == strDisplayName);
-                if (field == null) throw new ArgumentException("Value does not fall within the expected range.");
-                return field;
-            }
+            get { return Existing(_fields.Find(f => f.Title == strDisplayName) ?? _fields.Find(f => f.InternalName == strDisplayName)); }
+        }
+
+        /// <summary>The field found, or SharePoint's ArgumentException when there is none.</summary>
+        private static SPField Existing(SPField field)
+        {
+            if (field == null) throw new ArgumentException("Value does not fall within the expected range.");
+            return field;
         }
 
         public bool ContainsField(string strName) { return _fields.Exists(f => f.InternalName == strName || f.Title == strName); }
 
         public SPField GetField(string strName) { return this[strName]; }
 
-        public SPField GetFieldByInternalName(string strName)
-        {
-            SPField field = _fields.Find(f => f.InternalName == strName);
-            if (field == null) throw new ArgumentException("Value does not fall within the expected range.");
-            return field;
-        }
+        public SPField GetFieldByInternalName(string strName) { return Existing(_fields.Find(f => f.InternalName == strName)); }
 
         internal void Attach(SPField field) { _fields.Add(field); }
 
@@ -349,8 +333,7 @@ namespace Microsoft.SharePoint
             string text = value.ToString();
             int id;
             if (!int.TryParse(text, out id)) return text;
-            SPWeb web = lookup.LookupWebId == Guid.Empty ? Web : Web.Site.OpenWeb(lookup.LookupWebId);
-            object shown = web.Lists[new Guid(lookup.LookupList)].GetItemById(id)[lookup.LookupField];
+            object shown = lookup.LookupListFrom(Web).GetItemById(id)[lookup.LookupField];
             return new SPFieldLookupValue(id, Convert.ToString(shown)).ToString();
         }
 

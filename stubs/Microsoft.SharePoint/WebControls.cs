@@ -199,8 +199,7 @@ namespace Microsoft.SharePoint.WebControls
             SPFieldLookup field = (SPFieldLookup)Field;
             _dropDown = new DropDownList { ID = "Lookup" };
             if (!field.Required) _dropDown.Items.Add(new ListItem(SPResource.GetString("LookupFieldNoneOption"), "0"));
-            SPList list = Web.Site.OpenWeb(field.LookupWebId == Guid.Empty ? Web.ID : field.LookupWebId).Lists[new Guid(field.LookupList)];
-            foreach (SPListItem item in list.Items)
+            foreach (SPListItem item in field.LookupListFrom(Web).Items)
                 _dropDown.Items.Add(new ListItem(Convert.ToString(item[field.LookupField]), item.ID.ToString(System.Globalization.CultureInfo.InvariantCulture)));
             TemplateContainer.Controls.Add(_dropDown);
         }
@@ -217,8 +216,8 @@ namespace Microsoft.SharePoint.WebControls
             {
                 EnsureChildControls();
                 SPFieldLookupValue lookup = value as SPFieldLookupValue ?? new SPFieldLookupValue(Convert.ToString(value));
-                if (_dropDown != null && _dropDown.Items.FindByValue(lookup.LookupId.ToString(System.Globalization.CultureInfo.InvariantCulture)) != null)
-                    _dropDown.SelectedValue = lookup.LookupId.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                string id = lookup.LookupId.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                if (_dropDown != null && _dropDown.Items.FindByValue(id) != null) _dropDown.SelectedValue = id;
             }
         }
     }
