@@ -6,11 +6,21 @@ using System.Web.UI.WebControls.Adapters;
 namespace Jaldevex.Example
 {
     /// <summary>
-    /// Renders a drop-down's options as ASP.NET does, leaving its disabled items out; Mono's
-    /// DropDownList renders them too.
+    /// Renders a drop-down as ASP.NET does: a disabled one with the disabled attribute (Mono gives it
+    /// only the aspNetDisabled class), and its options leaving its disabled items out (Mono's
+    /// DropDownList renders them too).
     /// </summary>
     public class DropDownListAdapter : WebControlAdapter
     {
+        protected override void RenderBeginTag(HtmlTextWriter writer)
+        {
+            if (!((DropDownList)Control).Enabled)
+            {
+                writer.AddAttribute(HtmlTextWriterAttribute.Disabled, "disabled");
+            }
+            base.RenderBeginTag(writer);
+        }
+
         protected override void RenderContents(HtmlTextWriter writer)
         {
             DropDownList list = (DropDownList)Control;

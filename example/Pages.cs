@@ -29,6 +29,7 @@ namespace Jaldevex.Example
     {
         protected Literal Heading;
         protected HyperLink NewItem;
+        protected HyperLink Settings;
         protected PlaceHolder Items;
 
         protected override void OnLoad(EventArgs e)
@@ -37,6 +38,7 @@ namespace Jaldevex.Example
             SPList list = SPContext.Current.Web.Lists[Request.QueryString["List"]];
             Heading.Text = HttpUtility.HtmlEncode(list.Title);
             NewItem.NavigateUrl = list.Forms[PAGETYPE.PAGE_NEWFORM].ServerRelativeUrl;
+            Settings.NavigateUrl = "/_layouts/listedit.aspx?List=" + HttpUtility.UrlEncode(list.ID.ToString("B"));
 
             List<SPField> fields = new List<SPField>();
             Table table = new Table { CssClass = "ms-listviewtable" };

@@ -5,7 +5,7 @@
 <body>
     <p><a href="/">Home</a></p>
     <h1><asp:Literal ID="Heading" runat="server" /></h1>
-    <p><asp:HyperLink ID="NewItem" runat="server" Text="New item" /></p>
+    <p><asp:HyperLink ID="NewItem" runat="server" Text="New item" /> <asp:HyperLink ID="Settings" runat="server" Text="List settings" /></p>
     <asp:PlaceHolder ID="Items" runat="server" />
 </body>
 </html>

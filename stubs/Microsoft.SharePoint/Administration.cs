@@ -138,6 +138,12 @@ namespace Microsoft.SharePoint.Administration
     {
         private static readonly SPAdministrationWebApplication LocalApp = new SPAdministrationWebApplication();
 
+        /// <summary>Central Administration: one site collection on the farm's own port, as SharePoint sets it up.</summary>
+        private SPAdministrationWebApplication()
+        {
+            Sites.Add(SPSite.Create("http://" + Environment.MachineName.ToLowerInvariant() + ":2010", "Central Administration"));
+        }
+
         public static SPAdministrationWebApplication Local { get { return LocalApp; } }
     }
 

@@ -138,6 +138,7 @@ namespace Microsoft.SharePoint
         public SPGroupCollection SiteGroups { get; private set; }
         public SPRegionalSettings RegionalSettings { get; private set; }
         public SPContentTypeCollection ContentTypes { get; private set; }
+        public SPFieldTypeDefinitionCollection FieldTypeDefinitionCollection { get { return SPFieldTypes.Definitions; } }
         public CultureInfo Locale { get { return CultureInfo.GetCultureInfo((int)RegionalSettings.LocaleId); } }
         public uint Language { get { return 1033; } }
         public SPList SiteUserInfoList { get { return null; } }

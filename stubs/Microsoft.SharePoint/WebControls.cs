@@ -257,11 +257,25 @@ namespace Microsoft.SharePoint.WebControls
         public IList SelectedIds { get { return _selectedIds; } }
     }
 
+    /// <summary>One labelled input of a form section: its template's controls under its label.</summary>
     public class InputFormControl : UserControl
     {
         public string LabelText { get; set; }
         [PersistenceMode(PersistenceMode.InnerProperty), TemplateInstance(TemplateInstance.Single)]
         public ITemplate Template_Control { get; set; }
+
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            if (Template_Control != null) Template_Control.InstantiateIn(this);
+        }
+
+        protected override void Render(HtmlTextWriter writer)
+        {
+            writer.Write("<div class=\"ms-authoringcontrols\"><div>" + HttpUtility.HtmlEncode(LabelText) + "</div>");
+            RenderChildren(writer);
+            writer.Write("</div>");
+        }
     }
 
     public class InputFormSection : UserControl
@@ -272,6 +286,21 @@ namespace Microsoft.SharePoint.WebControls
         public bool Collapsed { get; set; }
         [PersistenceMode(PersistenceMode.InnerProperty), TemplateInstance(TemplateInstance.Single)]
         public ITemplate Template_InputFormControls { get; set; }
+
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            if (Template_InputFormControls != null) Template_InputFormControls.InstantiateIn(this);
+        }
+
+        /// <summary>A titled section with its description; a collapsible one opens and closes on the client.</summary>
+        protected override void Render(HtmlTextWriter writer)
+        {
+            writer.Write("<details class=\"ms-inputformsection\"" + (Collapsible && Collapsed ? "" : " open") + "><summary><h3 class=\"ms-standardheader\">"
+                + HttpUtility.HtmlEncode(Title) + "</h3></summary><div class=\"ms-descriptiontext\">" + Description + "</div>");
+            RenderChildren(writer);
+            writer.Write("</details>");
+        }
     }
 
     public class UnsecuredLayoutsPageBase : Page

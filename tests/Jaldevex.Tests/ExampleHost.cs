@@ -15,6 +15,7 @@ namespace Jaldevex.Tests
     {
         private readonly Process _process;
         public readonly string Url;
+        private string _lastPath = "/";
 
         public ExampleHost()
         {
@@ -47,6 +48,7 @@ namespace Jaldevex.Tests
         {
             using (WebClient client = new WebClient { Encoding = Encoding.UTF8 })
             {
+                _lastPath = path;
                 return client.DownloadString(Url + path);
             }
         }
@@ -60,10 +62,12 @@ namespace Jaldevex.Tests
                 form[hidden.Groups[1].Value] = HttpUtility.HtmlDecode(hidden.Groups[2].Value);
             }
             form.Add(fields);
-            string action = HttpUtility.HtmlDecode(Regex.Match(page, "<form method=\"post\" action=\"([^\"]*)\"").Groups[1].Value).TrimStart('.', '/');
+            string action = HttpUtility.HtmlDecode(Regex.Match(page, "<form method=\"post\" action=\"([^\"]*)\"").Groups[1].Value);
+            // The action is relative to the page's address (Mono writes a rewritten page's as /ListForm.aspx?...).
+            _lastPath = new Uri(new Uri(Url + _lastPath), action).PathAndQuery;
             using (WebClient client = new WebClient { Encoding = Encoding.UTF8 })
             {
-                return Encoding.UTF8.GetString(client.UploadValues(Url + "/" + action, form));
+                return Encoding.UTF8.GetString(client.UploadValues(Url + _lastPath, form));
             }
         }
 

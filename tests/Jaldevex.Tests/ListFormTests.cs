@@ -14,7 +14,7 @@ namespace Jaldevex.Tests
             _host = host;
         }
 
-        private static string Options(string page, string select)
+        internal static string Options(string page, string select)
         {
             string list = Regex.Match(page, "<select name=\"" + Regex.Escape(select) + "\".*?</select>", RegexOptions.Singleline).Value;
             return string.Join(",", Regex.Matches(list, "<option[^>]*>([^<]*)</option>").Cast<Match>().Select(m => m.Groups[1].Value));

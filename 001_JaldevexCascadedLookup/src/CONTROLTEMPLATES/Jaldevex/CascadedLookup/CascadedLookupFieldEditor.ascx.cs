@@ -17,6 +17,7 @@ using System.Security.Permissions;
 using Jaldevex.Common;
 
 using Jaldevex.CascadedLookupPL;
+using HostingEnvironment = Jaldevex.CascadedLookup.HostingIdentity;
 namespace Jaldevex.CascadedLookup.CONTROLTEMPLATES.Jaldevex.CascadedLookup
 {
     public class CascadedLookupFieldEditor : CommonLookupFieldEditor

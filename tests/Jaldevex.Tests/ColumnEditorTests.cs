@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+// The example hosts share the farm's property bag file, which the trial tests set before a host starts.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Jaldevex.Tests
+{
+    public class ColumnEditorTests : IClassFixture<ExampleHost>
+    {
+        private const string Editor = "ctl02$ifsLookupColumnSettings$";
+        private readonly ExampleHost _host;
+
+        public ColumnEditorTests(ExampleHost host)
+        {
+            _host = host;
+        }
+
+        /// <summary>The list's settings page address, linked from its items view.</summary>
+        internal static string ListSettings(ExampleHost host, string list)
+        {
+            return System.Web.HttpUtility.HtmlDecode(Regex.Match(host.Get("/Lists/" + list + "/AllItems.aspx"), "href=\"(/_layouts/listedit.aspx\\?List=[^\"]*)\"").Groups[1].Value);
+        }
+
+        internal static string NewColumnPage(ExampleHost host, string list)
+        {
+            return host.Get(ListSettings(host, list).Replace("listedit.aspx", "FldNew.aspx"));
+        }
+
+        [Fact]
+        public void NewColumnPageAddsACascadedColumnThatTheItemFormsNarrow()
+        {
+            string page = NewColumnPage(_host, "Orders");
+
+            // Cities is the list first offered; its Country is filtered by the order's Country.
+            string settings = _host.PostBack(page, new NameValueCollection
+            {
+                { "FieldName", "Town" }, { Editor + "ifcParentColumn$DropDownParentLookupColumn", "Country" },
+                { Editor + "ifcFilterColumn$DropDownCascadedFilterColumn", "Country" }, { "OK", "OK" },
+            });
+            Assert.Contains("Town</a> (Jaldevex.CascadedLookup)", settings);
+
+            string form = _host.PostBack(_host.Get("/Lists/Orders/NewForm.aspx"), new NameValueCollection { { "__EVENTTARGET", "Field_Town$_Content" }, { "Field_Country$Lookup", "2" } });
+            Assert.Equal("(None),Berlin,Hamburg,Munich", ListFormTests.Options(form, "Field_Town$Lookup"));
+        }
+
+        [Fact]
+        public void NewColumnWithoutNameIsRefused()
+        {
+            string page = _host.PostBack(NewColumnPage(_host, "Orders"), new NameValueCollection { { "FieldName", " " }, { "OK", "OK" } });
+
+            Assert.Contains("You must specify a value for this required field.", page);
+        }
+    }
+
+    public class TrialGateTests
+    {
+        private const string TrialDate = "Jaldevex_37826194-ac2d-4710-8392-82868119ceb9_Date";
+
+        /// <summary>The new-column page of a host started with the trial start date given (null: the property without a value).</summary>
+        private static string EditorWithTrialStart(string date)
+        {
+            string file = Repository.PathOf("example/site/App_Data/farm-properties.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "<Properties><Property Key=\"" + TrialDate + "\"" + (date == null ? "" : " Value=\"" + date + "\"") + " /></Properties>");
+            try
+            {
+                using (ExampleHost host = new ExampleHost())
+                {
+                    return ColumnEditorTests.NewColumnPage(host, "Orders");
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Theory]
+        [InlineData(-12.5, "Your trial license for the product will expire in 18 day(s).", false)]
+        [InlineData(-31.0, "Trial license EXPIRED.", true)]
+        [InlineData(2.0, "Invalid Trial License.", true)]
+        [InlineData(null, null, true)]
+        public void TrialStartDateGovernsTheEditor(double? daysFromNow, string message, bool disabled)
+        {
+            string page = EditorWithTrialStart(daysFromNow == null ? null : Convert.ToString(DateTime.Now.AddDays(daysFromNow.Value)));
+
+            if (message != null)
+            {
+                Assert.Contains(message, page);
+            }
+            else
+            {
+                Assert.DoesNotContain("s4-statusbarcontainer", page);
+            }
+            Assert.Equal(disabled, Regex.IsMatch(page, "<select disabled=\"disabled\" name=\"[^\"]*DropDownWeb\""));
+            Assert.Equal(disabled, Regex.IsMatch(page, "name=\"[^\"]*TextDefaultValue\" disabled=\"disabled\""));
+        }
+    }
+}
