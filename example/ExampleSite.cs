@@ -45,6 +45,8 @@ namespace Jaldevex.Example
                 }
             }
 
+            ExampleSubWeb.Start(orders);
+
             foreach (string featureXml in Directory.GetFiles(Path.Combine(HttpRuntime.AppDomainAppPath, "FEATURES"), "Feature.xml", SearchOption.AllDirectories))
             {
                 FeatureActivation.Activate(featureXml, site);
@@ -57,10 +59,10 @@ namespace Jaldevex.Example
         }
 
         /// <summary>A cascaded lookup column, added through the product's field type as the column editor adds it.</summary>
-        private static void AddCascadedLookup(SPList list, string title, SPList lookupList, string parentAndFilterColumn, bool multiple)
+        internal static void AddCascadedLookup(SPList list, string title, SPList lookupList, string parentAndFilterColumn, bool multiple)
         {
             CascadedLookupField field = (CascadedLookupField)list.Fields.CreateNewField("Jaldevex.CascadedLookup", title);
-            field.LookupWebId = Web.ID;
+            field.LookupWebId = lookupList.ParentWeb.ID;
             field.LookupList = lookupList.ID.ToString("B");
             field.LookupField = "Title";
             if (parentAndFilterColumn != null)
@@ -72,7 +74,7 @@ namespace Jaldevex.Example
             list.Fields.Add(field);
         }
 
-        private static SPListItem AddItem(SPList list, string title)
+        internal static SPListItem AddItem(SPList list, string title)
         {
             SPListItem item = list.Items.Add();
             item["Title"] = title;

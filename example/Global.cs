@@ -16,11 +16,19 @@ namespace Jaldevex.Example
 
         protected void Application_BeginRequest(object sender, EventArgs e)
         {
-            SPContext.Current = new SPContext(ExampleSite.Web);
+            SPContext.Current = new SPContext(ExampleSite.Web.Site.OpenWeb(Request.Path));
             Request.Browser.Adapters[typeof(DropDownList)] = typeof(DropDownListAdapter);
             if (Request.Path == "/")
             {
                 Context.RewritePath("~/Default.aspx");
+                return;
+            }
+            if (Request.Path.EndsWith("/_layouts/listform.aspx", StringComparison.OrdinalIgnoreCase))
+            {
+                // SharePoint's list form page: on to the form of the PageType for the list of ListId.
+                SPList list = SPContext.Current.Web.Lists[new Guid(Request.QueryString["ListId"])];
+                Response.Redirect(list.Forms[(PAGETYPE)int.Parse(Request.QueryString["PageType"])].ServerRelativeUrl + "?" + Request.QueryString, false);
+                CompleteRequest();
                 return;
             }
             Match match = ListPage.Match(Request.Path);

@@ -6,6 +6,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
+using Microsoft.SharePoint.WebPartPages;
 
 namespace Jaldevex.Example
 {
@@ -29,6 +30,7 @@ namespace Jaldevex.Example
     {
         protected Literal Heading;
         protected HyperLink NewItem;
+        protected HyperLink Datasheet;
         protected PlaceHolder Items;
 
         protected override void OnLoad(EventArgs e)
@@ -67,6 +69,14 @@ namespace Jaldevex.Example
                 table.Rows.Add(row);
             }
             Items.Controls.Add(table);
+
+            // The datasheet view: the grid's web part for the list's default view.
+            string view = list.DefaultView.ID.ToString("B");
+            Datasheet.NavigateUrl = list.DefaultViewUrl + "?ShowInGrid=True&View=" + HttpUtility.UrlEncode(view);
+            if (Request.QueryString["ShowInGrid"] == "True")
+            {
+                Items.Controls.Add(new ListViewWebPart { ListName = list.ID.ToString("B"), ViewGuid = view, ViewType = ViewType.Grid });
+            }
         }
     }
 

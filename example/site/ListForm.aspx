@@ -1,7 +1,7 @@
 <%@ Page Language="C#" Inherits="Jaldevex.Example.ListFormPage" %>
 <!DOCTYPE html>
 <html>
-<head runat="server"><title>Item</title></head>
+<head runat="server"><title>Item</title><script src="/_layouts/core.js"></script></head>
 <body>
     <form id="aspnetForm" runat="server">
         <asp:ScriptManager ID="ScriptManager" runat="server" />

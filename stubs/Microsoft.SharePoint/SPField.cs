@@ -209,6 +209,24 @@ namespace Microsoft.SharePoint
             foreach (SPFieldLookupValue lookup in new SPFieldLookupValueCollection(value.ToString())) texts.Add(lookup.LookupValue);
             return string.Join("; ", texts.ToArray());
         }
+
+        /// <summary>
+        /// Links to the looked-up items' display form, separated by "; "; empty when the lookup list
+        /// is not in the field's own web.
+        /// </summary>
+        public override string GetFieldValueAsHtml(object value)
+        {
+            SPList list = null;
+            Guid listId;
+            if (ParentList != null && Guid.TryParse(LookupList, out listId))
+                foreach (SPList inWeb in ParentList.ParentWeb.Lists) if (inWeb.ID == listId) list = inWeb;
+            if (value == null || list == null) return string.Empty;
+            List<string> links = new List<string>();
+            foreach (SPFieldLookupValue lookup in new SPFieldLookupValueCollection(value.ToString()))
+                links.Add("<a href=\"" + list.Forms[PAGETYPE.PAGE_DISPLAYFORM].ServerRelativeUrl + "?ID=" + lookup.LookupId.ToString(CultureInfo.InvariantCulture) + "\">" + HttpUtility.HtmlEncode(lookup.LookupValue) + "</a>");
+            return string.Join("; ", links.ToArray());
+        }
+
         public string LookupList { get { return Attr("List"); } set { SetAttr("List", value); } }
         public string LookupField { get { return Attr("ShowField") ?? "Title"; } set { SetAttr("ShowField", value); } }
 

@@ -27,7 +27,7 @@ namespace Jaldevex.Tests
 
             string view = _host.PostBack(form, new NameValueCollection { { "Field_Title$TextField", "Toulouse" }, { "Field_Country$Lookup", "1" }, { "Save", "Save" } });
 
-            Assert.Contains("<td>Toulouse</td><td>France</td>", view);
+            Assert.Contains("<td>Toulouse</td><td><a href=\"/Lists/Countries/DispForm.aspx?ID=1\">France</a></td>", view);
         }
 
         [Fact]
@@ -41,7 +41,7 @@ namespace Jaldevex.Tests
             Assert.Equal("(None),Berlin,Hamburg,Munich", Options(form, "Field_City$Lookup"));
 
             string view = _host.PostBack(form, new NameValueCollection { { "Field_Title$TextField", "Order 1" }, { "Field_Country$Lookup", "2" }, { "Field_City$Lookup", "5" }, { "Save", "Save" } });
-            Assert.Contains("<td>Order 1</td><td>Germany</td><td>Munich</td>", view);
+            Assert.Contains("<td>Order 1</td><td><a href=\"/Lists/Countries/DispForm.aspx?ID=2\">Germany</a></td><td><a href=\"/Lists/Cities/DispForm.aspx?ID=5\">Munich</a></td>", view);
         }
 
         [Fact]
@@ -70,7 +70,7 @@ namespace Jaldevex.Tests
 
             // What the picker's script posts for the chosen Milan and Rome.
             string view = _host.PostBack(form, new NameValueCollection { { "Field_Title$TextField", "Trip" }, { "Field_Country$Lookup", "3" }, { "Field_City$Lookup", "0" }, { "Field_Cities_x0020_visited$MultiLookupPicker", "8|tMilan|t7|tRome" }, { "Save", "Save" } });
-            Assert.Contains("<td>Trip</td><td>Italy</td><td></td><td>Milan; Rome</td>", view);
+            Assert.Contains("<td>Trip</td><td><a href=\"/Lists/Countries/DispForm.aspx?ID=3\">Italy</a></td><td></td><td><a href=\"/Lists/Cities/DispForm.aspx?ID=8\">Milan</a>; <a href=\"/Lists/Cities/DispForm.aspx?ID=7\">Rome</a></td>", view);
         }
 
         [Fact]
@@ -80,7 +80,7 @@ namespace Jaldevex.Tests
 
             string view = _host.PostBack(form, new NameValueCollection { { "Field_Title$TextField", "Dropped" }, { "Field_Country$Lookup", "2" }, { "Field_City$Lookup", "0" }, { "Field_Cities_x0020_visited$MultiLookupPicker", "2|tLyon|t4|tBerlin" }, { "Save", "Save" } });
 
-            Assert.Contains("<td>Dropped</td><td>Germany</td><td></td><td>Berlin</td>", view);
+            Assert.Contains("<td>Dropped</td><td><a href=\"/Lists/Countries/DispForm.aspx?ID=2\">Germany</a></td><td></td><td><a href=\"/Lists/Cities/DispForm.aspx?ID=4\">Berlin</a></td>", view);
         }
     }
 }
