@@ -39,7 +39,7 @@ namespace Jaldevex.Tests
             string settings = _host.PostBack(page, new NameValueCollection
             {
                 { "FieldName", "Town" }, { Editor + "ifcParentColumn$DropDownParentLookupColumn", "Country" },
-                { Editor + "ifcFilterColumn$DropDownCascadedFilterColumn", "Country" }, { "OK", "OK" },
+                { Editor + "ifcFilterColumn$DropDownCascadedFilterColumn", "Country" }, { Editor + "ItemAdding", "RadioNoAdding" }, { "OK", "OK" },
             });
             Assert.Contains("Town</a> (Jaldevex.CascadedLookup)", settings);
 
@@ -50,7 +50,7 @@ namespace Jaldevex.Tests
         [Fact]
         public void NewColumnWithoutNameIsRefused()
         {
-            string page = _host.PostBack(NewColumnPage(_host, "Orders"), new NameValueCollection { { "FieldName", " " }, { "OK", "OK" } });
+            string page = _host.PostBack(NewColumnPage(_host, "Orders"), new NameValueCollection { { "FieldName", " " }, { Editor + "ItemAdding", "RadioNoAdding" }, { "OK", "OK" } });
 
             Assert.Contains("You must specify a value for this required field.", page);
         }
