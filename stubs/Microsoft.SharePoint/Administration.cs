@@ -66,10 +66,12 @@ namespace Microsoft.SharePoint.Administration
 
     public class SPServer : SPPersistedObject
     {
-        private static readonly SPServer LocalServer = new SPServer();
+        private static readonly SPServer LocalServer = new SPServer(Environment.MachineName);
+
+        internal SPServer(string address) { Address = address; }
 
         public static SPServer Local { get { return LocalServer; } }
-        public string Address { get { return Environment.MachineName; } }
+        public string Address { get; private set; }
     }
 
     public class SPService : SPPersistedObject
@@ -100,7 +102,8 @@ namespace Microsoft.SharePoint.Administration
 
     public class SPOutboundMailServiceInstance
     {
-        public SPServer Server { get { return SPServer.Local; } }
+        /// <summary>The outbound SMTP server: the host of the application's system.net/mailSettings/smtp.</summary>
+        public SPServer Server { get { return new SPServer(SPOutboundMail.Settings.Network.Host); } }
     }
 
     public class SPWebApplication : SPPersistedObject
@@ -109,6 +112,8 @@ namespace Microsoft.SharePoint.Administration
         {
             WebConfigModifications = new Collection<SPWebConfigModification>();
             Sites = new List<SPSite>();
+            OutboundMailSenderAddress = SPOutboundMail.Settings.From;
+            OutboundMailCodePage = 65001;
         }
 
         public Collection<SPWebConfigModification> WebConfigModifications { get; private set; }

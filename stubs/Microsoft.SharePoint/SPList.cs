@@ -203,7 +203,7 @@ namespace Microsoft.SharePoint
 
         internal void AddBuiltIn(string internalName, string title, SPFieldType type)
         {
-            SPField field = new SPField(this, internalName);
+            SPField field = type == SPFieldType.Text ? new SPFieldText(this, internalName) : new SPField(this, internalName);
             field.Type = type;
             field.Title = title;
             field.Id = Guid.NewGuid();

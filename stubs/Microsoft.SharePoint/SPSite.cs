@@ -101,7 +101,7 @@ namespace Microsoft.SharePoint
             Lists = new SPListCollection(this);
             Properties = new SPPropertyBag();
             AllUsers = new SPUserCollection();
-            SiteGroups = new SPGroupCollection();
+            SiteGroups = new SPGroupCollection(this);
             RegionalSettings = new SPRegionalSettings();
             ContentTypes = new SPContentTypeCollection();
             Exists = true;
@@ -222,6 +222,8 @@ namespace Microsoft.SharePoint
             return null;
         }
 
+        public SPUser EnsureUser(string logonName) { return Site.RootWeb.AllUsers.Ensure(this, logonName); }
+
         public SPWebCollection GetSubwebsForCurrentUser() { return Webs; }
 
         public bool DoesUserHavePermissions(SPBasePermissions permissionMask) { return true; }
@@ -259,7 +261,6 @@ namespace Microsoft.SharePoint
             ID = id;
             LoginName = loginName;
             Name = loginName;
-            Groups = new SPGroupCollection();
         }
 
         public int ID { get; private set; }
@@ -269,7 +270,8 @@ namespace Microsoft.SharePoint
         public bool IsDomainGroup { get; set; }
         public bool IsSiteAdmin { get; set; }
         public SPWeb ParentWeb { get; private set; }
-        public SPGroupCollection Groups { get; private set; }
+        /// <summary>The site's groups that have this user among their users.</summary>
+        public SPGroupCollection Groups { get { return ParentWeb.Site.RootWeb.SiteGroups.Having(this); } }
     }
 
     public class SPUserCollection : IEnumerable
@@ -287,22 +289,6 @@ namespace Microsoft.SharePoint
         public SPUser this[int index] { get { return _users[index]; } }
         public SPUser this[string loginName] { get { return _users.Find(u => string.Equals(u.LoginName, loginName, StringComparison.OrdinalIgnoreCase)); } }
         public IEnumerator GetEnumerator() { return _users.GetEnumerator(); }
-    }
-
-    public class SPGroup
-    {
-        public string Name { get; set; }
-        public bool ContainsCurrentUser { get; set; }
-    }
-
-    public class SPGroupCollection : IEnumerable
-    {
-        private readonly List<SPGroup> _groups = new List<SPGroup>();
-
-        public int Count { get { return _groups.Count; } }
-        public SPGroup this[int index] { get { return _groups[index]; } }
-        public SPGroup this[string name] { get { return _groups.Find(g => g.Name == name); } }
-        public IEnumerator GetEnumerator() { return _groups.GetEnumerator(); }
     }
 
     public class SPPrincipalInfo

@@ -40,7 +40,7 @@ namespace Microsoft.SharePoint.Utilities
     [Flags]
     public enum SPRedirectFlags { Default = 0, CheckUrl = 1, Trusted = 2, RelativeToLayoutsPage = 4, UseSource = 8, RelativeToLocalizedLayoutsPage = 16, DoNotEncodeUrl = 32, DoNotEndResponse = 64, Static = 128 }
 
-    public static class SPUtility
+    public static partial class SPUtility
     {
         public static bool Redirect(string url, SPRedirectFlags flags, HttpContext context)
         {
@@ -80,11 +80,6 @@ namespace Microsoft.SharePoint.Utilities
         }
 
         public static bool ValidateFormDigest() { return true; }
-
-        /// <summary>Mail and directory look-ups come with their own jobs.</summary>
-        public static bool SendEmail(SPWeb web, StringDictionary messageHeaders, string messageBody) { throw new NotImplementedException("SPUtility.SendEmail is not part of the stand-in."); }
-
-        public static SPPrincipalInfo[] GetPrincipalsInGroup(SPWeb web, string input, int maxCount, out bool reachedMaxCount) { throw new NotImplementedException("SPUtility.GetPrincipalsInGroup is not part of the stand-in."); }
     }
 
     public static class SPHttpUtility
