@@ -49,6 +49,7 @@ namespace Jaldevex.Example
             {
                 FeatureActivation.Activate(featureXml, site);
             }
+            LibraryPage.Start(Web);
         }
 
         private static SPList AddList(string title)

@@ -5,5 +5,6 @@
 <body>
     <h1>Lists</h1>
     <ul><asp:PlaceHolder ID="Lists" runat="server" /></ul>
+    <p><a href="Library.aspx">Library example: e-mail, user check, web settings, GetListAndView</a></p>
 </body>
 </html>
