@@ -84,7 +84,7 @@ namespace Microsoft.SharePoint.Utilities
         /// <summary>Mail and directory look-ups come with their own jobs.</summary>
         public static bool SendEmail(SPWeb web, StringDictionary messageHeaders, string messageBody) { throw new NotImplementedException("SPUtility.SendEmail is not part of the stand-in."); }
 
-        public static SPPrincipalInfo[] GetPrincipalsInGroup(SPWeb web, string input, int maxCount, out bool reachedMaxCount) { throw new NotImplementedException("SPUtility.GetPrincipalsInGroup is not part of the stand-in."); }
+        public static SPPrincipalInfo[] GetPrincipalsInGroup(SPWeb web, string input, int maxCount, out bool reachedMaxCount) { return DirectoryPrincipals.InGroup(input, maxCount, out reachedMaxCount); }
     }
 
     public static class SPHttpUtility

@@ -271,7 +271,7 @@ namespace Jaldevex.Common.AD
                     m_entry.RefreshCache( new String[] { c_sADProperty_MSDSUserAccountControlComputed });
                     PropertyValueCollection propValueCollection = m_entry.Properties[c_sADProperty_MSDSUserAccountControlComputed];
                     if ((null != propValueCollection) && (null != propValueCollection.Value))
-                        value = (int)propValueCollection.Value;
+                        value = Convert.ToInt32(propValueCollection.Value);
                 }
                 return (UserAccountFlag)value;
 			}
@@ -294,7 +294,7 @@ namespace Jaldevex.Common.AD
 				PropertyValueCollection propValueCollection = null;
 				int value = 0;
                 if (this.IsInitialized && (null != (propValueCollection = m_entry.Properties[c_sADProperty_UserAccountControl])) && (null != propValueCollection.Value))
-					value = (int)propValueCollection.Value;
+					value = Convert.ToInt32(propValueCollection.Value);
                 return (UserAccountFlag)value;
 			}
 		}

@@ -1,0 +1,30 @@
+// Replacement for .NET's System.DirectoryServices.AccountManagement (not part of Mono): only the members
+// the project calls, doing the work over Mono's System.DirectoryServices against an LDAP directory.
+namespace System.DirectoryServices.AccountManagement
+{
+    public enum ContextType { Machine = 0, Domain = 1, ApplicationDirectory = 2 }
+
+    /// <summary>The directory server ("host:port"), the container searched and the account bound with.</summary>
+    public class PrincipalContext : IDisposable
+    {
+        public PrincipalContext(ContextType contextType, string name, string container, string userName, string password)
+        {
+            Name = name;
+            Container = container;
+            UserName = userName;
+            Password = password;
+        }
+
+        internal readonly string Name;
+        internal readonly string Container;
+        internal readonly string UserName;
+        internal readonly string Password;
+
+        internal DirectoryEntry Entry(string dn, string userName, string password)
+        {
+            return new DirectoryEntry("LDAP://" + Name + "/" + dn, userName, password);
+        }
+
+        public void Dispose() { }
+    }
+}
