@@ -6,5 +6,6 @@
     <h1>Lists</h1>
     <ul><asp:PlaceHolder ID="Lists" runat="server" /></ul>
     <p><a href="Library.aspx">Library example: e-mail, user check, web settings, GetListAndView</a></p>
+    <p><a href="Directory.aspx">Directory account</a></p>
 </body>
 </html>

@@ -61,10 +61,11 @@ namespace Microsoft.SharePoint.Utilities
 {
     public static partial class SPUtility
     {
-        /// <summary>The users of the site group of that name (at most maxCount), or null when there is no such group.</summary>
+        /// <summary>The users of the site group of that name (at most maxCount), else the members of the directory group; null when there is no such group.</summary>
         public static SPPrincipalInfo[] GetPrincipalsInGroup(SPWeb web, string input, int maxCount, out bool reachedMaxCount)
         {
             SPGroup group = web.Site.RootWeb.SiteGroups.Cast<SPGroup>().FirstOrDefault(g => string.Equals(g.Name, input, StringComparison.OrdinalIgnoreCase));
+            if (group == null) return DirectoryPrincipals.InGroup(input, maxCount, out reachedMaxCount);
             reachedMaxCount = group != null && group.Users.Count() > maxCount;
             return group == null ? null : group.Users.Take(maxCount).Select(u => new SPPrincipalInfo { LoginName = u.LoginName, DisplayName = u.Name, Email = u.Email, PrincipalType = SPPrincipalType.User }).ToArray();
         }
