@@ -22,7 +22,7 @@ namespace Jaldevex.Example
             NewColumn.NavigateUrl = "FldNew.aspx?List=" + HttpUtility.UrlEncode(List.ID.ToString("B"));
             foreach (SPField field in List.Fields)
             {
-                if (!field.Hidden && !field.ReadOnlyField)
+                if (!field.Hidden)
                 {
                     string edit = "FldEdit.aspx?List=" + HttpUtility.UrlEncode(List.ID.ToString("B")) + "&Field=" + HttpUtility.UrlEncode(field.InternalName);
                     Columns.Controls.Add(new LiteralControl("<li><a href=\"" + HttpUtility.HtmlAttributeEncode(edit) + "\">" + HttpUtility.HtmlEncode(field.Title) + "</a> (" + HttpUtility.HtmlEncode(field.TypeAsString) + ")</li>"));
@@ -31,26 +31,72 @@ namespace Jaldevex.Example
         }
     }
 
-    /// <summary>
-    /// The host's new-column page (SharePoint's FldNew.aspx): name, type and required; for a type
-    /// with an editor control in its fldtypes definition, that control, which OK hands the new field
-    /// to before it is added.
-    /// </summary>
-    public class NewColumnPage : ListPageBase
+    /// <summary>A column page of the host: the field type's editor control named in its fldtypes definition.</summary>
+    public class ColumnPageBase : ListPageBase
     {
         protected TextBox FieldName;
-        protected DropDownList FieldType;
         protected CheckBox Required;
         protected PlaceHolder Editor;
         protected Button OK;
         protected Label Error;
 
-        private IFieldEditor _editor;
+        protected IFieldEditor FieldEditor { get; private set; }
 
         protected override void OnInit(EventArgs e)
         {
             base.OnInit(e);
             SPContext.Current.List = List;
+            OK.Click += OnOK;
+        }
+
+        /// <summary>Loads the type's editor control, if it has one, and hands it the field (null for a new one).</summary>
+        protected void LoadEditor(string typeName, SPField field)
+        {
+            SPFieldTypeDefinition definition = Web.FieldTypeDefinitionCollection[typeName];
+            if (definition != null && !string.IsNullOrEmpty(definition.FieldEditorUserControl))
+            {
+                Control editor = LoadControl(definition.FieldEditorUserControl);
+                editor.ID = "FieldEditor";
+                Editor.Controls.Add(editor);
+                FieldEditor = (IFieldEditor)editor;
+                FieldEditor.InitializeWithField(field);
+            }
+        }
+
+        private void OnOK(object sender, EventArgs e)
+        {
+            try
+            {
+                if (FieldName.Text.Trim().Length == 0)
+                {
+                    throw new SPException(SPResource.GetString("MissingRequiredField"));
+                }
+                Save(FieldName.Text.Trim());
+            }
+            catch (Exception ex)
+            {
+                Error.Text = HttpUtility.HtmlEncode(ex.Message);
+                return;
+            }
+            Response.Redirect(ListEditPageLayoutsRelativeUrl);
+        }
+
+        protected virtual void Save(string name)
+        {
+        }
+    }
+
+    /// <summary>
+    /// The host's new-column page (SharePoint's FldNew.aspx): name, type and required, and the
+    /// type's editor control, which OK hands the new field to before it is added.
+    /// </summary>
+    public class NewColumnPage : ColumnPageBase
+    {
+        protected DropDownList FieldType;
+
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
             foreach (SPFieldTypeDefinition type in Web.FieldTypeDefinitionCollection)
             {
                 if (type.UserCreatable)
@@ -59,40 +105,59 @@ namespace Jaldevex.Example
                 }
             }
             // The editor shown is the one of the type chosen (posted back when the type changes).
-            string typeName = Request.Form[FieldType.UniqueID] ?? FieldType.SelectedValue;
-            SPFieldTypeDefinition definition = Web.FieldTypeDefinitionCollection[typeName];
-            if (definition != null && !string.IsNullOrEmpty(definition.FieldEditorUserControl))
-            {
-                Control editor = LoadControl(definition.FieldEditorUserControl);
-                Editor.Controls.Add(editor);
-                _editor = (IFieldEditor)editor;
-                _editor.InitializeWithField(null);
-            }
-            OK.Click += OnOK;
+            LoadEditor(Request.Form[FieldType.UniqueID] ?? FieldType.SelectedValue, null);
         }
 
-        private void OnOK(object sender, EventArgs e)
+        protected override void Save(string name)
         {
-            string name = FieldName.Text.Trim();
-            try
+            SPField field = List.Fields.CreateNewField(FieldType.SelectedValue, name);
+            field.Required = Required.Checked;
+            if (FieldEditor != null)
             {
-                if (name.Length == 0)
-                {
-                    throw new SPException(SPResource.GetString("MissingRequiredField"));
-                }
-                SPField field = List.Fields.CreateNewField(FieldType.SelectedValue, name);
-                field.Required = Required.Checked;
-                if (_editor != null)
-                {
-                    _editor.OnSaveChange(field, true);
-                }
-                List.Fields.Add(field);
+                FieldEditor.OnSaveChange(field, true);
             }
-            catch (Exception ex)
+            List.Fields.Add(field);
+        }
+    }
+
+    /// <summary>
+    /// The host's edit-column page (SharePoint's FldEdit.aspx): the field's name and required, and its
+    /// type's editor control; OK saves the changes, Delete (onetidDeleteItem, which the editor watches
+    /// for its dependent columns) deletes the field.
+    /// </summary>
+    public class EditColumnPage : ColumnPageBase
+    {
+        protected Button onetidDeleteItem;
+
+        private SPField _field;
+
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            _field = List.Fields.GetFieldByInternalName(Request.QueryString["Field"]);
+            if (!IsPostBack)
             {
-                Error.Text = HttpUtility.HtmlEncode(ex.Message);
-                return;
+                FieldName.Text = _field.Title;
+                Required.Checked = _field.Required;
             }
+            LoadEditor(_field.TypeAsString, _field);
+            onetidDeleteItem.Click += OnDelete;
+        }
+
+        protected override void Save(string name)
+        {
+            _field.Title = name;
+            _field.Required = Required.Checked;
+            if (FieldEditor != null)
+            {
+                FieldEditor.OnSaveChange(_field, false);
+            }
+            _field.Update();
+        }
+
+        private void OnDelete(object sender, EventArgs e)
+        {
+            _field.Delete();
             Response.Redirect(ListEditPageLayoutsRelativeUrl);
         }
     }

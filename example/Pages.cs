@@ -93,6 +93,8 @@ namespace Jaldevex.Example
         protected PlaceHolder Fields;
         protected Button Save;
         protected HyperLink Edit;
+        protected Button Delete;
+        protected Label Error;
 
         private readonly List<BaseFieldControl> _controls = new List<BaseFieldControl>();
         private SPList _list;
@@ -134,6 +136,23 @@ namespace Jaldevex.Example
             Save.Click += OnSave;
             Edit.Visible = mode == SPControlMode.Display;
             Edit.NavigateUrl = _list.Forms[PAGETYPE.PAGE_EDITFORM].ServerRelativeUrl + "?ID=" + _item.ID.ToString(CultureInfo.InvariantCulture);
+            Delete.Visible = mode == SPControlMode.Display;
+            Delete.Click += OnDelete;
+        }
+
+        /// <summary>Deletes the item; the lookups' relationship behaviour may refuse it.</summary>
+        private void OnDelete(object sender, EventArgs e)
+        {
+            try
+            {
+                _item.Delete();
+            }
+            catch (SPException ex)
+            {
+                Error.Text = HttpUtility.HtmlEncode(ex.Message);
+                return;
+            }
+            Response.Redirect(_list.DefaultViewUrl);
         }
 
         private void OnSave(object sender, EventArgs e)

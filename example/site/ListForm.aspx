@@ -10,6 +10,8 @@
         <asp:PlaceHolder ID="Fields" runat="server" />
         <asp:Button ID="Save" runat="server" Text="Save" />
         <asp:HyperLink ID="Edit" runat="server" Text="Edit item" />
+        <asp:Button ID="Delete" runat="server" Text="Delete item" OnClientClick="return confirm('Delete this item?');" />
+        <p><asp:Label ID="Error" runat="server" CssClass="ms-error" /></p>
     </form>
 </body>
 </html>

@@ -247,7 +247,7 @@ namespace Microsoft.SharePoint
         public bool CountRelated { get { return BoolAttr("CountRelated"); } set { SetBoolAttr("CountRelated", value); } }
         public bool PrependId { get { return BoolAttr("PrependId"); } set { SetBoolAttr("PrependId", value); } }
         public bool UnlimitedLengthInDocumentLibrary { get { return BoolAttr("UnlimitedLengthInDocumentLibrary"); } set { SetBoolAttr("UnlimitedLengthInDocumentLibrary", value); } }
-        public bool IsRelationship { get { return BoolAttr("Indexed") && Attr("RelationshipDeleteBehavior") != null; } set { if (!value) SetAttr("RelationshipDeleteBehavior", null); } }
+        public bool IsRelationship { get { return BoolAttr("IsRelationship"); } set { SetBoolAttr("IsRelationship", value); } }
 
         public SPRelationshipDeleteBehavior RelationshipDeleteBehavior
         {

@@ -92,6 +92,8 @@ namespace Microsoft.SharePoint
 
         public SPListItem GetItemById(int id) { return Items.GetItemById(id); }
 
+        internal void Remove(SPListItem item) { _items.Remove(item); }
+
         /// <summary>The items the query's CAML selects, in its order (see SPQueryEvaluator).</summary>
         public SPListItemCollection GetItems(SPQuery query) { return SPQueryEvaluator.GetItems(this, _items, query); }
 
@@ -350,6 +352,35 @@ namespace Microsoft.SharePoint
         }
 
         public void Update() { ParentList.Store(this); }
+
+        /// <summary>
+        /// Deletes the item, with the relationship behaviour of the lookups of its web's lists that look
+        /// it up: Restrict refuses while an item points to it, Cascade deletes those items too.
+        /// </summary>
+        public void Delete()
+        {
+            List<SPListItem> cascade = new List<SPListItem>();
+            foreach (SPList list in Web.Lists)
+            {
+                foreach (SPField field in list.Fields)
+                {
+                    SPFieldLookup lookup = field as SPFieldLookup;
+                    Guid lookupList;
+                    if (lookup == null || lookup.RelationshipDeleteBehavior == SPRelationshipDeleteBehavior.None || !Guid.TryParse(lookup.LookupList, out lookupList) || lookupList != ParentList.ID)
+                        continue;
+                    foreach (SPListItem item in list.Items)
+                    {
+                        if (!new SPFieldLookupValueCollection(Convert.ToString(item[lookup.InternalName])).Exists(v => v.LookupId == ID))
+                            continue;
+                        if (lookup.RelationshipDeleteBehavior == SPRelationshipDeleteBehavior.Restrict)
+                            throw new SPException("This item cannot be deleted because an item in the \"" + list.Title + "\" list is related to an item in the \"" + ParentList.Title + "\" list.");
+                        cascade.Add(item);
+                    }
+                }
+            }
+            ParentList.Remove(this);
+            foreach (SPListItem item in cascade) item.Delete();
+        }
     }
 
     public class SPListItemCollection : IEnumerable

@@ -11,7 +11,7 @@ namespace Jaldevex.Tests
 {
     public class ColumnEditorTests : IClassFixture<ExampleHost>
     {
-        private const string Editor = "ctl02$ifsLookupColumnSettings$";
+        private const string Editor = "FieldEditor$ifsLookupColumnSettings$";
         private readonly ExampleHost _host;
 
         public ColumnEditorTests(ExampleHost host)
@@ -45,6 +45,44 @@ namespace Jaldevex.Tests
 
             string form = _host.PostBack(_host.Get("/Lists/Orders/NewForm.aspx"), new NameValueCollection { { "__EVENTTARGET", "Field_Town$_Content" }, { "Field_Country$Lookup", "2" } });
             Assert.Equal("(None),Berlin,Hamburg,Munich", ListFormTests.Options(form, "Field_Town$Lookup"));
+        }
+
+        private string EditColumnPage(string field)
+        {
+            return _host.Get(ListSettings(_host, "Orders").Replace("listedit.aspx", "FldEdit.aspx") + "&Field=" + field);
+        }
+
+        [Fact]
+        public void EditColumnPageKeepsChangesAndDeleteRemovesTheDependentColumns()
+        {
+            const string Dependent = Editor + "ifcLabelDependentLookupFields$CbxlDependentLookupFields$1";
+            string settings = _host.PostBack(EditColumnPage("Cities_x0020_visited"), new NameValueCollection
+            {
+                { "FieldEditor$ifsCompatibilityMode$FormDatabaseMode$listDatabaseMode", "1" }, { Dependent, "Title" },
+                { Editor + "ItemAdding", "RadioNoAdding" }, { "OK", "OK" },
+            });
+            Assert.Contains(">Cities visited:Title  </a>", settings);
+
+            string page = EditColumnPage("Cities_x0020_visited");
+            Assert.Matches("listDatabaseMode_1\" type=\"radio\"[^>]*checked=\"checked\"", page);
+            Assert.Contains("name=\"" + Dependent + "\" checked=\"checked\"", page);
+
+            settings = _host.PostBack(page, new NameValueCollection { { "__EVENTTARGET", "onetidDeleteItem" }, { Editor + "ItemAdding", "RadioNoAdding" } });
+            Assert.DoesNotContain(">Cities visited", settings);
+        }
+
+        [Fact]
+        public void RestrictDeleteIsKeptAndRefusesDeletingALookedUpItem()
+        {
+            _host.PostBack(EditColumnPage("City"), new NameValueCollection
+            {
+                { "EnforceRI", "on" }, { "ChooseRelationshipDeleteBehavior", "Restrict" }, { Editor + "ItemAdding", "RadioNoAdding" }, { "OK", "OK" },
+            });
+            Assert.Contains("id=\"EnforceRI\" name=\"EnforceRI\" checked=\"checked\"", EditColumnPage("City"));
+
+            // Munich (5) is the city of the example's first order; Rome (7) is no order's.
+            Assert.Contains("This item cannot be deleted", _host.PostBack(_host.Get("/Lists/Cities/DispForm.aspx?ID=5"), new NameValueCollection { { "Delete", "Delete item" } }));
+            Assert.DoesNotContain(">Rome<", _host.PostBack(_host.Get("/Lists/Cities/DispForm.aspx?ID=7"), new NameValueCollection { { "Delete", "Delete item" } }));
         }
 
         [Fact]
