@@ -26,6 +26,15 @@ namespace Jaldevex.Example
             AddCascadedLookup(orders, "Country", countries, null, false);
             AddCascadedLookup(orders, "City", cities, "Country", false);
             AddCascadedLookup(orders, "Cities visited", cities, "Country", true);
+            // J8 and J9: the add-new link under City and Cities visited, the edit link beside City.
+            foreach (string name in new[] { "City", "Cities visited" })
+            {
+                CascadedLookupField field = (CascadedLookupField)orders.Fields[name];
+                field.LookupAddItemType = CascadedLookupAddNewItemType.UsingNewItemForm;
+                field.AddNewLinkText = "Add a new city";
+                field.LookupEditItem = true;
+                field.Update();
+            }
 
             string[][] data =
             {

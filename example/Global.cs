@@ -1,4 +1,6 @@
 using System;
+using System.Security.Principal;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.UI.WebControls;
@@ -32,6 +34,17 @@ namespace Jaldevex.Example
                     query += "&" + Request.QueryString;
                 }
                 Context.RewritePath(match.Groups[2].Value == "AllItems" ? "~/ListView.aspx" : "~/ListForm.aspx", null, query);
+            }
+        }
+
+        /// <summary>The request's user, where SharePoint would sign one in: the user name of a Basic Authorization header.</summary>
+        protected void Application_AuthenticateRequest(object sender, EventArgs e)
+        {
+            string authorization = Request.Headers["Authorization"];
+            if (authorization != null && authorization.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+            {
+                string user = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring(6))).Split(':')[0];
+                Context.User = new GenericPrincipal(new GenericIdentity(user), new string[0]);
             }
         }
     }

@@ -141,6 +141,12 @@ namespace Jaldevex.Example
                 _item[control.FieldName] = control.Value;
             }
             _item.Update();
+            if (Request.QueryString["IsDlg"] == "1")
+            {
+                // Opened in a dialog: Save closes it with OK.
+                ClientScript.RegisterStartupScript(GetType(), "CloseDialog", "window.frameElement.commitPopup();", true);
+                return;
+            }
             Response.Redirect(_list.DefaultViewUrl);
         }
     }

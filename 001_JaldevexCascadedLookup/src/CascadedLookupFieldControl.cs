@@ -61,6 +61,7 @@ namespace Jaldevex.CascadedLookup
         {
             // Selects the newly added item only if it appears in the current data source;
             // otherwise the selection is left unchanged.
+            EnsureUpdateDataSource(false);
             string lookupid = ConvertUtility.ConvertIntegerToString(item.ID);
             ListItem lookupItem = m_dropList.Items.FindByValue(lookupid);
             if (null != lookupItem)
@@ -73,7 +74,12 @@ namespace Jaldevex.CascadedLookup
 
         void BaseRender(HtmlTextWriter writer)
         {
-            _addNewButtonImpl.Render(writer, this.Render);
+            _addNewButtonImpl.Render(writer, base.Render);
+        }
+
+        protected override void Render(HtmlTextWriter writer)
+        {
+            BaseRender(writer);
         }
 
         protected override void CreateChildControls()

@@ -4,6 +4,8 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Jaldevex.Common.Common;
 
+[assembly: WebResource("Jaldevex.SharePoint.Common.CommonLookup.Scripts.editlookup.js", "text/javascript")]
+
 namespace Jaldevex.Common
 {
     public class EditLinkImpl

@@ -36,6 +36,8 @@ namespace Microsoft.SharePoint
             Fields = new SPFieldCollection(this, web);
             Fields.AddBuiltIn("ID", "ID", SPFieldType.Counter);
             Fields.AddBuiltIn("Title", "Title", SPFieldType.Text);
+            Fields.AddBuiltIn("Author", "Created By", SPFieldType.User);
+            Fields.AddBuiltIn("Created", "Created", SPFieldType.DateTime);
             Views = new SPViewCollection(this);
             Views.Add("All Items", null, "", 30, true, true);
             Forms = new SPFormCollection(this);
@@ -86,6 +88,9 @@ namespace Microsoft.SharePoint
             if (item.ID == 0)
             {
                 item.AssignId(_nextId++);
+                SPUser user = ParentWeb.CurrentUser;
+                if (item["Author"] == null) item["Author"] = new SPFieldUserValue(ParentWeb, user.ID, user.Name).ToString();
+                item["Created"] = DateTime.Now;
                 _items.Add(item);
             }
         }
@@ -207,7 +212,9 @@ namespace Microsoft.SharePoint
             field.Type = type;
             field.Title = title;
             field.Id = Guid.NewGuid();
-            if (type == SPFieldType.Counter) field.ReadOnlyField = true;
+            if (type == SPFieldType.Counter) field.ReadOnlyField = field.Hidden = true;
+            // Author and Created are kept by the list (Store); hidden so that forms and views show the list's own columns.
+            if (type == SPFieldType.User || type == SPFieldType.DateTime) field.ReadOnlyField = field.Hidden = true;
             _fields.Add(field);
         }
 

@@ -51,18 +51,26 @@ namespace Jaldevex.Tests
             }
         }
 
-        /// <summary>Posts the page's form back with its hidden fields and the given fields, as the browser would.</summary>
-        public string PostBack(string page, NameValueCollection fields)
+        /// <summary>Posts the page's form back with its hidden fields and the given fields, as the browser would (signed in as user, if given).</summary>
+        public string PostBack(string page, NameValueCollection fields, string user = null)
         {
             NameValueCollection form = new NameValueCollection();
             foreach (Match hidden in Regex.Matches(page, "<input type=\"hidden\" name=\"([^\"]*)\" id=\"[^\"]*\" value=\"([^\"]*)\" />"))
             {
                 form[hidden.Groups[1].Value] = HttpUtility.HtmlDecode(hidden.Groups[2].Value);
             }
-            form.Add(fields);
+            // A given field replaces the page's own, as __doPostBack sets __EVENTTARGET and __EVENTARGUMENT.
+            foreach (string name in fields)
+            {
+                form[name] = fields[name];
+            }
             string action = HttpUtility.HtmlDecode(Regex.Match(page, "<form method=\"post\" action=\"([^\"]*)\"").Groups[1].Value).TrimStart('.', '/');
             using (WebClient client = new WebClient { Encoding = Encoding.UTF8 })
             {
+                if (user != null)
+                {
+                    client.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":"));
+                }
                 return Encoding.UTF8.GetString(client.UploadValues(Url + "/" + action, form));
             }
         }
