@@ -32,7 +32,7 @@ namespace Jaldevex.Example
                 CascadedLookupField field = (CascadedLookupField)orders.Fields[name];
                 field.LookupAddItemType = CascadedLookupAddNewItemType.UsingNewItemForm;
                 field.AddNewLinkText = "Add a new city";
-                field.LookupEditItem = true;
+                field.LookupEditItem = name == "City";
                 field.Update();
             }
 
