@@ -212,7 +212,7 @@ namespace Microsoft.SharePoint
             field.Type = type;
             field.Title = title;
             field.Id = Guid.NewGuid();
-            if (type == SPFieldType.Counter) field.ReadOnlyField = field.Hidden = true;
+            if (type == SPFieldType.Counter) field.ReadOnlyField = true;
             // Author and Created are kept by the list (Store); hidden so that forms and views show the list's own columns.
             if (type == SPFieldType.User || type == SPFieldType.DateTime) field.ReadOnlyField = field.Hidden = true;
             _fields.Add(field);
