@@ -21,6 +21,10 @@ function Lookup_RegisterItemEditMode(controlId, urlEdit, editMode) {
         };
         control.parentNode.insertBefore(link, control.nextSibling);
         control.lookupEditLink = link;
+        // A drop-down calls Lookup_UpdateEditLink from its onchange; a text box is followed here.
+        if (control.tagName != "SELECT" && control.addEventListener) {
+            control.addEventListener("change", function () { Lookup_UpdateEditLink(control); }, false);
+        }
     }
     control.lookupEditUrl = urlEdit;
     if (editMode) Lookup_UpdateEditLink(control);
@@ -31,7 +35,7 @@ function Lookup_RegisterItemEditMode(controlId, urlEdit, editMode) {
 function Lookup_UpdateEditLink(control) {
     var link = control.lookupEditLink;
     if (!link) return;
-    var id = control.value;
+    var id = control.tagName == "SELECT" ? control.value : Lookup_ChoiceId(control);
     if (!id || id == "0") {
         link.removeAttribute("href");
         link.style.display = "none";
@@ -39,8 +43,17 @@ function Lookup_UpdateEditLink(control) {
     }
     var url = control.lookupEditUrl;
     link.href = url + (url.indexOf("?") >= 0 ? "&" : "?") + "ID=" + encodeURIComponent(id);
-    link.title = control.options && control.selectedIndex >= 0 ? control.options[control.selectedIndex].text : "";
+    link.title = control.tagName == "SELECT" ? control.options[control.selectedIndex].text : control.value;
     link.style.display = "";
+}
+
+// The id of a text box's text in its "choices" attribute ("text|id|text|id", "|" in a text doubled).
+function Lookup_ChoiceId(control) {
+    var parts = (control.getAttribute("choices") || "").replace(/\|\|/g, "\u0000").split("|");
+    for (var i = 0; i + 1 < parts.length; i += 2) {
+        if (parts[i].replace(/\u0000/g, "|") == control.value) return parts[i + 1];
+    }
+    return null;
 }
 
 if (typeof (Sys) !== "undefined") { Sys.Application.notifyScriptLoaded(); }
