@@ -23,10 +23,11 @@ namespace Jaldevex.Tests
         public void PostBackAfterAddingChoosesTheCurrentUsersNewestItem()
         {
             string form = _host.PostBack(_host.Get("/Lists/Orders/NewForm.aspx"), new NameValueCollection { { "__EVENTTARGET", "Field_City$_Content" }, { "Field_Country$Lookup", "1" }, { "Field_City$Lookup", "0" } });
+            Assert.Contains("OpenPopUpPageWithTitle( &#39;/Lists/Cities/NewForm.aspx&#39;, function(result, arg){if(result == 1){__doPostBack(&#39;Field_City$_Content&#39;,&#39;NewItemAdded&#39;)}} )", form);
             AddCity("Nice", null);
             AddCity("Cannes", "another");
 
-            // What the add-new link's dialog callback posts after a save.
+            // What that callback posts after a save in the dialog.
             form = _host.PostBack(form, new NameValueCollection { { "__EVENTTARGET", "Field_City$_Content" }, { "__EVENTARGUMENT", "NewItemAdded" }, { "Field_Title$TextField", "Kept" }, { "Field_Country$Lookup", "1" }, { "Field_City$Lookup", "0" } });
 
             Assert.Matches("<option selected=\"selected\" value=\"\\d+\">Nice</option>", form);
