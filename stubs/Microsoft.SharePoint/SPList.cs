@@ -514,6 +514,7 @@ namespace Microsoft.SharePoint
     {
         private readonly List<SPFolder> _subFolders = new List<SPFolder>();
         private readonly List<SPFile> _files = new List<SPFile>();
+        private readonly Hashtable _properties = new Hashtable();
 
         internal SPFolder(SPWeb web, SPList list, string url)
         {
@@ -521,7 +522,6 @@ namespace Microsoft.SharePoint
             List = list;
             Url = url;
             UniqueId = Guid.NewGuid();
-            Properties = new Hashtable();
         }
 
         internal SPList List { get; private set; }
@@ -534,10 +534,18 @@ namespace Microsoft.SharePoint
         public Guid ParentListId { get { return List == null ? Guid.Empty : List.ID; } }
         public SPFolder ParentFolder { get; private set; }
         public SPListItem Item { get; internal set; }
-        public Hashtable Properties { get; private set; }
+        public Hashtable Properties
+        {
+            get
+            {
+                _properties["vti_folderitemcount"] = _subFolders.Count + _files.Count;
+                _properties["vti_foldersubfolderitemcount"] = _subFolders.Count;
+                return _properties;
+            }
+        }
         public SPFolderCollection SubFolders { get { return new SPFolderCollection(this, _subFolders); } }
         public SPFileCollection Files { get { return new SPFileCollection(this, _files); } }
-        public SPList ContainingDocumentLibrary { get { return List != null && List.BaseType == SPBaseType.DocumentLibrary ? List : null; } }
+        public Guid ContainingDocumentLibrary { get { return List != null && List.BaseType == SPBaseType.DocumentLibrary ? List.ID : Guid.Empty; } }
 
         internal SPFolder AddFolder(string name)
         {

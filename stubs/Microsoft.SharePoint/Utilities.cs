@@ -60,7 +60,7 @@ namespace Microsoft.SharePoint.Utilities
             return ext.Length == 0 ? "icgen.gif" : "ic" + ext + ".gif";
         }
 
-        public static Pair MapWebToIcon(SPWeb web) { return new Pair("/_layouts/images/SharePointFoundation16.png", "/_layouts/images/SharePointFoundation16.png"); }
+        public static Pair MapWebToIcon(SPWeb web) { return new Pair("SharePointFoundation16.png", "SharePointFoundation16.png"); }
 
         public static DateTime CreateSystemDateTimeFromXmlDataDateTimeFormat(string strDT)
         {

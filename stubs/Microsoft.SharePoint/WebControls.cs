@@ -293,9 +293,10 @@ namespace Microsoft.SharePoint.WebControls
         protected object PageTarget { get; set; }
     }
 
+    /// <summary>The dialog master page (its markup is the host's dialog.master): the dialog's OK button, declared there as OkButton.</summary>
     public class DialogMaster : MasterPage
     {
-        public Button OkButton { get; set; }
+        public Button OkButton { get { return (Button)FindControl("OkButton"); } }
     }
 
     public class PickerEntity
