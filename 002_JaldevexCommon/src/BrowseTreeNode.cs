@@ -20,6 +20,14 @@ namespace Jaldevex.Common
 
         #region Constructors
         /// <summary>
+        /// Mono's TreeView restores its nodes from view state through a public parameterless
+        /// constructor of the node type rather than through CreateNode.
+        /// </summary>
+        public BrowseTreeNode()
+        {
+        }
+
+        /// <summary>
         /// The name is HTML encoded before it becomes the node text, so markup in a file name is
         /// shown literally.
         /// </summary>

@@ -4,6 +4,8 @@ using System.Web.UI.WebControls;
 
 using SPObjectCollection = Jaldevex.Common.SPObjectCollection;
 
+[assembly: WebResource("Jaldevex.SharePoint.Common.Controls.UrlPicker.Script.pickerbase.js", "text/javascript")]
+
 namespace Jaldevex.Common
 {
     /// <summary>
