@@ -45,6 +45,8 @@ namespace Jaldevex.Example
                 }
             }
 
+            ExampleDocuments.Add(Web);
+
             foreach (string featureXml in Directory.GetFiles(Path.Combine(HttpRuntime.AppDomainAppPath, "FEATURES"), "Feature.xml", SearchOption.AllDirectories))
             {
                 FeatureActivation.Activate(featureXml, site);

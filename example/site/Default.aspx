@@ -5,5 +5,6 @@
 <body>
     <h1>Lists</h1>
     <ul><asp:PlaceHolder ID="Lists" runat="server" /></ul>
+    <p><a href="/PickDocuments.aspx">Pick documents</a></p>
 </body>
 </html>

@@ -1,0 +1,5 @@
+<%@ Page Language="C#" MasterPageFile="~/_layouts/dialog.master" Inherits="Jaldevex.Example.DocumentPickerDialog" %>
+<%@ Register TagPrefix="jx" Namespace="Jaldevex.Common" Assembly="Jaldevex.Common" %>
+<asp:Content ContentPlaceHolderID="PlaceHolderDialogBodySection" runat="server">
+    <jx:BrowseTreeView ID="Tree" runat="server" EnableClientScript="false" />
+</asp:Content>
