@@ -55,6 +55,7 @@ namespace Jaldevex.Example
             }
 
             ExampleSubWeb.Start(orders);
+            ExampleDocuments.Add(Web);
 
             foreach (string featureXml in Directory.GetFiles(Path.Combine(HttpRuntime.AppDomainAppPath, "FEATURES"), "Feature.xml", SearchOption.AllDirectories))
             {
