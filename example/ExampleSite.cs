@@ -45,6 +45,8 @@ namespace Jaldevex.Example
                 }
             }
 
+            LibraryLookupField.AddDeliveries(Web);
+
             foreach (string featureXml in Directory.GetFiles(Path.Combine(HttpRuntime.AppDomainAppPath, "FEATURES"), "Feature.xml", SearchOption.AllDirectories))
             {
                 FeatureActivation.Activate(featureXml, site);

@@ -148,14 +148,14 @@ namespace Jaldevex.Common
 		}
 
 		/// <summary>
-		/// Only the id attribute is queued here and the base rendering is skipped; output comes
-		/// from OwnRender.
+		/// The id attribute is queued for the first tag that OwnRender writes.
 		/// </summary>
 		protected override void Render(HtmlTextWriter writer)
 		{
 			TryCatch.Run(delegate
 			{
 				writer.AddAttribute(HtmlTextWriterAttribute.Id, this.ClientID);
+				OwnRender(writer);
 			});
 		}
 

@@ -6,6 +6,8 @@ using System.Data;
 using System.Globalization;
 using Microsoft.SharePoint.Utilities;
 
+[assembly: System.Web.UI.WebResource("Jaldevex.Common.lookupeditor.js", "text/javascript")]
+
 namespace Jaldevex.Common
 {
     /// <summary>
@@ -54,6 +56,12 @@ namespace Jaldevex.Common
         {
             PickerEntity res = null;
             var val = (string)param;
+            int id;
+            // An ID is a whole number: other text names no item, and the query would refuse it.
+            if (field.Type == SPFieldType.Counter && !int.TryParse(val, out id))
+            {
+                return null;
+            }
             SPQuery query = PickerData.GetFilterQuery();
             var tmpQu = QueryBuilder.BuildQueryOperand(field, val, QueryBuilder.ArithmeticOperator.Eq);
             QueryBuilder.AppendQueryOperandToQuery(query, tmpQu, QueryBuilder.ArithmeticOperator.And);

@@ -413,10 +413,20 @@ namespace Microsoft.SharePoint
 
     public class SPFieldUserValue : SPFieldLookupValue
     {
-        public SPFieldUserValue(SPWeb web, string fieldValue) : base(fieldValue) { }
-        public SPFieldUserValue(SPWeb web, int lookupId, string lookupValue) : base(lookupId, lookupValue) { }
+        private readonly SPWeb _web;
 
-        public SPUser User { get { return null; } }
+        public SPFieldUserValue(SPWeb web, string fieldValue) : base(fieldValue) { _web = web; }
+        public SPFieldUserValue(SPWeb web, int lookupId, string lookupValue) : base(lookupId, lookupValue) { _web = web; }
+
+        /// <summary>The site's user of the value's id, or null.</summary>
+        public SPUser User
+        {
+            get
+            {
+                foreach (SPUser user in _web.Site.RootWeb.AllUsers) if (user.ID == LookupId) return user;
+                return null;
+            }
+        }
     }
 
     public class SPFieldLink

@@ -326,9 +326,11 @@ namespace Microsoft.SharePoint
             }
         }
 
-        /// <summary>A lookup value as SharePoint stores it, "id;#text": an id alone gets its item's text.</summary>
+        /// <summary>A lookup value as SharePoint stores it, "id;#text": the text is its item's, as SharePoint keeps only the id.</summary>
         private string LookupValue(SPFieldLookup lookup, object value)
         {
+            SPFieldLookupValueCollection values = value as SPFieldLookupValueCollection ?? (value != null && value.GetType() == typeof(SPFieldLookupValue) ? new SPFieldLookupValueCollection { (SPFieldLookupValue)value } : null);
+            if (values != null && lookup.LookupList != null) return string.Join(";#", values.FindAll(v => v.LookupId > 0).ConvertAll(v => LookupValue(lookup, v.LookupId)).ToArray());
             if (value == null || value is SPFieldLookupValue || value is SPFieldLookupValueCollection) return value == null ? null : value.ToString();
             string text = value.ToString();
             int id;

@@ -181,8 +181,8 @@ namespace Microsoft.SharePoint.WebControls
     }
 
     /// <summary>
-    /// A single-value lookup: its template is a drop-down of the lookup list's items, "(None)" first
-    /// when optional.
+    /// A single-value lookup: with its template, a drop-down of the lookup list's items ("(None)" first
+    /// when optional) as its own child, bound by the columns TextField and ValueField when rebound.
     /// </summary>
     public class LookupField : BaseFieldControl
     {
@@ -197,11 +197,11 @@ namespace Microsoft.SharePoint.WebControls
             base.CreateChildControls();
             if (ControlMode == SPControlMode.Display || TemplateContainer == null) return;
             SPFieldLookup field = (SPFieldLookup)Field;
-            _dropDown = new DropDownList { ID = "Lookup" };
+            _dropDown = new DropDownList { ID = "Lookup", DataTextField = "TextField", DataValueField = "ValueField" };
             if (!field.Required) _dropDown.Items.Add(new ListItem(SPResource.GetString("LookupFieldNoneOption"), "0"));
             foreach (SPListItem item in field.LookupListFrom(Web).Items)
                 _dropDown.Items.Add(new ListItem(Convert.ToString(item[field.LookupField]), item.ID.ToString(System.Globalization.CultureInfo.InvariantCulture)));
-            TemplateContainer.Controls.Add(_dropDown);
+            Controls.Add(_dropDown);
         }
 
         public override object Value
@@ -222,13 +222,6 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 
-    public class MultipleLookupField : BaseFieldControl
-    {
-        private readonly List<int> _itemIds = new List<int>();
-
-        protected List<int> ItemIds { get { return _itemIds; } }
-    }
-
     public class EncodedLiteral : Literal
     {
     }
@@ -237,24 +230,6 @@ namespace Microsoft.SharePoint.WebControls
     {
         public int Width { get; set; }
         public int Height { get; set; }
-    }
-
-    /// <summary>Candidates and chosen items of a two-list picker.</summary>
-    public class GroupedItemPicker : Control
-    {
-        private readonly List<string[]> _candidates = new List<string[]>();
-        private readonly List<string> _selectedIds = new List<string>();
-
-        public void AddItem(string key, string text, string description, string group) { _candidates.Add(new[] { key, text, description, group }); }
-
-        public void AddSelectedItem(string key, string text)
-        {
-            if (!_selectedIds.Contains(key)) _selectedIds.Add(key);
-        }
-
-        public void Clear() { _candidates.Clear(); _selectedIds.Clear(); }
-
-        public IList SelectedIds { get { return _selectedIds; } }
     }
 
     public class InputFormControl : UserControl
@@ -296,99 +271,6 @@ namespace Microsoft.SharePoint.WebControls
     public class DialogMaster : MasterPage
     {
         public Button OkButton { get; set; }
-    }
-
-    public class PickerEntity
-    {
-        public string Key { get; set; }
-        public string DisplayText { get; set; }
-        public string Description { get; set; }
-        public bool IsResolved { get; set; }
-    }
-
-    public class PickerQueryControlBase : Control
-    {
-        public PickerDialog PickerDialog { get; internal set; }
-        protected virtual int IssueQuery(string search, string groupName, int pageIndex, int pageSize) { return 0; }
-    }
-
-    public class SimpleQueryControl : PickerQueryControlBase
-    {
-        private readonly ArrayList _searchColumnNames = new ArrayList();
-
-        public ArrayList SearchColumnNames { get { return _searchColumnNames; } }
-        public virtual PickerEntity GetEntity(DataRow dr) { return null; }
-    }
-
-    public class PickerResultControlBase : Control
-    {
-    }
-
-    public class TableResultControl : PickerResultControlBase
-    {
-        private readonly ArrayList _columnNames = new ArrayList();
-        private readonly ArrayList _columnDisplayNames = new ArrayList();
-        private readonly ArrayList _columnWidths = new ArrayList();
-
-        public ArrayList ColumnNames { get { return _columnNames; } }
-        public ArrayList ColumnDisplayNames { get { return _columnDisplayNames; } }
-        public ArrayList ColumnWidths { get { return _columnWidths; } }
-    }
-
-    /// <summary>The picker dialog page: a query control, a result control and an editor.</summary>
-    public class PickerDialog : Page
-    {
-        public PickerDialog(PickerQueryControlBase query, PickerResultControlBase result, EntityEditorWithPicker editor)
-        {
-            QueryControl = query;
-            ResultControl = result;
-            query.PickerDialog = this;
-        }
-
-        public PickerQueryControlBase QueryControl { get; private set; }
-        public PickerResultControlBase ResultControl { get; private set; }
-        public DataTable Results { get; set; }
-        public string CustomProperty { get { return Request == null ? null : Request.Form["CustomProperty"] ?? Request.QueryString["CustomProperty"]; } }
-    }
-
-    public class EntityEditor : SPControl
-    {
-        private readonly ArrayList _entities = new ArrayList();
-
-        public bool MultiSelect { get; set; }
-        public bool ValidatorEnabled { get; set; }
-        public string CustomProperty { get; set; }
-        public ArrayList Entities { get { return _entities; } }
-
-        public ArrayList ResolvedEntities
-        {
-            get
-            {
-                ArrayList resolved = new ArrayList();
-                foreach (PickerEntity entity in _entities) if (entity.IsResolved) resolved.Add(entity);
-                return resolved;
-            }
-        }
-
-        public void UpdateEntities(ArrayList entities)
-        {
-            _entities.Clear();
-            foreach (PickerEntity entity in entities) _entities.Add(ValidateEntity(entity));
-        }
-
-        public virtual PickerEntity ValidateEntity(PickerEntity needsValidation) { return needsValidation; }
-        protected virtual PickerEntity[] ResolveErrorBySearch(string unresolvedText) { return new PickerEntity[0]; }
-        protected virtual int DefaultRows { get { return 1; } }
-    }
-
-    public class EntityEditorWithPicker : EntityEditor
-    {
-        public Type PickerDialogType { get; set; }
-        protected virtual bool DefaultPlaceButtonsUnderEntityEditor { get { return false; } }
-    }
-
-    public class PeopleEditor : EntityEditorWithPicker
-    {
     }
 
     public class FormField : BaseFieldControl
