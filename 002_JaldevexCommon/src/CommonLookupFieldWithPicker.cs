@@ -87,6 +87,12 @@ namespace Jaldevex.Common
                     // lookup type, or whose IDs resolve to nothing, leaves the editor empty.
                     this.lookupEditor.Entities.Clear();
 
+                    // An item gives a lookup value as its "id;#text" string.
+                    if (value is string)
+                    {
+                        value = AllowMultipleValues ? (object)new SPFieldLookupValueCollection((string)value) : new SPFieldLookupValue((string)value);
+                    }
+
                     if (value is SPFieldLookupValueCollection)
                     {
                         SPFieldLookupValueCollection lookupValueCollection = value as SPFieldLookupValueCollection;

@@ -57,8 +57,10 @@ namespace Jaldevex.Tests
         public void EntityEditorResolvesTheStartOfAnItemsTextAndSaveStoresIt()
         {
             string view = Save("Depot run", new NameValueCollection { { "Field_Depot$LookupWithPickerFld", "Mun" } });
-
             Assert.Contains("<td>Depot run</td><td></td><td></td><td>Munich</td>", view);
+
+            string id = Regex.Match(view, "ID=(\\d+)\">\\d+</a></td><td>Depot run<").Groups[1].Value;
+            Assert.Contains("rows=\"1\" cols=\"40\">Munich</textarea>", _host.Get("/Lists/Deliveries/EditForm.aspx?ID=" + id));
         }
 
         [Fact]
