@@ -124,7 +124,10 @@ namespace Microsoft.SharePoint.WebControls
         {
             if (ControlMode == SPControlMode.Display)
             {
+                writer.AddAttribute(HtmlTextWriterAttribute.Id, ClientID);
+                writer.RenderBeginTag(HtmlTextWriterTag.Span);
                 writer.Write(Field.GetFieldValueAsHtml(ItemFieldValue));
+                writer.RenderEndTag();
                 return;
             }
             writer.AddAttribute(HtmlTextWriterAttribute.Id, ClientID);
