@@ -56,6 +56,7 @@ namespace Jaldevex.Example
 
             ExampleSubWeb.Start(orders);
             ExampleDocuments.Add(Web);
+            LibraryLookupField.AddDeliveries(Web);
 
             foreach (string featureXml in Directory.GetFiles(Path.Combine(HttpRuntime.AppDomainAppPath, "FEATURES"), "Feature.xml", SearchOption.AllDirectories))
             {

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="Jaldevex.Example.LibraryPage" ValidateRequest="false" %>
+<%@ Page Language="C#" Inherits="Jaldevex.Example.LibraryPage" %>
 <!DOCTYPE html>
 <html>
 <head runat="server"><title>Library example</title></head>

@@ -25,7 +25,7 @@ namespace Jaldevex.Tests
             Assert.Matches("^http://[^/]*/partners/_layouts/listform\\.aspx\\?PageType=4&ListId=\\{[-0-9a-f]{36}\\}&ID=2&RootFolder=\\*$", link.Groups[1].Value);
             string target = _host.Get(new Uri(link.Groups[1].Value).PathAndQuery);
             Assert.Contains("<h1>Carriers</h1>", target);
-            Assert.Contains("<td class=\"ms-formbody\">Road Freight</td>", target);
+            Assert.Contains("<span id=\"Field_Title\">Road Freight</span>", target);
         }
 
         [Fact]
@@ -33,7 +33,7 @@ namespace Jaldevex.Tests
         {
             string form = _host.Get("/Lists/Orders/DispForm.aspx?ID=1&IsDlg=1");
 
-            Assert.Matches("<td class=\"ms-formbody\"><a href=\"[^\"]*/partners/_layouts/listform\\.aspx[^\"]*\">Road Freight</a></td>", form);
+            Assert.Matches("<span id=\"Field_Carrier\"><a href=\"[^\"]*/partners/_layouts/listform\\.aspx[^\"]*\">Road Freight</a></span>", form);
         }
 
         [Fact]
