@@ -33,6 +33,12 @@ namespace Jaldevex.Example
                 CompleteRequest();
                 return;
             }
+            if (Request.Path.EndsWith("/_layouts/FldEditEx.aspx", StringComparison.OrdinalIgnoreCase))
+            {
+                // SharePoint's edit-column page for a field of a custom type: the host's edit-column page.
+                Context.RewritePath("~/_layouts/FldEdit.aspx", null, Request.QueryString.ToString());
+                return;
+            }
             Match match = ListPage.Match(Request.Path);
             if (match.Success)
             {

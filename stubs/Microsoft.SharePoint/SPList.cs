@@ -256,10 +256,19 @@ namespace Microsoft.SharePoint
             return unique;
         }
 
+        /// <summary>Keeps the updated field; one whose Type now names another class is read anew as that class.</summary>
         internal void Replace(SPField field)
         {
             int index = _fields.FindIndex(f => f.Id == field.Id);
-            if (index >= 0) _fields[index] = field;
+            if (index < 0) return;
+            SPField asItsType = Build(field.SchemaXml, field.InternalName);
+            if (asItsType.GetType() == field.GetType())
+            {
+                _fields[index] = field;
+                return;
+            }
+            asItsType.Collection = this;
+            _fields[index] = asItsType;
         }
 
         internal void Remove(SPField field) { _fields.RemoveAll(f => f.Id == field.Id); }

@@ -86,6 +86,21 @@ namespace Jaldevex.Tests
         }
 
         [Fact]
+        public void LookupColumnConvertsToCascadedAndBackKeepingTheValues()
+        {
+            const string Converter = "FieldEditor$ctl02$ctl00$";
+            string edit = _host.PostBack(NewColumnPage(_host, "Cities"), new NameValueCollection { { Converter + "ctl02", "Country" }, { Converter + "BtnConvert", "Convert" }, { Editor + "ItemAdding", "RadioNoAdding" } });
+            Assert.Contains("<span id=\"FieldEditor_ifsLookupColumnSettings_ifcGetInformationInThisList_LabelList\">Countries</span>", edit);
+            Assert.Contains("id=\"Field_Country__Content\"", _host.Get("/Lists/Cities/NewForm.aspx"));
+            Assert.Contains("<td>Paris</td><td><a href=\"/Lists/Countries/DispForm.aspx?ID=1\">France</a></td>", _host.Get("/Lists/Cities/AllItems.aspx"));
+
+            string settings = _host.PostBack(edit, new NameValueCollection { { Converter + "BtnConvert", "Convert" }, { Editor + "ItemAdding", "RadioNoAdding" } });
+            Assert.Contains(">Country</a> (Lookup)", settings);
+            Assert.DoesNotContain("id=\"Field_Country__Content\"", _host.Get("/Lists/Cities/NewForm.aspx"));
+            Assert.Contains("<td>Paris</td><td><a href=\"/Lists/Countries/DispForm.aspx?ID=1\">France</a></td>", _host.Get("/Lists/Cities/AllItems.aspx"));
+        }
+
+        [Fact]
         public void NewColumnWithoutNameIsRefused()
         {
             string page = _host.PostBack(NewColumnPage(_host, "Orders"), new NameValueCollection { { "FieldName", " " }, { Editor + "ItemAdding", "RadioNoAdding" }, { "OK", "OK" } });
