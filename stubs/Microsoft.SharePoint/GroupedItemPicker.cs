@@ -101,15 +101,7 @@ namespace Microsoft.SharePoint.WebControls
             _selected.Clear();
             string value = postCollection[UniqueID];
             if (string.IsNullOrEmpty(value)) return false;
-            List<string> tokens = new List<string>();
-            StringBuilder current = new StringBuilder();
-            for (int i = 0; i < value.Length; i++)
-            {
-                if (value[i] == '|' && i + 1 < value.Length && value[i + 1] == '|') { current.Append('|'); i++; }
-                else if (value[i] == '|' && i + 1 < value.Length && value[i + 1] == 't') { tokens.Add(current.ToString()); current.Length = 0; i++; }
-                else current.Append(value[i]);
-            }
-            tokens.Add(current.ToString());
+            List<string> tokens = SPFieldMultiChoiceValue.SplitEscaped(value, '|', 't');
             for (int i = 0; i + 1 < tokens.Count; i += 2) AddSelectedItem(tokens[i], tokens[i + 1]);
             return false;
         }

@@ -411,18 +411,25 @@ namespace Microsoft.SharePoint
             return sb.ToString();
         }
 
-        /// <summary>Splits on ";#", where ";;" stands for a literal ";".</summary>
-        internal static string[] SplitTokens(string value)
+        /// <summary>Splits where the marker is followed by the separator; a doubled marker stands for the marker itself.</summary>
+        internal static List<string> SplitEscaped(string value, char marker, char separator)
         {
             List<string> parts = new List<string>();
             StringBuilder current = new StringBuilder();
             for (int i = 0; i < value.Length; i++)
             {
-                if (value[i] == ';' && i + 1 < value.Length && value[i + 1] == ';') { current.Append(';'); i++; }
-                else if (value[i] == ';' && i + 1 < value.Length && value[i + 1] == '#') { parts.Add(current.ToString()); current.Length = 0; i++; }
+                if (value[i] == marker && i + 1 < value.Length && value[i + 1] == marker) { current.Append(marker); i++; }
+                else if (value[i] == marker && i + 1 < value.Length && value[i + 1] == separator) { parts.Add(current.ToString()); current.Length = 0; i++; }
                 else current.Append(value[i]);
             }
             parts.Add(current.ToString());
+            return parts;
+        }
+
+        /// <summary>Splits on ";#", where ";;" stands for a literal ";".</summary>
+        internal static string[] SplitTokens(string value)
+        {
+            List<string> parts = SplitEscaped(value, ';', '#');
             if (parts.Count > 0 && parts[0].Length == 0 && value.StartsWith(";#", StringComparison.Ordinal)) parts.RemoveAt(0);
             if (parts.Count > 0 && parts[parts.Count - 1].Length == 0 && value.EndsWith(";#", StringComparison.Ordinal)) parts.RemoveAt(parts.Count - 1);
             return parts.ToArray();

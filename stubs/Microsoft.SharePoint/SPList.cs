@@ -322,6 +322,8 @@ namespace Microsoft.SharePoint
         public SPWeb Web { get { return ParentList.ParentWeb; } }
         public SPFieldCollection Fields { get { return ParentList.Fields; } }
         public SPFolder Folder { get; internal set; }
+        /// <summary>The folder of a library the item was added in; null for the root folder.</summary>
+        internal SPFolder ContainingFolder { get; set; }
         public SPAttachmentCollection Attachments { get; private set; }
 
         private string Key(string fieldName)
@@ -601,6 +603,8 @@ namespace Microsoft.SharePoint
             SPFolder folder = new SPFolder(ParentWeb, List, Url + "/" + name);
             folder.ParentFolder = this;
             _subFolders.Add(folder);
+            folder.Item = AddItem(name);
+            if (folder.Item != null) folder.Item.Folder = folder;
             return folder;
         }
 
@@ -608,7 +612,19 @@ namespace Microsoft.SharePoint
         {
             SPFile file = new SPFile(this, Url + "/" + name) { Content = content };
             _files.Add(file);
+            AddItem(name);
             return file;
+        }
+
+        /// <summary>The list item of a folder or file added here: in SharePoint both are items of their list.</summary>
+        private SPListItem AddItem(string name)
+        {
+            if (List == null) return null;
+            SPListItem item = List.Items.Add();
+            item["Title"] = name;
+            item.ContainingFolder = this == List.RootFolder ? null : this;
+            item.Update();
+            return item;
         }
 
         internal SPFolder Find(Guid id)

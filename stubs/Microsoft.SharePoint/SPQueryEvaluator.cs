@@ -1,7 +1,8 @@
 // Stand-in for SharePoint 2010's CAML query evaluation: not SharePoint, only the CAML this project
 // writes (Where with And/Or and the comparison elements, OrderBy, ViewFields, the Scope view
-// attribute, RowLimit and Folder), run over a list's items in memory. Items all sit in the list's
-// root folder; an item with a Folder is itself a folder.
+// attribute, RowLimit and Folder), run over a list's items in memory. An item sits in its containing
+// folder (the root folder, unless it is a folder or file added to another); an item with a Folder is
+// itself a folder.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -40,10 +41,11 @@ namespace Microsoft.SharePoint
             }
 
             List<SPListItem> result = new List<SPListItem>();
-            bool rootFolder = query.Folder == null || query.Folder.UniqueId == list.RootFolder.UniqueId;
+            SPFolder folder = query.Folder ?? list.RootFolder;
+            bool recursive = scope == SPViewScope.Recursive || scope == SPViewScope.RecursiveAll;
             bool withFolders = scope == SPViewScope.Default || scope == SPViewScope.RecursiveAll;
             foreach (SPListItem item in items)
-                if (rootFolder && (withFolders || item.Folder == null) && conditions.TrueForAll(c => c(item))) result.Add(item);
+                if (InFolder(item, folder, recursive) && (withFolders || item.Folder == null) && conditions.TrueForAll(c => c(item))) result.Add(item);
 
             result.Sort(delegate(SPListItem a, SPListItem b)
             {
@@ -131,6 +133,14 @@ namespace Microsoft.SharePoint
                 if (!names.Contains(name)) names.Add(name);
             }
             return names.Count == 0 ? null : names;
+        }
+
+        /// <summary>Whether the item sits in the folder, or with recursive also in one of its subfolders.</summary>
+        private static bool InFolder(SPListItem item, SPFolder folder, bool recursive)
+        {
+            for (SPFolder container = item.ContainingFolder ?? item.ParentList.RootFolder; container != null; container = recursive ? container.ParentFolder : null)
+                if (container.UniqueId == folder.UniqueId) return true;
+            return false;
         }
 
         private static SPViewScope ParseScope(string viewAttributes)

@@ -101,6 +101,30 @@ namespace Jaldevex.Tests
         }
 
         [Fact]
+        public void ColumnFilteredByALibrarysFolderOffersOnlyItsFiles()
+        {
+            string page = NewColumnPage(_host, "Orders");
+            string documents = Regex.Match(page, "<option value=\"([^\"]*)\">Documents</option>").Groups[1].Value;
+            NameValueCollection fields = new NameValueCollection
+            {
+                { "__EVENTTARGET", Editor + "ifcGetInformationInThisList$DropDownList" }, { Editor + "ifcGetInformationInThisList$DropDownList", documents },
+                { Editor + "ItemAdding", "RadioNoAdding" },
+            };
+            page = _host.PostBack(page, fields);
+            fields["__EVENTTARGET"] = Editor + "FormFilterBySubFolder$CheckUseFilterByFolders";
+            fields[Editor + "FormFilterBySubFolder$CheckUseFilterByFolders"] = "on";
+            page = _host.PostBack(page, fields);
+            Assert.Equal("Reports", Regex.Match(page, "<option selected=\"selected\" value=\"\\d+\">([^<]*)</option>").Groups[1].Value);
+
+            fields["__EVENTTARGET"] = "";
+            fields.Add("FieldName", "Report");
+            fields.Add("OK", "OK");
+            _host.PostBack(page, fields);
+
+            Assert.Equal("(None),2025.txt,2026.txt", ListFormTests.Options(_host.Get("/Lists/Orders/NewForm.aspx"), "Field_Report$Lookup"));
+        }
+
+        [Fact]
         public void NewColumnWithoutNameIsRefused()
         {
             string page = _host.PostBack(NewColumnPage(_host, "Orders"), new NameValueCollection { { "FieldName", " " }, { Editor + "ItemAdding", "RadioNoAdding" }, { "OK", "OK" } });
