@@ -12,12 +12,14 @@ namespace System.DirectoryServices.AccountManagement
         private readonly PrincipalContext _context;
         private readonly DirectoryEntry _entry;
         private readonly string _dn;
+        private bool _entryDisposed;
 
         private UserPrincipal(PrincipalContext context, DirectoryEntry entry, string dn)
         {
             _context = context;
             _entry = entry;
             _dn = dn;
+            _entry.Disposed += delegate { _entryDisposed = true; };
         }
 
         /// <summary>Finds a user by its sAMAccountName, with or without a "DOMAIN\" prefix; null when there is none.</summary>
@@ -84,9 +86,13 @@ namespace System.DirectoryServices.AccountManagement
             _entry.CommitChanges();
         }
 
+        /// <summary>
+        /// Disposes the underlying entry, unless its holder already did: Mono's DirectoryEntry closes
+        /// its connection again on a second Dispose, which can fail inside Novell's LDAP client.
+        /// </summary>
         public void Dispose()
         {
-            _entry.Dispose();
+            if (!_entryDisposed) _entry.Dispose();
         }
 
         private void Write(string name, string value)
