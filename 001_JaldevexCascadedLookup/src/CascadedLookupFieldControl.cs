@@ -130,8 +130,8 @@ namespace Jaldevex.CascadedLookup
         }
 
         /// <summary>
-        /// Rebinds at most once per request unless force is set; Value, OnPreRender and the refresh
-        /// chain all call this.
+        /// Rebinds at most once per request unless force is set; Value, OnItemAdded, OnPreRender and
+        /// the refresh chain all call this.
         /// </summary>
         public void EnsureUpdateDataSource(bool force)
         {

@@ -100,11 +100,12 @@ namespace Jaldevex.Common
 					// Search arguments.
 					for (int iCur = 0; iCur < s.Length - 1; iCur++)
 					{
-						// Save the current starting point.
+						// An escaped "||" pair is skipped whole.
 						if (s[iCur] == '|' && s[iCur + 1] == '|')
 						{
 							iCur++;
 						}
+						// Save the current starting point.
 						else if (s[iCur] == '|' && s[iCur + 1] == 't')
 						{
 							tokens.Add(s.Substring(iStart + 2, iCur - (iStart + 2)).Replace("||", "|"));

@@ -56,12 +56,6 @@ namespace Jaldevex.Common
         {
             PickerEntity res = null;
             var val = (string)param;
-            int id;
-            // An ID is a whole number: other text names no item, and the query would refuse it.
-            if (field.Type == SPFieldType.Counter && !int.TryParse(val, out id))
-            {
-                return null;
-            }
             SPQuery query = PickerData.GetFilterQuery();
             var tmpQu = QueryBuilder.BuildQueryOperand(field, val, QueryBuilder.ArithmeticOperator.Eq);
             QueryBuilder.AppendQueryOperandToQuery(query, tmpQu, QueryBuilder.ArithmeticOperator.And);

@@ -390,8 +390,6 @@ namespace Microsoft.SharePoint
     {
         private readonly List<string> _values = new List<string>();
 
-        public SPFieldMultiChoiceValue() { }
-
         public SPFieldMultiChoiceValue(string fieldValue)
         {
             if (string.IsNullOrEmpty(fieldValue)) return;
@@ -401,7 +399,6 @@ namespace Microsoft.SharePoint
 
         public int Count { get { return _values.Count; } }
         public string this[int index] { get { return _values[index]; } }
-        public void Add(string value) { _values.Add(value); }
 
         public override string ToString()
         {

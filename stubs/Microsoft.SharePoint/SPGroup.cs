@@ -66,8 +66,8 @@ namespace Microsoft.SharePoint.Utilities
         {
             SPGroup group = web.Site.RootWeb.SiteGroups.Cast<SPGroup>().FirstOrDefault(g => string.Equals(g.Name, input, StringComparison.OrdinalIgnoreCase));
             if (group == null) return DirectoryPrincipals.InGroup(input, maxCount, out reachedMaxCount);
-            reachedMaxCount = group != null && group.Users.Count() > maxCount;
-            return group == null ? null : group.Users.Take(maxCount).Select(u => new SPPrincipalInfo { LoginName = u.LoginName, DisplayName = u.Name, Email = u.Email, PrincipalType = SPPrincipalType.User }).ToArray();
+            reachedMaxCount = group.Users.Count() > maxCount;
+            return group.Users.Take(maxCount).Select(u => new SPPrincipalInfo { LoginName = u.LoginName, DisplayName = u.Name, Email = u.Email, PrincipalType = SPPrincipalType.User }).ToArray();
         }
     }
 }

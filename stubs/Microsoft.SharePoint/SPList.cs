@@ -41,7 +41,9 @@ namespace Microsoft.SharePoint
             Views = new SPViewCollection(this);
             Views.Add("All Items", null, "", 30, true, true);
             Forms = new SPFormCollection(this);
+            // A list starts with SharePoint's default content type, Item.
             ContentTypes = new SPContentTypeCollection();
+            ContentTypes.Add(new SPContentType(new SPContentTypeId("0x01"), "Item"));
             EnableAttachments = BaseType != SPBaseType.DocumentLibrary;
         }
 
@@ -430,14 +432,13 @@ namespace Microsoft.SharePoint
         public IEnumerator GetEnumerator() { return _items.ToArray().GetEnumerator(); }
     }
 
-    public class SPAttachmentCollection : IEnumerable
+    public class SPAttachmentCollection
     {
         private readonly List<KeyValuePair<string, byte[]>> _files = new List<KeyValuePair<string, byte[]>>();
 
         public int Count { get { return _files.Count; } }
         public string this[int index] { get { return _files[index].Key; } }
         public void Add(string leafName, byte[] data) { _files.Add(new KeyValuePair<string, byte[]>(leafName, data)); }
-        public IEnumerator GetEnumerator() { foreach (KeyValuePair<string, byte[]> file in _files) yield return file.Key; }
     }
 
     public class SPQuery
@@ -524,8 +525,6 @@ namespace Microsoft.SharePoint
                 return sb.Append("</ViewFields>").ToString();
             }
         }
-
-        public override string ToString() { return SchemaXml; }
         public IEnumerator GetEnumerator() { return _names.GetEnumerator(); }
     }
 

@@ -241,7 +241,8 @@ namespace Microsoft.SharePoint
             bool dateOnly = kind == Kind.Date && !string.Equals(valueElement.GetAttribute("IncludeTimeValue"), "TRUE", StringComparison.OrdinalIgnoreCase);
             string text = ValueText(list, valueElement);
             object value = text.Length == 0 ? null : Key(text, kind);
-            if (text.Length > 0 && value == null) throw new SPException("Cannot complete this action. '" + text + "' is not a valid " + type + " value.");
+            // A value that is not one of its type (a name given for an ID) matches no item.
+            if (text.Length > 0 && value == null) return delegate { return false; };
             if (dateOnly && value != null) value = ((DateTime)value).Date;
 
             return delegate(SPListItem item)

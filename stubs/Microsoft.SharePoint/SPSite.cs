@@ -181,12 +181,6 @@ namespace Microsoft.SharePoint
             throw new System.IO.FileNotFoundException("No list at " + strUrl);
         }
 
-        public SPFolder GetFolder(string strUrl)
-        {
-            object obj = GetFileOrFolderObject(strUrl);
-            return obj as SPFolder ?? new SPFolder(this, null, strUrl);
-        }
-
         public SPFolder GetFolder(Guid uniqueId)
         {
             foreach (SPList list in Lists)
@@ -286,8 +280,6 @@ namespace Microsoft.SharePoint
             return user;
         }
 
-        public int Count { get { return _users.Count; } }
-        public SPUser this[int index] { get { return _users[index]; } }
         public SPUser this[string loginName] { get { return _users.Find(u => string.Equals(u.LoginName, loginName, StringComparison.OrdinalIgnoreCase)); } }
         public IEnumerator GetEnumerator() { return _users.GetEnumerator(); }
     }
@@ -369,7 +361,6 @@ namespace Microsoft.SharePoint
 
     public class SPException : Exception
     {
-        public SPException() { }
         public SPException(string message) : base(message) { }
         public SPException(string message, Exception innerException) : base(message, innerException) { }
     }

@@ -66,6 +66,9 @@ namespace Jaldevex.Tests
             string page = EditColumnPage("Cities_x0020_visited");
             Assert.Matches("listDatabaseMode_1\" type=\"radio\"[^>]*checked=\"checked\"", page);
             Assert.Contains("name=\"" + Dependent + "\" checked=\"checked\"", page);
+            // Saved again with the dependent column kept, which updates it in place.
+            Assert.Contains(">Cities visited:Title  </a>", _host.PostBack(page, new NameValueCollection { { Dependent, "Title" }, { Editor + "ItemAdding", "RadioNoAdding" }, { "OK", "OK" } }));
+            page = EditColumnPage("Cities_x0020_visited");
 
             settings = _host.PostBack(page, new NameValueCollection { { "__EVENTTARGET", "onetidDeleteItem" }, { Editor + "ItemAdding", "RadioNoAdding" } });
             Assert.DoesNotContain(">Cities visited", settings);

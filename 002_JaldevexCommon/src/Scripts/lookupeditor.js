@@ -1,12 +1,5 @@
-// Jaldevex.Common.lookupeditor.js: the client part of the lookup entity editor
-// (CommonLookupEntityEditor). Enter in a lookup editor's text box checks its names, as the
-// check-names button does, instead of submitting the item form.
-(function () {
-    function onKeyDown(e) {
-        var box = e.target;
-        if (e.keyCode !== 13 || !box.parentNode || box.parentNode.className !== "ms-entity-editor") return;
-        e.preventDefault();
-        EntityEditorCheckNames(box.parentNode.id);
-    }
-    document.addEventListener("keydown", onKeyDown, true);
-})();
+// Jaldevex.Common.lookupeditor.js: the client part of the lookup editors, which the lookup entity
+// editor (CommonLookupEntityEditor) and the column editor (CommonLookupFieldEditor) register. The
+// column editor's picker-dialog section calls CrossSiteLookup_Up, CrossSiteLookup_Down and
+// CrossSiteLookup_BeforeSelectionChanged; no editor in the project shows that section (the cascaded
+// column's editor does not support the picker dialog), so they are not written here.
