@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Web;
 using System.Web.UI;
 using System.Xml.Linq;
 
@@ -24,7 +23,7 @@ namespace Jaldevex.Example
         {
             base.OnLoad(e);
             List<XElement> elements = new List<XElement>();
-            foreach (string featureXml in Directory.GetFiles(Path.Combine(HttpRuntime.AppDomainAppPath, "FEATURES"), "Feature.xml", SearchOption.AllDirectories))
+            foreach (string featureXml in FeatureActivation.FeatureFiles())
             {
                 foreach (XElement manifest in XElement.Load(featureXml).Descendants(Sp + "ElementManifest"))
                 {

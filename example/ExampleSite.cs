@@ -1,5 +1,3 @@
-using System.IO;
-using System.Web;
 using Jaldevex.CascadedLookup;
 using Microsoft.SharePoint;
 
@@ -58,7 +56,7 @@ namespace Jaldevex.Example
             ExampleDocuments.Add(Web);
             LibraryLookupField.AddDeliveries(Web);
 
-            foreach (string featureXml in Directory.GetFiles(Path.Combine(HttpRuntime.AppDomainAppPath, "FEATURES"), "Feature.xml", SearchOption.AllDirectories))
+            foreach (string featureXml in FeatureActivation.FeatureFiles())
             {
                 FeatureActivation.Activate(featureXml, site);
             }

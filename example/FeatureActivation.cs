@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Web;
 using System.Xml.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -11,6 +13,12 @@ namespace Jaldevex.Example
     /// </summary>
     public static class FeatureActivation
     {
+        /// <summary>The Feature.xml of each feature installed in the site's FEATURES folder.</summary>
+        internal static string[] FeatureFiles()
+        {
+            return Directory.GetFiles(Path.Combine(HttpRuntime.AppDomainAppPath, "FEATURES"), "Feature.xml", SearchOption.AllDirectories);
+        }
+
         public static void Activate(string featureXmlPath, SPSite site)
         {
             XElement feature = XElement.Load(featureXmlPath);

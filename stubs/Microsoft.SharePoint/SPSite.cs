@@ -321,7 +321,7 @@ namespace Microsoft.SharePoint
     /// <summary>The request's SharePoint context; the host puts it into HttpContext.Current.Items.</summary>
     public class SPContext
     {
-        private const string ItemsKey = "Microsoft.SharePoint.SPContext";
+        internal const string ItemsKey = "Microsoft.SharePoint.SPContext";
 
         private readonly SPFormContext _formContext = new SPFormContext();
 

@@ -24,7 +24,7 @@ namespace Microsoft.SharePoint.WebControls
     {
         public static SPWeb GetContextWeb(HttpContext context)
         {
-            SPContext spContext = context == null ? null : context.Items["Microsoft.SharePoint.SPContext"] as SPContext;
+            SPContext spContext = context == null ? null : context.Items[SPContext.ItemsKey] as SPContext;
             return spContext == null ? null : spContext.Web;
         }
     }
