@@ -42,9 +42,14 @@ namespace Jaldevex.Example
 
         protected IFieldEditor FieldEditor { get; private set; }
 
+        /// <summary>The list settings page in the list's web (the request's path is the layouts page's own).</summary>
+        protected string ListSettingsUrl { get { return List.ParentWeb.ServerRelativeUrl.TrimEnd('/') + "/_layouts/" + ListEditPageLayoutsRelativeUrl; } }
+
         protected override void OnInit(EventArgs e)
         {
             base.OnInit(e);
+            // Posts back to the address it was opened at, whose path names the web.
+            Form.Action = Request.RawUrl;
             SPContext.Current.List = List;
             OK.Click += OnOK;
         }
@@ -78,7 +83,7 @@ namespace Jaldevex.Example
                 Error.Text = HttpUtility.HtmlEncode(ex.Message);
                 return;
             }
-            Response.Redirect(ListEditPageLayoutsRelativeUrl);
+            Response.Redirect(ListSettingsUrl);
         }
 
         protected virtual void Save(string name)
@@ -158,7 +163,7 @@ namespace Jaldevex.Example
         private void OnDelete(object sender, EventArgs e)
         {
             _field.Delete();
-            Response.Redirect(ListEditPageLayoutsRelativeUrl);
+            Response.Redirect(ListSettingsUrl);
         }
     }
 }

@@ -39,6 +39,13 @@ namespace Jaldevex.Example
                 Context.RewritePath("~/_layouts/FldEdit.aspx", null, Request.QueryString.ToString());
                 return;
             }
+            int layouts = Request.Path.IndexOf("/_layouts/", StringComparison.OrdinalIgnoreCase);
+            if (layouts > 0)
+            {
+                // A sub-web's layouts page: the site's own, in that web's context.
+                Context.RewritePath("~" + Request.Path.Substring(layouts), null, Request.QueryString.ToString());
+                return;
+            }
             Match match = ListPage.Match(Request.Path);
             if (match.Success)
             {

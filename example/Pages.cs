@@ -40,7 +40,7 @@ namespace Jaldevex.Example
             SPList list = SPContext.Current.Web.Lists[Request.QueryString["List"]];
             Heading.Text = HttpUtility.HtmlEncode(list.Title);
             NewItem.NavigateUrl = list.Forms[PAGETYPE.PAGE_NEWFORM].ServerRelativeUrl;
-            Settings.NavigateUrl = "/_layouts/listedit.aspx?List=" + HttpUtility.UrlEncode(list.ID.ToString("B"));
+            Settings.NavigateUrl = list.ParentWeb.ServerRelativeUrl.TrimEnd('/') + "/_layouts/listedit.aspx?List=" + HttpUtility.UrlEncode(list.ID.ToString("B"));
 
             List<SPField> fields = new List<SPField>();
             Table table = new Table { CssClass = "ms-listviewtable" };
@@ -103,6 +103,8 @@ namespace Jaldevex.Example
         protected override void OnInit(EventArgs e)
         {
             base.OnInit(e);
+            // Posts back to the address it was opened at, whose path names the web.
+            Form.Action = Request.RawUrl;
             SPContext context = SPContext.Current;
             _list = context.Web.Lists[Request.QueryString["List"]];
             string form = Request.QueryString["Form"];

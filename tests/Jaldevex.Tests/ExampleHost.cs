@@ -66,7 +66,7 @@ namespace Jaldevex.Tests
             {
                 form[name] = fields[name];
             }
-            string action = HttpUtility.HtmlDecode(Regex.Match(page, "<form method=\"post\" action=\"([^\"]*)\"").Groups[1].Value);
+            string action = HttpUtility.HtmlDecode(Regex.Match(page, "<form method=\"post\"[^>]* action=\"([^\"]*)\"").Groups[1].Value);
             // The action is relative to the page's address (Mono writes a rewritten page's as /ListForm.aspx?...).
             _lastPath = new Uri(new Uri(Url + _lastPath), action).PathAndQuery;
             using (WebClient client = new WebClient { Encoding = Encoding.UTF8 })
