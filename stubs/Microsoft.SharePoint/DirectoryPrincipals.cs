@@ -16,34 +16,30 @@ namespace Microsoft.SharePoint.Utilities
             reachedMaxCount = false;
             string domain = ConfigurationManager.AppSettings["DirectoryDomain"];
             string sam = input.Substring(input.IndexOf('\\') + 1).Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29");
-            using (DirectoryEntry root = Entry(ConfigurationManager.AppSettings["DirectoryContainer"]))
-            using (DirectorySearcher searcher = new DirectorySearcher(root, "(&(objectClass=group)(sAMAccountName=" + sam + "))"))
+            // The entries and the searcher are not disposed: closing a connection of Mono's LDAP client
+            // races with its reader thread, which then fails outside any caller and ends the process.
+            SearchResult group = new DirectorySearcher(Entry(ConfigurationManager.AppSettings["DirectoryContainer"]), "(&(objectClass=group)(sAMAccountName=" + sam + "))").FindOne();
+            if (group == null)
+                return null;
+            List<SPPrincipalInfo> members = new List<SPPrincipalInfo>();
+            foreach (string dn in group.Properties["member"])
             {
-                SearchResult group = searcher.FindOne();
-                if (group == null)
-                    return null;
-                List<SPPrincipalInfo> members = new List<SPPrincipalInfo>();
-                foreach (string dn in group.Properties["member"])
+                if (members.Count == maxCount)
                 {
-                    if (members.Count == maxCount)
-                    {
-                        reachedMaxCount = true;
-                        break;
-                    }
-                    using (DirectoryEntry member = Entry(dn))
-                    {
-                        bool isGroup = member.Properties["objectClass"].Contains("group");
-                        members.Add(new SPPrincipalInfo
-                        {
-                            LoginName = domain + "\\" + member.Properties["sAMAccountName"].Value,
-                            DisplayName = (string)member.Properties["cn"].Value,
-                            Email = (string)member.Properties["mail"].Value,
-                            PrincipalType = isGroup ? SPPrincipalType.SecurityGroup : SPPrincipalType.User,
-                        });
-                    }
+                    reachedMaxCount = true;
+                    break;
                 }
-                return members.ToArray();
+                DirectoryEntry member = Entry(dn);
+                bool isGroup = member.Properties["objectClass"].Contains("group");
+                members.Add(new SPPrincipalInfo
+                {
+                    LoginName = domain + "\\" + member.Properties["sAMAccountName"].Value,
+                    DisplayName = (string)member.Properties["cn"].Value,
+                    Email = (string)member.Properties["mail"].Value,
+                    PrincipalType = isGroup ? SPPrincipalType.SecurityGroup : SPPrincipalType.User,
+                });
             }
+            return members.ToArray();
         }
 
         private static DirectoryEntry Entry(string dn)

@@ -22,9 +22,24 @@ namespace System.DirectoryServices.AccountManagement
 
         internal DirectoryEntry Entry(string dn, string userName, string password)
         {
-            return new DirectoryEntry("LDAP://" + Name + "/" + dn, userName, password);
+            return new KeptOpenDirectoryEntry("LDAP://" + Name + "/" + dn, userName, password);
         }
 
         public void Dispose() { }
+    }
+
+    /// <summary>
+    /// A directory entry whose Dispose leaves its connection open, to close with the process: closing
+    /// a connection of Mono's LDAP client races with the client's reader thread, which then fails
+    /// outside any caller and ends the process.
+    /// </summary>
+    internal sealed class KeptOpenDirectoryEntry : DirectoryEntry
+    {
+        public KeptOpenDirectoryEntry(string path, string userName, string password) : base(path, userName, password) { }
+
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(false);
+        }
     }
 }

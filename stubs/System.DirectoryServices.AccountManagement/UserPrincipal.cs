@@ -12,28 +12,25 @@ namespace System.DirectoryServices.AccountManagement
         private readonly PrincipalContext _context;
         private readonly DirectoryEntry _entry;
         private readonly string _dn;
-        private bool _entryDisposed;
 
         private UserPrincipal(PrincipalContext context, DirectoryEntry entry, string dn)
         {
             _context = context;
             _entry = entry;
             _dn = dn;
-            _entry.Disposed += delegate { _entryDisposed = true; };
         }
 
         /// <summary>Finds a user by its sAMAccountName, with or without a "DOMAIN\" prefix; null when there is none.</summary>
         public static UserPrincipal FindByIdentity(PrincipalContext context, string identityValue)
         {
             string sam = identityValue.Substring(identityValue.IndexOf('\\') + 1);
-            // The found entry keeps the search's connection, which closing the root or the searcher would close.
             DirectoryEntry root = context.Entry(context.Container, context.UserName, context.Password);
             SearchResult result = new DirectorySearcher(root, "(&(objectClass=user)(sAMAccountName=" + Escape(sam) + "))").FindOne();
             if (result == null)
                 return null;
             string path = result.Path;
             string dn = Uri.UnescapeDataString(path.Substring(path.IndexOf('/', path.IndexOf("//") + 2) + 1));
-            return new UserPrincipal(context, result.GetDirectoryEntry(), dn);
+            return new UserPrincipal(context, context.Entry(dn, context.UserName, context.Password), dn);
         }
 
         private static string Escape(string value)
@@ -86,13 +83,9 @@ namespace System.DirectoryServices.AccountManagement
             _entry.CommitChanges();
         }
 
-        /// <summary>
-        /// Disposes the underlying entry, unless its holder already did: Mono's DirectoryEntry closes
-        /// its connection again on a second Dispose, which can fail inside Novell's LDAP client.
-        /// </summary>
         public void Dispose()
         {
-            if (!_entryDisposed) _entry.Dispose();
+            _entry.Dispose();
         }
 
         private void Write(string name, string value)

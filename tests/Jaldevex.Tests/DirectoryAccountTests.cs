@@ -42,7 +42,6 @@ namespace Jaldevex.Tests
             for (int i = 0; i < namesAndValues.Length; i += 2)
                 user.Properties[(string)namesAndValues[i]].Value = Convert.ToString(namesAndValues[i + 1], CultureInfo.InvariantCulture);
             user.CommitChanges();
-            root.Dispose();
         }
 
         private static bool Binds(string login, string password)
