@@ -118,7 +118,8 @@ namespace Jaldevex.Example
             Table table = new Table { CssClass = "ms-formtable" };
             foreach (SPField field in _list.Fields)
             {
-                BaseFieldControl control = field.Hidden || field.ReadOnlyField ? null : field.FieldRenderingControl;
+                // A read-only field, such as a dependent lookup, is shown in the display form only.
+                BaseFieldControl control = field.Hidden || (field.ReadOnlyField && mode != SPControlMode.Display) ? null : field.FieldRenderingControl;
                 if (control == null)
                 {
                     continue;
@@ -159,7 +160,8 @@ namespace Jaldevex.Example
 
         private void OnSave(object sender, EventArgs e)
         {
-            bool valid = true;
+            // The page's validators, such as an entity editor's, ran before Save.
+            bool valid = IsValid;
             foreach (BaseFieldControl control in _controls)
             {
                 control.Validate();

@@ -16,9 +16,9 @@ namespace Microsoft.SharePoint.Utilities
             reachedMaxCount = false;
             string domain = ConfigurationManager.AppSettings["DirectoryDomain"];
             string sam = input.Substring(input.IndexOf('\\') + 1).Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29");
-            // The entries and the searcher are not disposed: closing a connection of Mono's LDAP client
-            // races with its reader thread, which then fails outside any caller and ends the process.
-            SearchResult group = new DirectorySearcher(Entry(ConfigurationManager.AppSettings["DirectoryContainer"]), "(&(objectClass=group)(sAMAccountName=" + sam + "))").FindOne();
+            // The entries and the searcher are kept, neither disposed nor finalized: closing a connection of
+            // Mono's LDAP client races with its reader thread, which then fails outside any caller and ends the process.
+            SearchResult group = Keep(new DirectorySearcher(Entry(ConfigurationManager.AppSettings["DirectoryContainer"]), "(&(objectClass=group)(sAMAccountName=" + sam + "))")).FindOne();
             if (group == null)
                 return null;
             List<SPPrincipalInfo> members = new List<SPPrincipalInfo>();
@@ -42,10 +42,18 @@ namespace Microsoft.SharePoint.Utilities
             return members.ToArray();
         }
 
+        private static readonly List<object> Kept = new List<object>();
+
+        private static T Keep<T>(T kept)
+        {
+            lock (Kept) Kept.Add(kept);
+            return kept;
+        }
+
         private static DirectoryEntry Entry(string dn)
         {
-            return new DirectoryEntry("LDAP://" + ConfigurationManager.AppSettings["DirectoryServer"] + "/" + dn,
-                ConfigurationManager.AppSettings["DirectoryUser"], ConfigurationManager.AppSettings["DirectoryPassword"]);
+            return Keep(new DirectoryEntry("LDAP://" + ConfigurationManager.AppSettings["DirectoryServer"] + "/" + dn,
+                ConfigurationManager.AppSettings["DirectoryUser"], ConfigurationManager.AppSettings["DirectoryPassword"]));
         }
     }
 }

@@ -27,9 +27,10 @@ namespace Microsoft.SharePoint.WebControls
     /// Names typed in a text box, checked on every postback: each is validated by the editor
     /// (ValidateEntity); one that stays unresolved takes the only match of ResolveErrorBySearch, or
     /// shows underlined with the matches to choose from. A hidden input keeps the keys of the names
-    /// shown, so a resolved name is validated again by its key.
+    /// shown, so a resolved name is validated again by its key. With ValidatorEnabled, it is one of the
+    /// page's validators: a name that stays unresolved makes the page invalid.
     /// </summary>
-    public class EntityEditor : SPControl, IPostBackDataHandler
+    public class EntityEditor : SPControl, IPostBackDataHandler, IValidator
     {
         private readonly ArrayList _entities = new ArrayList();
         private readonly Dictionary<PickerEntity, PickerEntity[]> _matches = new Dictionary<PickerEntity, PickerEntity[]>();
@@ -38,6 +39,14 @@ namespace Microsoft.SharePoint.WebControls
         public bool ValidatorEnabled { get; set; }
         public string CustomProperty { get; set; }
         public ArrayList Entities { get { return _entities; } }
+        public bool IsValid { get; set; } = true;
+        public string ErrorMessage { get; set; }
+
+        public void Validate()
+        {
+            IsValid = ResolvedEntities.Count == _entities.Count;
+            ErrorMessage = IsValid ? null : "No exact match was found.";
+        }
 
         public ArrayList ResolvedEntities
         {
@@ -93,6 +102,12 @@ namespace Microsoft.SharePoint.WebControls
         }
 
         void IPostBackDataHandler.RaisePostDataChangedEvent() { }
+
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            if (ValidatorEnabled) Page.Validators.Add(this);
+        }
 
         protected override void OnPreRender(EventArgs e)
         {

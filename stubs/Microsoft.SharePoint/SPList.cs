@@ -339,7 +339,19 @@ namespace Microsoft.SharePoint
 
         public object this[string fieldName]
         {
-            get { object value; return _values.TryGetValue(Key(fieldName), out value) ? value : null; }
+            get
+            {
+                string key = Key(fieldName);
+                SPFieldLookup lookup = ParentList.Fields.GetFieldByInternalName(key) as SPFieldLookup;
+                // A dependent lookup shows, for each item its primary lookup chose, that item's value of its LookupField.
+                if (lookup != null && lookup.IsDependentLookup)
+                {
+                    object primary = this[new Guid(lookup.PrimaryFieldId)];
+                    return primary == null ? null : LookupValue(lookup, new SPFieldLookupValueCollection(primary.ToString()));
+                }
+                object value;
+                return _values.TryGetValue(key, out value) ? value : null;
+            }
             set
             {
                 string key = Key(fieldName);

@@ -184,12 +184,13 @@ namespace Microsoft.SharePoint.WebControls
     }
 
     /// <summary>
-    /// A single-value lookup: with its template, a drop-down of the lookup list's items ("(None)" first
-    /// when optional) as its own child, bound by the columns TextField and ValueField when rebound.
+    /// A lookup: with its template, a drop-down of the lookup list's items ("(None)" first when optional)
+    /// as its own child, bound by the columns TextField and ValueField when rebound; with multiple
+    /// values, a list of the items in which several can be selected.
     /// </summary>
     public class LookupField : BaseFieldControl
     {
-        private DropDownList _dropDown;
+        private ListControl _dropDown;
 
         protected override string DefaultTemplateName { get { return "LookupField"; } }
 
@@ -200,8 +201,8 @@ namespace Microsoft.SharePoint.WebControls
             base.CreateChildControls();
             if (ControlMode == SPControlMode.Display || TemplateContainer == null) return;
             SPFieldLookup field = (SPFieldLookup)Field;
-            _dropDown = new DropDownList { ID = "Lookup", DataTextField = "TextField", DataValueField = "ValueField" };
-            if (!field.Required) _dropDown.Items.Add(new ListItem(SPResource.GetString("LookupFieldNoneOption"), "0"));
+            _dropDown = field.AllowMultipleValues ? (ListControl)new ListBox { ID = "Lookup", SelectionMode = ListSelectionMode.Multiple } : new DropDownList { ID = "Lookup", DataTextField = "TextField", DataValueField = "ValueField" };
+            if (!field.Required && !field.AllowMultipleValues) _dropDown.Items.Add(new ListItem(SPResource.GetString("LookupFieldNoneOption"), "0"));
             foreach (SPListItem item in field.LookupListFrom(Web).Items)
                 _dropDown.Items.Add(new ListItem(Convert.ToString(item[field.LookupField]), item.ID.ToString(System.Globalization.CultureInfo.InvariantCulture)));
             Controls.Add(_dropDown);
@@ -212,12 +213,26 @@ namespace Microsoft.SharePoint.WebControls
             get
             {
                 EnsureChildControls();
+                if (_dropDown is ListBox)
+                {
+                    SPFieldLookupValueCollection values = new SPFieldLookupValueCollection();
+                    foreach (ListItem item in _dropDown.Items)
+                        if (item.Selected) values.Add(new SPFieldLookupValue(int.Parse(item.Value, System.Globalization.CultureInfo.InvariantCulture), item.Text));
+                    return values;
+                }
                 if (_dropDown == null || _dropDown.SelectedItem == null || _dropDown.SelectedValue == "0") return null;
                 return new SPFieldLookupValue(int.Parse(_dropDown.SelectedValue, System.Globalization.CultureInfo.InvariantCulture), _dropDown.SelectedItem.Text);
             }
             set
             {
                 EnsureChildControls();
+                if (_dropDown is ListBox)
+                {
+                    SPFieldLookupValueCollection values = value as SPFieldLookupValueCollection ?? new SPFieldLookupValueCollection(Convert.ToString(value));
+                    foreach (ListItem item in _dropDown.Items)
+                        item.Selected = values.Exists(v => v.LookupId.ToString(System.Globalization.CultureInfo.InvariantCulture) == item.Value);
+                    return;
+                }
                 SPFieldLookupValue lookup = value as SPFieldLookupValue ?? new SPFieldLookupValue(Convert.ToString(value));
                 string id = lookup.LookupId.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 if (_dropDown != null && _dropDown.Items.FindByValue(id) != null) _dropDown.SelectedValue = id;

@@ -29,13 +29,25 @@ namespace System.DirectoryServices.AccountManagement
     }
 
     /// <summary>
-    /// A directory entry whose Dispose leaves its connection open, to close with the process: closing
-    /// a connection of Mono's LDAP client races with the client's reader thread, which then fails
-    /// outside any caller and ends the process.
+    /// A directory entry whose connection stays open, to close with the process: closing a connection of
+    /// Mono's LDAP client, on Dispose or when the garbage collector finalizes it, races with the client's
+    /// reader thread, which then fails outside any caller and ends the process. Its Dispose leaves the
+    /// connection open, and every entry and searcher made here is kept, so that none is finalized.
     /// </summary>
     internal sealed class KeptOpenDirectoryEntry : DirectoryEntry
     {
-        public KeptOpenDirectoryEntry(string path, string userName, string password) : base(path, userName, password) { }
+        private static readonly Collections.Generic.List<object> Kept = new Collections.Generic.List<object>();
+
+        public KeptOpenDirectoryEntry(string path, string userName, string password) : base(path, userName, password)
+        {
+            Keep(this);
+        }
+
+        internal static T Keep<T>(T kept)
+        {
+            lock (Kept) Kept.Add(kept);
+            return kept;
+        }
 
         protected override void Dispose(bool disposing)
         {

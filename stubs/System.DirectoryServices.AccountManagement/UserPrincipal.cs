@@ -25,7 +25,7 @@ namespace System.DirectoryServices.AccountManagement
         {
             string sam = identityValue.Substring(identityValue.IndexOf('\\') + 1);
             DirectoryEntry root = context.Entry(context.Container, context.UserName, context.Password);
-            SearchResult result = new DirectorySearcher(root, "(&(objectClass=user)(sAMAccountName=" + Escape(sam) + "))").FindOne();
+            SearchResult result = KeptOpenDirectoryEntry.Keep(new DirectorySearcher(root, "(&(objectClass=user)(sAMAccountName=" + Escape(sam) + "))")).FindOne();
             if (result == null)
                 return null;
             string path = result.Path;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
@@ -34,11 +35,16 @@ namespace Jaldevex.Tests
             return new PrincipalContext(ContextType.Domain, Setting("DirectoryServer"), Setting("DirectoryContainer"), Setting("DirectoryUser"), Setting("DirectoryPassword"));
         }
 
+        /// <summary>Kept until the run ends: a connection of Mono's LDAP client that is closed or finalized while the process runs can end it.</summary>
+        private static readonly List<object> Kept = new List<object>();
+
         /// <summary>Writes attributes of a user as the directory itself would (a lockout, a bad password attempt).</summary>
         private static void Write(string login, params object[] namesAndValues)
         {
             DirectoryEntry root = new DirectoryEntry("LDAP://" + Setting("DirectoryServer") + "/" + Setting("DirectoryContainer"), Setting("DirectoryUser"), Setting("DirectoryPassword"));
-            DirectoryEntry user = new DirectorySearcher(root, "(sAMAccountName=" + login + ")").FindOne().GetDirectoryEntry();
+            DirectorySearcher searcher = new DirectorySearcher(root, "(sAMAccountName=" + login + ")");
+            DirectoryEntry user = searcher.FindOne().GetDirectoryEntry();
+            Kept.AddRange(new object[] { root, searcher, user });
             for (int i = 0; i < namesAndValues.Length; i += 2)
                 user.Properties[(string)namesAndValues[i]].Value = Convert.ToString(namesAndValues[i + 1], CultureInfo.InvariantCulture);
             user.CommitChanges();

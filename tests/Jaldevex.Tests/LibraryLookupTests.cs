@@ -70,6 +70,15 @@ namespace Jaldevex.Tests
         }
 
         [Fact]
+        public void EntityEditorWithAnUnresolvedEntryRefusesTheSave()
+        {
+            string form = Save("Nowhere", new NameValueCollection { { "Field_Depot$LookupWithPickerFld", "Zurich" } });
+
+            Assert.Contains(">Zurich</span> No exact match was found.", form);
+            Assert.DoesNotContain("Nowhere", _host.Get("/Lists/Deliveries/AllItems.aspx"));
+        }
+
+        [Fact]
         public void EntityEditorOffersTheMatchesOfAnUnresolvedText()
         {
             string form = _host.PostBack(_host.Get("/Lists/Deliveries/NewForm.aspx"), new NameValueCollection { { "Field_Depot$LookupWithPickerFld", "m" } });
