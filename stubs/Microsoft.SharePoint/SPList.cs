@@ -4,6 +4,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Data;
 using System.IO;
 using System.Text;
@@ -347,7 +348,11 @@ namespace Microsoft.SharePoint
                 if (lookup != null && lookup.IsDependentLookup)
                 {
                     object primary = this[new Guid(lookup.PrimaryFieldId)];
-                    return primary == null ? null : LookupValue(lookup, new SPFieldLookupValueCollection(primary.ToString()));
+                    if (primary == null) return null;
+                    // An item deleted from the lookup list since shows nothing.
+                    SPFieldLookupValueCollection chosen = new SPFieldLookupValueCollection(primary.ToString());
+                    chosen.RemoveAll(v => !lookup.LookupListFrom(Web).Items.Cast<SPListItem>().Any(item => item.ID == v.LookupId));
+                    return LookupValue(lookup, chosen);
                 }
                 object value;
                 return _values.TryGetValue(key, out value) ? value : null;
