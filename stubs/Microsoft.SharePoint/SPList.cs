@@ -351,7 +351,8 @@ namespace Microsoft.SharePoint
                     if (primary == null) return null;
                     // An item deleted from the lookup list since shows nothing.
                     SPFieldLookupValueCollection chosen = new SPFieldLookupValueCollection(primary.ToString());
-                    chosen.RemoveAll(v => !lookup.LookupListFrom(Web).Items.Cast<SPListItem>().Any(item => item.ID == v.LookupId));
+                    SPListItemCollection items = lookup.LookupListFrom(Web).Items;
+                    chosen.RemoveAll(v => !items.Cast<SPListItem>().Any(item => item.ID == v.LookupId));
                     return LookupValue(lookup, chosen);
                 }
                 object value;
