@@ -222,6 +222,10 @@ function AddNewItemNavigate(url)
                         render(writer);
                         _linkAddNew.Visible = true;
                     }
+                    else
+                    {
+                        render(writer);
+                    }
                     writer.RenderEndTag();
                     writer.RenderEndTag();
                     writer.RenderBeginTag(HtmlTextWriterTag.Tr);
@@ -301,7 +305,7 @@ function AddNewItemNavigate(url)
                     // On other versions the link navigates in place through AddNewItemNavigate,
                     // which returns false to stop the default anchor navigation.
                     _linkAddNew.HRef = url;
-                    _linkAddNew.Attributes.Add("onclick", string.Format("javascript:return AddNewItemNavigate('{0}', true);", url));
+                    _linkAddNew.Attributes.Add("onclick", string.Format("javascript:return AddNewItemNavigate('{0}', true);", SPHttpUtility.EcmaScriptStringLiteralEncode(url)));
                 }
             }
         }

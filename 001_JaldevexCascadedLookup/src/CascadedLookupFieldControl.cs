@@ -432,8 +432,9 @@ namespace Jaldevex.CascadedLookup
 
             if (m_dropList != null)
             {
-                // First bind applies the stored item value unless the browser already posted a
-                // selection; later binds keep the previous selection when it still exists.
+                // First bind applies the value assigned to Value (else the stored item value)
+                // unless the browser already posted a selection; later binds keep the previous
+                // selection when it still exists.
                 bool firstTime = (null == m_dropList.DataSource || 0 == m_dropList.Items.Count);
                 string oldValue = m_dropList.SelectedValue;
                 // Clearing the selection first prevents DataBind from throwing when the old value
@@ -445,7 +446,7 @@ namespace Jaldevex.CascadedLookup
                 if (firstTime && 
                     (!Page.IsPostBack || null == Page.Request.Form[m_dropList.UniqueID]))
                 {
-                    SetFieldControlValue(ItemFieldValue);
+                    SetFieldControlValue(m_hasValueSet || null == m_value ? ItemFieldValue : m_value);
                 }
                 else
                 {

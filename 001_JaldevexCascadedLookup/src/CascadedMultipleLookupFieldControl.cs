@@ -156,9 +156,17 @@ namespace Jaldevex.CascadedLookup
             set
             {
                 // Clearing the flag makes the next SetFieldControlValue apply even when the same
-                // object is passed.
+                // object is passed. The cached IDs are dropped, so the next read takes them from
+                // the new value (on a postback, from the picker's posted choice), and a picker
+                // already filled is rebuilt with them.
                 m_hasValueSet = false;
                 m_value = value;
+                m_ids = null;
+                _itemIDs = null;
+                if (_dataSourceUpdated)
+                {
+                    UpdatePicker();
+                }
             }
         }
 

@@ -616,7 +616,7 @@ namespace Jaldevex.Common
                         // folder, has the list as its tree parent instead of a folder.
                         if (obj.Folder.ParentFolder == null || obj.Folder.ParentFolder == obj.List.RootFolder || !IsUserFolder(obj.Folder.ParentFolder))
                         {
-                            if (!CheckFlags(ESPObjectType.SPList))
+                            if (!CheckFlags(this.Filter, ESPObjectType.SPList))
                                 return parent;
 
                             using (SPObject spObj = new SPObject(obj.List))
@@ -639,7 +639,7 @@ namespace Jaldevex.Common
                         // Otherwise the parent is its containing folder.
                         if (obj.Folder == null || obj.Folder == obj.List.RootFolder || !IsUserFolder(obj.Folder))
                         {
-                            if (!CheckFlags(ESPObjectType.SPList))
+                            if (!CheckFlags(this.Filter, ESPObjectType.SPList))
                                 return parent;
 
                             using (SPObject spObj = new SPObject(obj.List))

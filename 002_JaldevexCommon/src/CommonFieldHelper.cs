@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Globalization;
@@ -13,7 +14,7 @@ namespace Jaldevex.Common
     /// <summary>
     /// Keeps a field's custom properties, attributes, choices and validation in static per-request
     /// tables until the field has a real Id, then writes them into its SchemaXml. The tables are
-    /// plain dictionaries with no locking, shared by every request in the process.
+    /// concurrent dictionaries, shared by every request in the process.
     /// </summary>
     public class CommonFieldHelper
     {
@@ -27,17 +28,17 @@ namespace Jaldevex.Common
         /// picked up by any helper asking under the same key. An entry lives until AfterUpdate
         /// removes it.
         /// </summary>
-        private static Dictionary<int, Dictionary<string, object>> staticPropertyList = 
-            new Dictionary<int, Dictionary<string, object>>();
+        private static IDictionary<int, Dictionary<string, object>> staticPropertyList = 
+            new ConcurrentDictionary<int, Dictionary<string, object>>();
         
-        private static Dictionary<int, Dictionary<string, object>> staticFieldAttributeList =
-            new Dictionary<int, Dictionary<string, object>>();
+        private static IDictionary<int, Dictionary<string, object>> staticFieldAttributeList =
+            new ConcurrentDictionary<int, Dictionary<string, object>>();
 
-        private static Dictionary<int, StringCollection> staticFieldChoices =
-            new Dictionary<int, StringCollection>();
+        private static IDictionary<int, StringCollection> staticFieldChoices =
+            new ConcurrentDictionary<int, StringCollection>();
 
-        private static Dictionary<int, KeyValuePair<string, string>> staticFieldValidations =
-            new Dictionary<int, KeyValuePair<string, string>>();
+        private static IDictionary<int, KeyValuePair<string, string>> staticFieldValidations =
+            new ConcurrentDictionary<int, KeyValuePair<string, string>>();
         
 
         /// <summary>
@@ -275,10 +276,10 @@ namespace Jaldevex.Common
             {
                 return GetFieldAttributeValue(Field, attrName);
             }
-            if (staticFieldAttributeList.ContainsKey(ContextId))
+            // An attribute that was never set gives an empty string, even when other attributes
+            // are pending.
+            if (staticFieldAttributeList.ContainsKey(ContextId) && staticFieldAttributeList[ContextId].ContainsKey(attrName))
             {
-                // The dictionary indexer throws KeyNotFoundException when this attribute was never
-                // set, even though other attributes are pending.
                 object obj2 = staticFieldAttributeList[ContextId][attrName];
                 if (obj2 != null)
                 {
@@ -576,9 +577,8 @@ namespace Jaldevex.Common
             else
             {
                 xmlChoices = xmlField.OwnerDocument.CreateElement("CHOICES");
-                // ImportNode makes a copy, so xmlChoices stays a detached element and the CHOICE
-                // nodes added below never reach the appended copy.
-                xmlField.AppendChild(xmlField.OwnerDocument.ImportNode(xmlChoices, true));
+                // ImportNode makes a copy; the appended copy is the element the CHOICE nodes go to.
+                xmlChoices = xmlField.AppendChild(xmlField.OwnerDocument.ImportNode(xmlChoices, true));
             }
             foreach (string choice in choices)
             {

@@ -540,7 +540,7 @@ namespace Jaldevex.Common
 			}
 			set
 			{
-				if (m_comparer == null)
+				if (value == null)
 				{
 					throw new ArgumentNullException();
 				}

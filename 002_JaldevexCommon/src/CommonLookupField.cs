@@ -176,9 +176,9 @@ namespace Jaldevex.Common
 		{
 			return new FilterParam
 			{
-				ViewId = ListViewFilter,
+				ViewId = UseFilterByListView ? ListViewFilter : null,
 				DocumentViewMode = DocumentViewMode,
-				FolderId = SubFolderFilter,
+				FolderId = UseFilterBySubFolder ? SubFolderFilter : DEFAULT_FILTER_SUBFOLDER,
 			};
 		}
 
@@ -765,8 +765,8 @@ namespace Jaldevex.Common
 						clone.Rows.Add(row);
 					}
 					// The prepared table is passed in as the parameter and filled by
-					// GetDataSource. If the lookup web or list cannot be opened this returns null.
-					clone = OpenLookupWebWithParams<DataTable>(this, GetDataSource, clone);
+					// GetDataSource. If the lookup web or list cannot be opened it stays as prepared.
+					clone = OpenLookupWebWithParams<DataTable>(this, GetDataSource, clone) ?? clone;
 					_dataSource = new DataView(clone);
 				}
 				return _dataSource;

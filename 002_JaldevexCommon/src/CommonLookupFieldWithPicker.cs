@@ -140,9 +140,9 @@ namespace Jaldevex.Common
                 if (this.IsValid == true)
                 {
                     // The base check runs first and may set IsValid to false; the required-field
-                    // checks below still run and can only add a failure.
+                    // checks below then are skipped, so its message stays.
                     base.Validate();
-                    if (this.Field.Required == true)
+                    if (this.IsValid && this.Field.Required == true)
                     {
                         // If we allow multiple values, verify the collection contains at least one element.
                         if (this.AllowMultipleValues)

@@ -100,9 +100,10 @@ namespace Jaldevex.Common
                     return multiChoiceValue[1];
                 case SPFieldType.User:
                     // The user value is resolved against the item's own web, and the user's
-                    // display name is returned.
+                    // display name is returned; a group or a user that no longer resolves gives
+                    // the name stored in the value.
                     SPFieldUserValue fieldValue = new SPFieldUserValue(item.Web, val);
-                    return fieldValue.User.Name;
+                    return fieldValue.User == null ? fieldValue.LookupValue : fieldValue.User.Name;
                 default:
                     return val;
             }

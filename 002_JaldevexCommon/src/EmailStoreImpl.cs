@@ -212,7 +212,9 @@ namespace Jaldevex.Common
             {
                 using (SPSite site = new SPSite(web.Site.ID))
                 {
-                    using (SPWeb _web = OpenWeb(emailStore, web))
+                    // The store web is opened from the elevated site, not from the caller's.
+                    using (SPWeb elevatedWeb = site.OpenWeb(web.ID))
+                    using (SPWeb _web = OpenWeb(emailStore, elevatedWeb))
                     { 
                         // Needed to write items from a GET request or outside form-digest
                         // validation.

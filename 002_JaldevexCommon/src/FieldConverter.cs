@@ -2,6 +2,7 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.Utilities;
 
 namespace Jaldevex.Common
 {
@@ -123,8 +124,8 @@ namespace Jaldevex.Common
                 _btnConvert.CssClass = "ms-ButtonHeightWidth2";
                 _btnConvert.Click += new System.EventHandler(BtnConvert_Click);
                 // The confirm returns false on cancel, which stops the postback. The message is
-                // inserted unescaped, so a quote in it ends the script string.
-                _btnConvert.Attributes["onclick"] = string.Format("return confirm('{0}')", _params.Convert_ConfirmMessage);
+                // encoded as a script string, so a quote in it stays text.
+                _btnConvert.Attributes["onclick"] = string.Format("return confirm('{0}')", SPHttpUtility.EcmaScriptStringLiteralEncode(_params.Convert_ConfirmMessage));
                 cellBtn.Controls.Add(_btnConvert);
 
                 Controls.Add(_table);
@@ -149,8 +150,16 @@ namespace Jaldevex.Common
                 if (null == _params.Field)
                 {
                     // Server-side initial state; the onchange script below keeps it in step in the
-                    // browser, and both treat index 0 as "no choice".
-                    _btnConvert.Attributes["disabled"] = (0 < _columns.SelectedIndex) ? "" : "disabled";
+                    // browser, and both treat index 0 as "no choice". An enabled button has no
+                    // disabled attribute at all, since even an empty one disables it.
+                    if (0 < _columns.SelectedIndex)
+                    {
+                        _btnConvert.Attributes.Remove("disabled");
+                    }
+                    else
+                    {
+                        _btnConvert.Attributes["disabled"] = "disabled";
+                    }
 
                     _columns.Attributes["onchange"] = string.Format(
                         "document.getElementById('{0}').disabled = ( 0 < this.selectedIndex ) ? '' : 'disabled';",

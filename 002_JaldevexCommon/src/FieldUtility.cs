@@ -197,8 +197,8 @@ namespace Jaldevex.Common
 
         /// <summary>
         /// Order of preference: the owner's list, then the page's current list, then the content
-        /// type named in the request, then the web's available columns. Returns null when there is
-        /// no list and no request.
+        /// type named in the request, then the web's available columns if site columns are allowed.
+        /// Returns null when there is no list and no request.
         /// </summary>
         public static SPFieldCollection GetFieldCollection(SPField field, HttpRequest request, bool bAllowSiteColumns)
         {
@@ -220,7 +220,7 @@ namespace Jaldevex.Common
                         {
                             collection = contentType.Fields;
                         }
-                        else
+                        else if (bAllowSiteColumns)
                         {
                             collection = GetWebSiteColumns(null);
                         }
@@ -402,12 +402,9 @@ namespace Jaldevex.Common
 
         public static ArrayList  SortFields(SPFieldCollection fields, HttpContext context)
         {            
-            // The context web is disposed here, so the sorted result must not rely on it
-            // afterwards.
-            using (SPWeb web = SPControl.GetContextWeb(context))
-            {
-                return UnsecuredLayoutsPageBase.SortFields(fields, web.Locale);
-            }
+            // The context web belongs to the request and is not disposed here.
+            SPWeb web = SPControl.GetContextWeb(context);
+            return UnsecuredLayoutsPageBase.SortFields(fields, web.Locale);
         }
 
         public delegate void FieldHandler(SPField field);

@@ -84,7 +84,7 @@ namespace Jaldevex.Common {
             // The query parameters are read only on the first load; later postbacks depend on
             // ViewState and the tree control's own state.
             if (!IsPostBack) {
-                _dialogType = 0;//Devault dialogType             
+                DialogType = 0;//Devault dialogType             
                 string paramValue = Request.Params[SERVER_CONTROL_NAME__PARAM_NAME];
                 //If it's first load - get prarameters from url
                 if (!String.IsNullOrEmpty(paramValue)) {
@@ -154,7 +154,7 @@ namespace Jaldevex.Common {
                     if (!String.IsNullOrEmpty(paramValue)) {
                         try {
                             // A value that cannot be parsed leaves the dialog type at 0.
-                            _dialogType = Convert.ToInt32(paramValue);
+                            DialogType = Convert.ToInt32(paramValue);
                         } catch { }
 
                     }
@@ -169,7 +169,19 @@ namespace Jaldevex.Common {
         #endregion
 
         #region Properties
-        protected int DialogType { get { return _dialogType; } }
+        /// <summary>
+        /// Kept in ViewState, since the query parameters are read only on the first load.
+        /// </summary>
+        protected int DialogType {
+            get {
+                Object val = ViewState["DialogType"];
+                if (val != null)
+                    return (int)val;
+
+                return 0;
+            }
+            set { ViewState["DialogType"] = value; }
+        }
 
         private String DocPickerServerCrlName {
             get {
@@ -219,7 +231,6 @@ function doCallBack() {{
         #region Private fields
 
         private SPObjectCollection _coosedDocs;
-        private Int32 _dialogType;
         private bool _multiSelectCompleted;
         #endregion
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security;
 using Microsoft.SharePoint;
 
 namespace Jaldevex.Common
@@ -250,7 +251,7 @@ namespace Jaldevex.Common
                     operatorTag,
                     field.InternalName,
                     field.Type.ToString(),
-                    fieldValue);
+                    SecurityElement.Escape(fieldValue));
             }
     
     
@@ -268,7 +269,7 @@ namespace Jaldevex.Common
                     arithmeticOperator,
                     field.InternalName,
                     field.Type.ToString(),
-                    fieldValue);
+                    SecurityElement.Escape(fieldValue));
             }
             return res;
         }
@@ -393,7 +394,7 @@ namespace Jaldevex.Common
                         arithmeticOperator,
                         field.InternalName,
                         fieldType,
-                        fieldValue.ToString());
+                        SecurityElement.Escape(fieldValue.ToString()));
                 }
             }
             return res;

@@ -23,12 +23,11 @@ namespace Jaldevex.Common
 
         /// <summary>
         /// Replaces %1, %2 and so on with values in order; for example "%1 of %2" with (3, 5)
-        /// becomes "3 of 5". A resource that is missing gives null, and Replace is then called on
-        /// null.
+        /// becomes "3 of 5". A resource that is missing gives null, whatever the values.
         /// </summary>
         internal static string SubstituteArgumentValues(string format, params object[] values)
         {
-            for (int i = 0; i < values.Length; i++)
+            for (int i = 0; format != null && i < values.Length; i++)
             {
                 string find = "%" + (i + 1).ToString(CultureInfo.InvariantCulture);
 

@@ -219,12 +219,13 @@ namespace Jaldevex.Common
                         {
                             try
                             {
-                                // An SPException leaves _file null; the following Name read is
-                                // what separates missing, unreadable and found.
+                                // An SPException is reported as not found; otherwise the following
+                                // Name read is what separates missing, unreadable and found.
                                 _file = Web.GetFile(FileID);
                             }
                             catch (Microsoft.SharePoint.SPException e)
                             {
+                                throw new System.IO.FileNotFoundException(e.Message, e);
                             }
 
                             try
@@ -297,7 +298,7 @@ namespace Jaldevex.Common
                                 }
                                 catch (Microsoft.SharePoint.SPException e)
                                 {
-
+                                    throw new System.IO.FileNotFoundException(e.Message, e);
                                 }
 
                                 try
@@ -728,7 +729,7 @@ namespace Jaldevex.Common
             Guid guid = Guid.Empty;
             string guidStr = DeserializeParameter(paramName);
 
-            if (string.IsNullOrEmpty(paramName))
+            if (string.IsNullOrEmpty(guidStr))
             {
                 return guid;
             }

@@ -235,10 +235,10 @@ namespace Jaldevex.Common
             private static string[] GetSearchWords(string searchValue)
             {
                 string[] words = null;
-                // Runs of spaces are collapsed, but comma and space together still split into an
-                // empty word.
+                // Runs of spaces are collapsed, and the empty words between adjacent separators,
+                // such as a comma and a space, are dropped.
                 searchValue = Regex.Replace(searchValue, "( )+", " ");
-                string[] searchWords = searchValue.Split(SeparateWordsSymbols);
+                string[] searchWords = searchValue.Split(SeparateWordsSymbols, StringSplitOptions.RemoveEmptyEntries);
                 // More than three words keeps only the three longest.
                 if (searchWords.Length > MaximumSearchWords)
                 {

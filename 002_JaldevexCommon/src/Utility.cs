@@ -531,16 +531,13 @@ namespace Jaldevex.Common
                               if (findList != null)
                               {
                                   // The list is opened again from the caller's own site so the
-                                  // returned SPList runs under the caller's rights; the web is
-                                  // disposed when this block ends, yet the list taken from it is
-                                  // still returned.
-                                  using (SPWeb web = site.OpenWeb(_web.ID))
-                                  {
-                                      list = GetListById(web.Lists, listId);
-                                      // Returning false stops the descent into subwebs of this web
-                                      // only; sibling webs are still visited.
-                                      return false;
-                                  }
+                                  // returned SPList runs under the caller's rights; its web is
+                                  // left open for the list and released with the caller's site.
+                                  SPWeb web = site.OpenWeb(_web.ID);
+                                  list = GetListById(web.Lists, listId);
+                                  // Returning false stops the descent into subwebs of this web
+                                  // only; sibling webs are still visited.
+                                  return false;
                               }
                           }
                           return true;
@@ -2393,9 +2390,12 @@ namespace Jaldevex.Common
                                 return UserIncludedType.InGroup;
                             }
 
-                            // Assumes a "domain\name" login; without a backslash the [1] index
-                            // throws, and because this line sits outside any try block that
-                            // exception leaves the whole method.
+                            // The directory look-ups below need a "domain\name" login; any
+                            // other login is in no directory group.
+                            if (loginUserName.IndexOf('\\') == -1)
+                            {
+                                return UserIncludedType.None;
+                            }
                             string domain = loginUserName.Split('\\')[0];
                             string name = loginUserName.Split('\\')[1];
 

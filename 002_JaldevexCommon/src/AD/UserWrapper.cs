@@ -61,8 +61,7 @@ namespace Jaldevex.Common.AD
         public String GetProperty(String fieldName)
         {
             String value = "";
-            // This dereferences m_entry without checking IsInitialized, unlike the other members.
-            if (m_entry.Properties.Contains(fieldName))
+            if (this.IsInitialized && m_entry.Properties.Contains(fieldName))
             {
                 Object valueObject = m_entry.Properties[fieldName].Value;
                 if (null != valueObject)
@@ -179,14 +178,11 @@ namespace Jaldevex.Common.AD
             }
         }
 
-		/// <summary>
-		/// Unlike most members, this getter does not check IsInitialized first.
-		/// </summary>
 		public bool Lockout
 		{
 			get
             {
-                return m_principal.IsAccountLockedOut();
+                return this.IsInitialized && m_principal.IsAccountLockedOut();
 			}
 		}
 

@@ -43,9 +43,9 @@ namespace Jaldevex.Common.Common
                 else
                 {
                     // An empty source becomes "" over secure connections or in Safari, and
-                    // "javascript:''" otherwise. A null UserAgent here throws.
+                    // "javascript:''" otherwise; a request without a User-Agent is not Safari.
                     string sURL = (this.Page != null && this.Page.Request != null 
-                        && (this.Page.Request.IsSecureConnection || this.Page.Request.UserAgent.IndexOf("Safari") > -1))
+                        && (this.Page.Request.IsSecureConnection || (this.Page.Request.UserAgent ?? "").IndexOf("Safari") > -1))
                         ? "" : "javascript:''";
                     this.Attributes["src"] = sURL;
                 }
@@ -60,7 +60,7 @@ namespace Jaldevex.Common.Common
                     source.Substring(pngExtInd).ToLowerInvariant() == "png")
                 {
                     string resolvedUrl = base.ResolveClientUrl(source);
-                    base.Style[HtmlTextWriterStyle.Filter] = string.Format("progid:DXImageTransform.Microsoft.AlphaImageLoader(src='{0}'),sizingMethod=scale);", resolvedUrl);
+                    base.Style[HtmlTextWriterStyle.Filter] = string.Format("progid:DXImageTransform.Microsoft.AlphaImageLoader(src='{0}',sizingMethod=scale);", resolvedUrl);
                     // The blank image is written straight to the writer, and the src attribute is
                     // cleared so that base.RenderAttributes does not write src a second time.
                     writer.WriteAttribute("src", "/_layouts/images/blank.gif");

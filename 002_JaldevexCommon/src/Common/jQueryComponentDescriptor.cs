@@ -137,9 +137,9 @@ namespace Jaldevex.Common.Common
                         }
                         scriptBuilder.Append(pair.Key);
                         scriptBuilder.Append(":");
-                        // Event handlers are emitted as quoted strings, not as function
-                        // expressions.
-                        scriptBuilder.Append(JavaScriptSerializer.JavaScriptString.QuoteString(pair.Value));
+                        // Event handlers are emitted as given, so a function expression reaches the
+                        // plugin as a function.
+                        scriptBuilder.Append(pair.Value);
                     }
                 }
 
