@@ -1,8 +1,11 @@
+using System;
 using System.IO;
 using System.Web;
+using System.Web.UI;
 using Jaldevex.CascadedLookup;
 using Jaldevex.Common;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.WebControls;
 using Xunit;
 
 namespace Jaldevex.Tests
@@ -108,6 +111,54 @@ namespace Jaldevex.Tests
             SPFieldLookupValueCollection value = (SPFieldLookupValueCollection)cities.GetDefaultFieldValueTyped();
 
             Assert.Equal("1;#Lille", value.ToString());
+        }
+
+        [Fact]
+        public void ViewFilterAppliesOnlyWhenSwitchedOn()
+        {
+            foreach (string title in new[] { "Lyon", "Berlin" })
+            {
+                SPListItem city = _site.Cities.Items.Add();
+                city["Title"] = title;
+                city.Update();
+            }
+            SPView lyonOnly = _site.Cities.Views.Add("Lyon only", null, "<Where><Eq><FieldRef Name='Title'/><Value Type='Text'>Lyon</Value></Eq></Where>", 100, false, false);
+            CascadedLookupField field = AddColumn("City", _site.Cities, "", "");
+            field.ListViewFilter = lyonOnly.ID.ToString("B");
+
+            Assert.Equal(new[] { "(None)", "Berlin", "Lyon" }, Texts(field));
+
+            field.UseFilterByListView = true;
+            field.UpdateDataSource();
+            Assert.Equal(new[] { "(None)", "Lyon" }, Texts(field));
+        }
+
+        private static string[] Texts(CommonLookupField field)
+        {
+            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<System.Data.DataRowView>(field.DataSource), row => (string)row["TextField"]));
+        }
+
+        [Fact]
+        public void LookupListThatIsGoneLeavesTheNoneChoice()
+        {
+            CascadedLookupField field = AddColumn("City", _site.Cities, "", "");
+            field.LookupList = Guid.NewGuid().ToString("B");
+
+            Assert.Equal(new[] { "(None)" }, Texts(field));
+        }
+
+        [Fact]
+        public void AddNewWrapperRendersTheLookupForAnyAddType()
+        {
+            CascadedLookupField field = AddColumn("City", _site.Cities, "", "");
+            field.LookupAddItemType = (CascadedLookupAddNewItemType)2;
+            field.Update();
+            CascadedLookupFieldControl control = new CascadedLookupFieldControl { ItemContext = new SPContext(_site.Web) { List = _orders }, FieldName = "City", ControlMode = SPControlMode.New };
+            StringWriter html = new StringWriter();
+
+            control.AddNewButtonImpl.Render(new HtmlTextWriter(html), writer => writer.Write("<select/>"));
+
+            Assert.Contains("<select/>", html.ToString());
         }
     }
 }

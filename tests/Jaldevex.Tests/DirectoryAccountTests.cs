@@ -129,6 +129,13 @@ namespace Jaldevex.Tests
         {
             Assert.Contains("<p>not found</p>", Post("Login=nobody&Find=Look up"));
             Assert.Contains("<p>not found</p>", Post("Login=nobody&Unlock=Unlock"));
+            using (PrincipalContext context = Context())
+            using (UserWrapper nobody = new UserWrapper(context, "nobody"))
+            {
+                Assert.Equal("", nobody.GetProperty("mail"));
+                Assert.False(nobody.Lockout);
+                Assert.False(nobody.LockoutOnBadPasswordAttempt);
+            }
         }
 
         [Fact]
@@ -136,6 +143,8 @@ namespace Jaldevex.Tests
         {
             Assert.Matches("id=\"CheckGroup\" />\\s*InGroup</p>", Post("Login=JALDEVEX\\alice&Group=Sales&CheckGroup=Check"));
             Assert.Matches("id=\"CheckGroup\" />\\s*None</p>", Post("Login=JALDEVEX\\bob&Group=Sales&CheckGroup=Check"));
+            // A login without a domain, as forms-based sign-in gives, is in no directory group.
+            Assert.Matches("id=\"CheckGroup\" />\\s*None</p>", Post("Login=bob&Group=Sales&CheckGroup=Check"));
         }
     }
 }
