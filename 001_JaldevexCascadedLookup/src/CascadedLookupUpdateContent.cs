@@ -17,19 +17,19 @@ namespace Jaldevex.CascadedLookup
     /// </summary>
     internal class CascadedLookupUpdateContent : HtmlGenericControl, IPostBackEventHandler, ICascadedLookup, ICascadedLookupItemsAdding
     {
-        BaseFieldControl _fiedlControl;
+        BaseFieldControl _fieldControl;
         UpdatePanel _updatePanel;
 
         public CascadedLookupUpdateContent(BaseFieldControl fieldControl, UpdatePanel updatePanel)
             : base("div")
         {
-            _fiedlControl = fieldControl;
+            _fieldControl = fieldControl;
             _updatePanel = updatePanel;
         }
 
         void ICascadedLookup.EnsureUpdateDataSource(bool force)
         {
-            ICascadedLookup cf = _fiedlControl as ICascadedLookup;
+            ICascadedLookup cf = _fieldControl as ICascadedLookup;
             if (null != cf)
             {
                 cf.EnsureUpdateDataSource(force);
@@ -38,7 +38,7 @@ namespace Jaldevex.CascadedLookup
 
         void ICascadedLookupItemsAdding.OnItemAdded(SPListItem item)
         {
-            ((ICascadedLookupItemsAdding)(object)_fiedlControl).OnItemAdded(item);
+            ((ICascadedLookupItemsAdding)_fieldControl).OnItemAdded(item);
         }
 
         protected override void OnLoad(EventArgs e)
@@ -59,8 +59,8 @@ namespace Jaldevex.CascadedLookup
                 // Children are fields whose parent column is this field; with includeSibling,
                 // fields sharing this field's parent column are refreshed too. The field itself is
                 // skipped by internal name.
-                ArrayList fieldControlCollection = _fiedlControl.ItemContext.FormContext.FieldControlCollection;
-                string parentFieldName = FieldUtility.GetFieldInternalName(_fiedlControl);
+                ArrayList fieldControlCollection = _fieldControl.ItemContext.FormContext.FieldControlCollection;
+                string parentFieldName = FieldUtility.GetFieldInternalName(_fieldControl);
                 for (int i = 0; i < fieldControlCollection.Count; ++i)
                 {
                     BaseFieldControl fc = fieldControlCollection[i] as BaseFieldControl;
@@ -71,7 +71,7 @@ namespace Jaldevex.CascadedLookup
                         {
                             if (
                                 parentFieldName.Equals(cf.ParentLookupFieldName,StringComparison.InvariantCultureIgnoreCase) ||
-                                (includeSibling && ((ICascadedLookup)_fiedlControl).ParentLookupFieldName.Equals(cf.ParentLookupFieldName, StringComparison.InvariantCultureIgnoreCase)))
+                                (includeSibling && ((ICascadedLookup)_fieldControl).ParentLookupFieldName.Equals(cf.ParentLookupFieldName, StringComparison.InvariantCultureIgnoreCase)))
                             {
                                 ((ICascadedLookup)fc).RefreshChildCascadedLookups(false);
                             }
@@ -87,7 +87,7 @@ namespace Jaldevex.CascadedLookup
         /// </summary>
         public void RefreshParentCascadedLookup(bool handler)
         {
-            var parent = CascadedLookupHelper.GetParentCascadedControl(_fiedlControl);
+            var parent = CascadedLookupHelper.GetParentCascadedControl(_fieldControl);
             if (null != parent && parent is ICascadedLookup)
             {
                 ((ICascadedLookup)parent).RefreshParentCascadedLookup(false);
@@ -133,7 +133,7 @@ namespace Jaldevex.CascadedLookup
         {
             get
             {
-                var cascField = (CascadedLookupField)_fiedlControl.Field;
+                var cascField = (CascadedLookupField)_fieldControl.Field;
                 return cascField.CascadedLookupParentColumnName;
             }
         }
