@@ -22,7 +22,7 @@ namespace Jaldevex.CascadedLookup
         /// </param>
         public override void FeatureActivated(SPFeatureReceiverProperties properties)
         {
-            Utility.WebConfig.EnsureAddScriptHandlers(GetCurentWebApplication(properties), typeof(ScriptResourceHandler));
+            Utility.WebConfig.EnsureAddScriptHandlers(GetCurrentWebApplication(properties), typeof(ScriptResourceHandler));
         }
 
         /// <summary>
@@ -62,7 +62,7 @@ namespace Jaldevex.CascadedLookup
         /// </summary>
         /// <param name="properties">The properties.</param>
         /// <returns></returns>
-        private SPWebApplication GetCurentWebApplication(SPFeatureReceiverProperties properties)
+        private SPWebApplication GetCurrentWebApplication(SPFeatureReceiverProperties properties)
         {
             //Extract the web application from the feature being activated
             SPSite site = properties.Feature.Parent as SPSite;

@@ -398,8 +398,8 @@ namespace Jaldevex.CascadedLookup
                     // only compare text for chk existing values
                     if (listSelIDs != null && listSelIDs.Contains(id))
                     {
-                        CommonPickerItem itemMachingText = (CommonPickerItem)dict[name];
-                        itemMachingText.Enabled = false;
+                        CommonPickerItem itemMatchingText = (CommonPickerItem)dict[name];
+                        itemMatchingText.Enabled = false;
                         dict[name] = item;
                         item.Enabled = true;
                     }

@@ -1441,7 +1441,7 @@ namespace Jaldevex.CascadedLookup.CONTROLTEMPLATES.Jaldevex.CascadedLookup
             });
         }
 
-        delegate bool CheckColumnHadler(SPField field);
+        delegate bool CheckColumnHandler(SPField field);
 
         /// <summary>
         /// The parent column candidates come from the list being edited, or else from the current
@@ -1511,7 +1511,7 @@ namespace Jaldevex.CascadedLookup.CONTROLTEMPLATES.Jaldevex.CascadedLookup
         /// optional blank "none" entry first. The entry value is the field's internal name, which
         /// is what gets stored.
         /// </summary>
-        private void SetTargetColumn(DropDownList ctrlList, SPFieldCollection fields, string selColumnID, bool addBlank, CheckColumnHadler handler)
+        private void SetTargetColumn(DropDownList ctrlList, SPFieldCollection fields, string selColumnID, bool addBlank, CheckColumnHandler handler)
         {
             ctrlList.Items.Clear();
 
