@@ -95,7 +95,7 @@ namespace Jaldevex.CascadedLookup
         {
             get
             {
-                int value = (int)Helper.GetPropertyValue(PROPERTY_ItemsAddingType, 0);
+                int value = (int)Helper.GetPropertyValue(PROPERTY_ItemsAddingType, (int)PROPERTY_ItemsAddingType_DEFAULT);
                 return (CascadedLookupAddNewItemType)value;
             }
             set { Helper.SetPropertyValue(PROPERTY_ItemsAddingType, (int)value, false); }
@@ -356,7 +356,7 @@ namespace Jaldevex.CascadedLookup
 
             TryCatch.Run(delegate
             {
-                Helper.RegisterFieldProperty(PROPERTY_ItemsAddingType, false, 0);
+                Helper.RegisterFieldProperty(PROPERTY_ItemsAddingType, false, (int)PROPERTY_ItemsAddingType_DEFAULT);
                 Helper.RegisterFieldProperty(PROPERTY_AddNewLinkText, false, PROPERTY_AddNewLinkText_DEFAULT);
                 Helper.RegisterFieldProperty(PROPERTY_ParentLookupColumn, false);
                 Helper.RegisterFieldProperty(PROPERTY_FilteredLookupColumn, false);
