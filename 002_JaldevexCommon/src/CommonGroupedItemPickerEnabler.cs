@@ -46,21 +46,21 @@ namespace Jaldevex.Common
 				{
 					return 0;
 				}
-				int num = c1.Group.CompareTo(c2.Group);
-				if (num == 0)
+				int comparison = c1.Group.CompareTo(c2.Group);
+				if (comparison == 0)
 				{
-					num = c1.Name.CompareTo(c2.Name);
-					if (num != 0)
+					comparison = c1.Name.CompareTo(c2.Name);
+					if (comparison != 0)
 					{
-						return num;
+						return comparison;
 					}
-					num = c1.Id.CompareTo(c2.Id);
-					if (num == 0)
+					comparison = c1.Id.CompareTo(c2.Id);
+					if (comparison == 0)
 					{
 						return 0;
 					}
 				}
-				return num;
+				return comparison;
 			}
 		}
 
@@ -275,8 +275,8 @@ namespace Jaldevex.Common
 			Control control;
 			while (enumerator.MoveNext())
 			{
-				Control namingContainer = (Control)enumerator.Current;
-				control = FindControlByWalkingInner(namingContainer, id);
+				Control childControl = (Control)enumerator.Current;
+				control = FindControlByWalkingInner(childControl, id);
 				if (control != null)
 				{
 					return control;
@@ -307,14 +307,14 @@ namespace Jaldevex.Common
 					{
 						while (enumerator.MoveNext())
 						{
-							CommonPickerItem CommonPickerItem = enumerator.Current;
+							CommonPickerItem choice = enumerator.Current;
 							// Disabled items are left out of the encoded data.
-							if (CommonPickerItem.Enabled)
+							if (choice.Enabled)
 							{
-								tokenWriter.Write(CommonPickerItem.Id);
-								tokenWriter.Write(CommonPickerItem.Name);
-								tokenWriter.Write(CommonPickerItem.DescriptionHtml);
-								tokenWriter.Write(CommonPickerItem.Group);
+								tokenWriter.Write(choice.Id);
+								tokenWriter.Write(choice.Name);
+								tokenWriter.Write(choice.DescriptionHtml);
+								tokenWriter.Write(choice.Group);
 							}
 						}
 						this.m_data = tokenWriter.ToString();
@@ -340,11 +340,11 @@ namespace Jaldevex.Common
 					{
 						while (enumerator.MoveNext())
 						{
-							CommonPickerItem CommonPickerItem = enumerator.Current;
-							if (CommonPickerItem.Enabled)
+							CommonPickerItem selectedItem = enumerator.Current;
+							if (selectedItem.Enabled)
 							{
-								tokenWriter.Write(CommonPickerItem.Id);
-								tokenWriter.Write(CommonPickerItem.Name);
+								tokenWriter.Write(selectedItem.Id);
+								tokenWriter.Write(selectedItem.Name);
 							}
 						}
 						this.m_initial = tokenWriter.ToString();
@@ -655,26 +655,26 @@ namespace Jaldevex.Common
 		{
 			TryCatch.Run(delegate
 			{
-				string str = values[this.UniqueID];
-				if (str == null)
+				string postedValue = values[this.UniqueID];
+				if (postedValue == null)
 				{
-					str = "";
+					postedValue = "";
 				}
 				// All three values come back from the browser, so the cached strings now reflect
 				// the client state rather than the server lists.
-				this.m_current = str;
-				str = values[this.UniqueID + "$data"];
-				if (str == null)
+				this.m_current = postedValue;
+				postedValue = values[this.UniqueID + "$data"];
+				if (postedValue == null)
 				{
-					str = "";
+					postedValue = "";
 				}
-				this.m_data = str;
-				str = values[this.UniqueID + "$initial"];
-				if (str == null)
+				this.m_data = postedValue;
+				postedValue = values[this.UniqueID + "$initial"];
+				if (postedValue == null)
 				{
-					str = "";
+					postedValue = "";
 				}
-				this.m_initial = str;
+				this.m_initial = postedValue;
 			});
 			// Returning false means RaisePostDataChangedEvent never fires.
 			return false;
