@@ -114,10 +114,10 @@ namespace Jaldevex.Common
         /// </summary>
         private bool InitializePickerDialog(SPWeb web, SPList list, SPField field, object param)
         {
-            var result = (TableResultControl)ResultControl;
-            var query = (CommonLookupQueryControl)QueryControl;
-            var columnDisplayNames = result.ColumnDisplayNames;
-            var columnNames = result.ColumnNames;
+            var resultControl = (TableResultControl)ResultControl;
+            var queryControl = (CommonLookupQueryControl)QueryControl;
+            var columnDisplayNames = resultControl.ColumnDisplayNames;
+            var columnNames = resultControl.ColumnNames;
 
             columnDisplayNames.Clear();
             columnNames.Clear();
@@ -134,7 +134,7 @@ namespace Jaldevex.Common
                 }
             }
 
-            BuildSearchColumns(query.SearchColumnNames, list);
+            BuildSearchColumns(queryControl.SearchColumnNames, list);
 
             return true;
         }
