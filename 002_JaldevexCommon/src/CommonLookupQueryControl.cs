@@ -124,11 +124,11 @@ namespace Jaldevex.Common
                 for (int index = 0; index < PickerData.ShowFields.Count; index++)
                 {
                     string fieldName = PickerData.ShowFields[index];
-                    SPField field2 = Utility.GetFieldByInternalName(list.Fields, fieldName);
+                    SPField showField = Utility.GetFieldByInternalName(list.Fields, fieldName);
 
-                    if (null != field2)
+                    if (null != showField)
                     {
-                        dr[field2.InternalName] = Utility.GetItemValueAsText(listItem, field2);
+                        dr[showField.InternalName] = Utility.GetItemValueAsText(listItem, showField);
                     }
                 }
 
