@@ -57,8 +57,8 @@ namespace Jaldevex.Common
             PickerEntity res = null;
             var val = (string)param;
             SPQuery query = PickerData.GetFilterQuery();
-            var tmpQu = QueryBuilder.BuildQueryOperand(field, val, QueryBuilder.ArithmeticOperator.Eq);
-            QueryBuilder.AppendQueryOperandToQuery(query, tmpQu, QueryBuilder.ArithmeticOperator.And);
+            var operand = QueryBuilder.BuildQueryOperand(field, val, QueryBuilder.ArithmeticOperator.Eq);
+            QueryBuilder.AppendQueryOperandToQuery(query, operand, QueryBuilder.ArithmeticOperator.And);
                            
             
             SPListItem item = null;           
@@ -124,13 +124,13 @@ namespace Jaldevex.Common
 
             SPListItemCollection items = list.GetItems(query);
 
-            var lookupTilteField = Utility.GetFieldByInternalName(list.Fields, this.PickerData.FieldName);
-            if (lookupTilteField != null)
+            var lookupTitleField = Utility.GetFieldByInternalName(list.Fields, this.PickerData.FieldName);
+            if (lookupTitleField != null)
             {
                 foreach (SPListItem item in items)
                 {
 
-                    string text = Utility.GetItemValueAsText(item, lookupTilteField);
+                    string text = Utility.GetItemValueAsText(item, lookupTitleField);
                     if (!string.IsNullOrEmpty(text))
                     {
                         // Matching is a prefix match that ignores case under the current culture.
