@@ -475,11 +475,9 @@ namespace Jaldevex.Common
             string operandTag, 
             params string[] operands)
         {   
-            string res = string.Empty;
-
             if(operands == null)
             {
-                return res;
+                return string.Empty;
             }
 
             List<string> listOperands = new List<string>();
@@ -503,13 +501,11 @@ namespace Jaldevex.Common
         /// <returns></returns>
         public static string UnionOperands(List<string> listOperands, string operandTag)
         {
-            string res = string.Empty;
-
             // An empty list yields an empty string, so callers appending the result must treat
             // empty as "no condition".
             if (!(0 < listOperands.Count))
             {
-                return res;
+                return string.Empty;
             }
 
             // A single operand is returned bare, since CAML rejects an And/Or element with only
