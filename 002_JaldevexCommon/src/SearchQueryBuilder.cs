@@ -12,7 +12,7 @@ namespace Jaldevex.Common
     /// </summary>
     public class SearchQueryBuilder
     {
-        private Dictionary<List<String>, String> hashSearchCriteries;
+        private Dictionary<List<String>, String> searchCriteria;
         private SPList list;
 
         public SearchQueryBuilder(Dictionary<List<String>, String> criteries, SPList list)
@@ -25,7 +25,7 @@ namespace Jaldevex.Common
             {
                 throw new ArgumentNullException("list");
             }
-            this.hashSearchCriteries = criteries;
+            this.searchCriteria = criteries;
             this.list = list;
         }
 
@@ -45,7 +45,7 @@ namespace Jaldevex.Common
         public string BuildQueryWhereContent()
         {
             List<string> sqList = new List<string>();
-            foreach (KeyValuePair<List<String>, String> kv in this.hashSearchCriteries)
+            foreach (KeyValuePair<List<String>, String> kv in this.searchCriteria)
             {
                 List<string> fieldNames = kv.Key;
                 // Separators are trimmed from both ends, so a value made only of spaces, commas or
@@ -62,8 +62,8 @@ namespace Jaldevex.Common
                         SPField field = Utility.GetFieldByName(this.list.Fields, fieldName);
                         fields.Add(field);
                     }
-                    string str = SearchQueryOperand.GetSearchQueryOperand(fields, searchValue);
-                    sqList.Add(str);
+                    string operand = SearchQueryOperand.GetSearchQueryOperand(fields, searchValue);
+                    sqList.Add(operand);
                 }
             }
             return QueryBuilder.UnionOperands(sqList, "And");
@@ -196,8 +196,8 @@ namespace Jaldevex.Common
                     sqList = new List<string>();
                     foreach (SPField field in fields)
                     {
-                        string str = QueryBuilder.BuildQueryOperand(field, searchValue, GetSearchArithmeticOperator(field));
-                        sqList.Add(str);
+                        string operand = QueryBuilder.BuildQueryOperand(field, searchValue, GetSearchArithmeticOperator(field));
+                        sqList.Add(operand);
                     }
                     return QueryBuilder.UnionOperands(sqList, "Or");
                 }
@@ -207,23 +207,23 @@ namespace Jaldevex.Common
                 {
                     return qSearchOperand;
                 }
-                int fieldCount = words.Length;
+                int wordCount = words.Length;
                 // The loop runs words*words times, not 2^words: 2 words give 4 masks, all of them;
                 // 3 words give 9, but only masks below 8 are needed, and 8 matches 000.
-                int bitMaxValue = fieldCount * fieldCount;
+                int bitMaxValue = wordCount * wordCount;
                 List<string> sqOperandsList = new List<string>();
                 for (int i = 0; i < bitMaxValue; i++)
                 {
-                    char[] bits = GetIntBinaryString(i, fieldCount);
+                    char[] bits = GetIntBinaryString(i, wordCount);
                     List<string> sqOperands = new List<string>();
-                    for (int j = 0; j < fieldCount; j++)
+                    for (int j = 0; j < wordCount; j++)
                     {
                         int bit = int.Parse(bits[j].ToString());
                         // Each bit picks field 0 or 1 for the word in that position, so each mask
                         // is one way of spreading the words across the two columns.
                         SPField field = fields[bit];
-                        string str = QueryBuilder.BuildQueryOperand(field, words[j], GetSearchArithmeticOperator(field));
-                        sqOperands.Add(str);
+                        string operand = QueryBuilder.BuildQueryOperand(field, words[j], GetSearchArithmeticOperator(field));
+                        sqOperands.Add(operand);
                     }
                     qSearchOperand = QueryBuilder.UnionOperands(sqOperands, "And");
                     sqOperandsList.Add(qSearchOperand);
