@@ -269,7 +269,6 @@ namespace Jaldevex.Common
         /// </summary>
         public static SPField GetParentField(SPField fieldChild)
         {
-            SPField fieldParent = null;
             SPFieldCollection fieldCollection;
 
             if (fieldChild != null && fieldChild.ParentList != null)
@@ -292,7 +291,7 @@ namespace Jaldevex.Common
                 }
             }
 
-            return fieldParent;
+            return null;
         }
 
         /// <summary>
@@ -335,15 +334,14 @@ namespace Jaldevex.Common
                                                 out string camlData,
                                                 out string camlHtml)
         {
-            bool dataFound = false;
             camlData = "";
             camlHtml = "";
 
             // Get the value
-            string sTmp = value as string;
-            if (string.IsNullOrEmpty(sTmp))
+            string markup = value as string;
+            if (string.IsNullOrEmpty(markup))
             {
-                return dataFound;
+                return false;
             }
 
             // Find the caml
@@ -351,23 +349,23 @@ namespace Jaldevex.Common
             string end = "</span>";
             // The hidden span must come at the very start of the value; it is never looked for
             // anywhere else.
-            if (!sTmp.StartsWith(start))
+            if (!markup.StartsWith(start))
             {
-                return dataFound;
+                return false;
             }
 
             // Extract the caml
-            int nEndIndex = sTmp.IndexOf(end);
+            int nEndIndex = markup.IndexOf(end);
             // Uses the first closing span. If none comes after the prefix, both outputs stay empty
             // but the result is still true.
             if (start.Length <= nEndIndex)
             {
-                camlData = sTmp.Substring(start.Length, nEndIndex - start.Length);
+                camlData = markup.Substring(start.Length, nEndIndex - start.Length);
                 // Text is read after the span only if some remains, so a value ending in "</span>"
                 // leaves camlHtml empty.
-                if (nEndIndex + end.Length < sTmp.Length)
+                if (nEndIndex + end.Length < markup.Length)
                 {
-                    camlHtml = sTmp.Substring(nEndIndex + end.Length);
+                    camlHtml = markup.Substring(nEndIndex + end.Length);
                 }
             }
 
@@ -389,15 +387,15 @@ namespace Jaldevex.Common
 
         public static bool HasPercentageFormat(SPField field)
         {
-            bool showAsPource = false;
+            bool showAsPercentage = false;
             
             // Number
             if (field is SPFieldNumber)
                 return ((SPFieldNumber)field).ShowAsPercentage;
             // Calculated
             else if (field is SPFieldCalculated)
-                showAsPource = ((SPFieldCalculated)field).ShowAsPercentage;
-            return showAsPource;
+                showAsPercentage = ((SPFieldCalculated)field).ShowAsPercentage;
+            return showAsPercentage;
         }
 
         public static ArrayList  SortFields(SPFieldCollection fields, HttpContext context)
