@@ -73,31 +73,31 @@ namespace Jaldevex.Common
             // An empty web ID falls back to the current web; a value that is not a GUID throws
             // here, outside the guarded open.
             Guid webId = string.IsNullOrEmpty(emailStore.StoreEmailWebID) ? web.ID : new Guid(emailStore.StoreEmailWebID);
-            SPWeb _web = null;
+            SPWeb storeWeb = null;
 
             TryCatch.RunWithoutException(delegate { 
-                _web = site.OpenWeb(webId);
+                storeWeb = site.OpenWeb(webId);
             });
 
             // If opening by ID fails, the stored URL is tried: empty means the root web,
             // "[currentweb]" means the calling web, otherwise a site-relative URL.
-            if (_web == null)
+            if (storeWeb == null)
             {
                 if (string.IsNullOrEmpty(emailStore.StoreEmailWebUrl))
                 {
-                    _web = site.OpenWeb(site.RootWeb.ID);
+                    storeWeb = site.OpenWeb(site.RootWeb.ID);
                 } else if (string.Equals(emailStore.StoreEmailWebUrl, "[currentweb]", StringComparison.InvariantCultureIgnoreCase))
                 {                    
-                    _web = site.OpenWeb(web.ID);
+                    storeWeb = site.OpenWeb(web.ID);
                 }
                 else
                 {
                     TryCatch.RunWithoutException(delegate {
-                        _web = site.OpenWeb(emailStore.StoreEmailWebUrl);
+                        storeWeb = site.OpenWeb(emailStore.StoreEmailWebUrl);
                     });
                 }
             }
-            return _web;
+            return storeWeb;
         }
         #endregion
 
@@ -139,15 +139,14 @@ namespace Jaldevex.Common
                 // of replacing it.
                 if (!string.IsNullOrEmpty(oldVal) && !string.IsNullOrEmpty(newVal))
                 {
-                    string newValFull = string.Format("{0}; {1}",oldVal,newVal);
-                    columnValue = newValFull;
+                    columnValue = string.Format("{0}; {1}",oldVal,newVal);
                 }
 
                 //  Если колонка типа 'Однострочный текст' то можно сохранить не более MaxLength символов
                 if (columnValue is string && field.Type == SPFieldType.Text)
                 {
-                    SPFieldText fieldTextSimpl = (SPFieldText)field;
-                    int iLen = fieldTextSimpl.MaxLength;
+                    SPFieldText textField = (SPFieldText)field;
+                    int iLen = textField.MaxLength;
                     string sColumnValue = (string)columnValue;
                     // Single-line text columns are cut to MaxLength, e.g. a 300-character
                     // recipient list into a 255-character column keeps the first 255.
@@ -214,12 +213,12 @@ namespace Jaldevex.Common
                 {
                     // The store web is opened from the elevated site, not from the caller's.
                     using (SPWeb elevatedWeb = site.OpenWeb(web.ID))
-                    using (SPWeb _web = OpenWeb(emailStore, elevatedWeb))
+                    using (SPWeb storeWeb = OpenWeb(emailStore, elevatedWeb))
                     { 
                         // Needed to write items from a GET request or outside form-digest
                         // validation.
-                        _web.AllowUnsafeUpdates = true;
-                        SPList list = GetList(emailStore, _web);
+                        storeWeb.AllowUnsafeUpdates = true;
+                        SPList list = GetList(emailStore, storeWeb);
                         if (list != null)
                         {
                             SPListItem item = list.Items.Add();
