@@ -52,12 +52,12 @@ namespace Jaldevex.Common.SOAP
             {
                 // Type.GetType returns null when the add-in assembly cannot be resolved, so an
                 // add-in that is not installed is skipped silently.
-                var modTypeName = System.Type.GetType(typeName);
-                if (modTypeName != null)
+                var executorType = System.Type.GetType(typeName);
+                if (executorType != null)
                 {
                     // The method is invoked with a null target, so only a public static
                     // ConfigureListXml with four parameters fits this call.
-                    var miConfigureListXml = modTypeName.GetMethod("ConfigureListXml");
+                    var miConfigureListXml = executorType.GetMethod("ConfigureListXml");
                     if (miConfigureListXml != null)
                     {
                         // The last two slots are reread after the call, so the add-in can rewrite
