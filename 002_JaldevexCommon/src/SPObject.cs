@@ -368,9 +368,6 @@ namespace Jaldevex.Common
         {
             get
             {
-                // Returned for an object whose type is unknown.
-                Guid id = Guid.Empty;
-
                 switch (ObjectType)
                 {
                     case ESPObjectType.SPWeb:
@@ -382,7 +379,8 @@ namespace Jaldevex.Common
                     case ESPObjectType.SPFile:
                         return FileID;
                     default:
-                        return id;
+                        // Returned for an object whose type is unknown.
+                        return Guid.Empty;
                 }
             }
         }
@@ -395,8 +393,6 @@ namespace Jaldevex.Common
         {
             get
             {
-                bool valid = false;
-
                 switch (ObjectType)
                 {
                     case ESPObjectType.SPWeb:
@@ -408,7 +404,7 @@ namespace Jaldevex.Common
                     case ESPObjectType.SPFile:
                         return File != null;
                     default:
-                        return valid;
+                        return false;
                 }
             }
             set
@@ -726,12 +722,11 @@ namespace Jaldevex.Common
         /// </summary>
         protected virtual Guid DeserializeGuidParameter(string paramName)
         {
-            Guid guid = Guid.Empty;
             string guidStr = DeserializeParameter(paramName);
 
             if (string.IsNullOrEmpty(guidStr))
             {
-                return guid;
+                return Guid.Empty;
             }
 
             try
@@ -768,18 +763,16 @@ namespace Jaldevex.Common
 
         public static string DeserializeParameter(string serializedValue, string paramName)
         {
-            string param = string.Empty;
-
             if (string.IsNullOrEmpty(serializedValue))
             {
-                return param;
+                return string.Empty;
             }
 
             // Find the beginning of the value
             int valueBegin = serializedValue.IndexOf(paramName + ":");
             if (valueBegin == -1)
             {
-                return param;
+                return string.Empty;
             }
 
             // Find the end of the value
