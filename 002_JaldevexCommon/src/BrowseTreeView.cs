@@ -330,7 +330,7 @@ namespace Jaldevex.Common
         /// <param name="data">Serialized SPObject</param>
         private BrowseTreeNode CreateNode(string data)
         {
-            BrowseTreeNode value = null;
+            BrowseTreeNode node = null;
             if (!String.IsNullOrEmpty(data))
             {
                 // A value that deserializes to an object whose part is null, such as a deleted
@@ -342,37 +342,37 @@ namespace Jaldevex.Common
                         case ESPObjectType.SPWeb:
                             if (obj.Web != null)
                             {
-                                value = CreateNode(obj.Web, null);
+                                node = CreateNode(obj.Web, null);
                             }
                             break;
                         case ESPObjectType.SPList:
                             if (obj.List != null)
                             {
-                                value = CreateNode(obj.List, null);
+                                node = CreateNode(obj.List, null);
                             }
                             break;
                         case ESPObjectType.SPFolder:
                             if (obj.Folder != null)
                             {
-                                value = CreateNode(obj.Folder, null);
+                                node = CreateNode(obj.Folder, null);
                             }
                             break;
                         case ESPObjectType.SPFile:
                             if (obj.File != null)
                             {
-                                value = CreateNode(obj.File, null);
+                                node = CreateNode(obj.File, null);
                             }
                             break;
                     }
                     // Selection mode is set here because the typed CreateNode overloads leave it
                     // unset.
-                    if (value != null)
+                    if (node != null)
                     {
-                        SetNodeSelectionMode(value, obj.ObjectType);
+                        SetNodeSelectionMode(node, obj.ObjectType);
                     }
                 }
             }
-            return value;
+            return node;
         }
 
         internal virtual BrowseTreeNode CreateNode(SPFile file, BrowseTreeNode parent)
