@@ -403,7 +403,7 @@ namespace Jaldevex.Common
             if (node == null)
             {
                 SPWeb web = null;
-                bool networkPath = false;
+                bool disposeSite = false;
                 SPSite site = null;
                 try
                 {
@@ -412,7 +412,7 @@ namespace Jaldevex.Common
                     // context site must never be disposed, which is why the flag exists.
                     if (SPSiteID != site.ID)
                     {
-                        networkPath = true;
+                        disposeSite = true;
                         site = new SPSite(SPSiteID);
                     }
 
@@ -423,7 +423,7 @@ namespace Jaldevex.Common
                 }
                 finally
                 {
-                    if (networkPath)
+                    if (disposeSite)
                     {
                         site.Dispose();
                     }
