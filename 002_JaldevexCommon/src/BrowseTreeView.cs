@@ -541,7 +541,6 @@ namespace Jaldevex.Common
 
         private int GetFolderItemCount(SPFolder folder)
         {
-            int itemCount = 0;
             // Both files and folders use the total item count, folders alone use the subfolder
             // count, and files alone count Files. When neither is set the result is 0, so the node
             // is not expandable.
@@ -555,9 +554,9 @@ namespace Jaldevex.Common
             }
             if (CheckFlags(this.Filter, ESPObjectType.SPFile))
             {
-                return itemCount + folder.Files.Count;
+                return folder.Files.Count;
             }
-            return itemCount;
+            return 0;
 
         }
 
