@@ -581,9 +581,9 @@ namespace Jaldevex.Common
                         if (!CheckFlags(this.Filter, ESPObjectType.SPWeb) || obj.Web == null)
                             return parent;
                         // If parent is subweb return its serialized value.
-                        using (SPWeb subWeb = obj.Web.ParentWeb)
+                        using (SPWeb parentWeb = obj.Web.ParentWeb)
                         {
-                            if (subWeb != null)
+                            if (parentWeb != null)
                             {
                                 using (SPObject spObj = new SPObject(obj.Web.ParentWeb))
                                 {
