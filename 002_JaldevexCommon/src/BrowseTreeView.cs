@@ -790,9 +790,9 @@ namespace Jaldevex.Common
             }
         }
 
-        private void SetNodeSelectionMode(BrowseTreeNode node, ESPObjectType flag)
+        private void SetNodeSelectionMode(BrowseTreeNode node, ESPObjectType nodeType)
         {
-            if (CheckFlags(this.CheckBoxes, flag))
+            if (CheckFlags(this.CheckBoxes, nodeType))
             {
                 // In multiselection mode a click only expands the node, and selection happens
                 // through the checkbox. In single mode a click both selects and expands.
