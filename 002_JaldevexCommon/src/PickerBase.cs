@@ -83,13 +83,13 @@ namespace Jaldevex.Common
             SPObjectCollection postedValue = this.ObjectCollectionFactory.NewInstance(Microsoft.SharePoint.SPContext.Current.Site.ID);
             postedValue.Deserialize(postValue);
 
-            bool flag = false;
+            bool changed = false;
 
             // A change is reported when the counts differ or a posted item is missing from the
             // current data; with equal counts and only reordering, no change is raised.
             if (Data.Count != postedValue.Count)
             {
-                flag = true;
+                changed = true;
             }
             else
             {
@@ -97,7 +97,7 @@ namespace Jaldevex.Common
                 {
                     if (!Data.Contains(item))
                     {
-                        flag = true;
+                        changed = true;
                         break;
                     }
                 }
@@ -106,7 +106,7 @@ namespace Jaldevex.Common
             // Storing the posted collection through the setter also writes it to view state, so
             // the next postback compares against this value.
             Data = postedValue;
-            return flag;
+            return changed;
         }
 
         /// <summary>
