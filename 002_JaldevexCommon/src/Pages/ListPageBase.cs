@@ -35,8 +35,8 @@ namespace Jaldevex.Common.Pages
         public static void ThrowIfNoListQueryString()
         {
             // List ID required to Initialize field
-            string[] strList = HttpContext.Current.Request.QueryString.GetValues("List");
-            if ((strList == null) || (strList.Length == 0))
+            string[] listIds = HttpContext.Current.Request.QueryString.GetValues("List");
+            if ((listIds == null) || (listIds.Length == 0))
             {
                 throw new SPException(SPResource.GetString("InvalidQueryString", new object[] { "List" }));
             }
