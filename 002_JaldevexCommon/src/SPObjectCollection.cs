@@ -60,13 +60,13 @@ namespace Jaldevex.Common
 		{
 			if (!String.IsNullOrEmpty(serialisedString))
 			{
-				string[] arr = serialisedString.Split(OBJECT_SEPARATOR);
+				string[] serializedObjs = serialisedString.Split(OBJECT_SEPARATOR);
 
-				foreach(string str in arr)
+				foreach(string serializedObj in serializedObjs)
 				{
-					if (!String.IsNullOrEmpty(str))
+					if (!String.IsNullOrEmpty(serializedObj))
 					{
-						Add(str);
+						Add(serializedObj);
 					}
 				}
 			}
@@ -80,9 +80,9 @@ namespace Jaldevex.Common
 		{
 			StringBuilder sb = new StringBuilder();
 
-			foreach(string str in this)
+			foreach(string serializedObj in this)
 			{
-				sb.Append(str + OBJECT_SEPARATOR);
+				sb.Append(serializedObj + OBJECT_SEPARATOR);
 			}
 			return sb.ToString();
 		}
@@ -107,10 +107,10 @@ namespace Jaldevex.Common
 					// entries where the handler returns null or empty are left out.
 					using (SPObject obj = ObjectFactory.Deserialize(serializedObj, SiteID))
 					{
-						string str = handler(obj);
-						if (!String.IsNullOrEmpty(str))
+						string javaScript = handler(obj);
+						if (!String.IsNullOrEmpty(javaScript))
 						{
-							sb.Append(str);
+							sb.Append(javaScript);
 							sb.Append(",");
 						}
 					}
