@@ -48,8 +48,8 @@ namespace Jaldevex.Common.Common
 
             if (value != null)
             {
-                string str = JavaScriptString.QuoteString(value.ToString());
-                json = String.Format("'{0}'", str);
+                string quoted = JavaScriptString.QuoteString(value.ToString());
+                json = String.Format("'{0}'", quoted);
             }
 
             return json;
