@@ -128,16 +128,16 @@ namespace Jaldevex.Common.Common
 			// This overload checks both the header and the host's own controls, so a stylesheet
 			// placed either way is not added twice.
 			if (!CSSRegisterManager.IsRegistered(ctrl, resourceName)) {
-				string css = ctrl.Page.ClientScript.GetWebResourceUrl(type, resourceName);
-				CSSRegisterManager.RegisterCSS(ctrl, resourceName, css, false);
+				string url = ctrl.Page.ClientScript.GetWebResourceUrl(type, resourceName);
+				CSSRegisterManager.RegisterCSS(ctrl, resourceName, url, false);
 			}
 		}
 
 		public static void RegisterCSSResource(Control ctrl, Type type, string resourceName, bool duringRendering)
 		{
 			if (!CSSRegisterManager.IsRegistered(ctrl, resourceName, duringRendering)) {
-				string css = ctrl.Page.ClientScript.GetWebResourceUrl(type, resourceName);
-				CSSRegisterManager.RegisterCSS(ctrl, resourceName, css, duringRendering);
+				string url = ctrl.Page.ClientScript.GetWebResourceUrl(type, resourceName);
+				CSSRegisterManager.RegisterCSS(ctrl, resourceName, url, duringRendering);
 			}
 		}
 
