@@ -307,7 +307,7 @@ namespace Jaldevex.Common.Common
 			public static void RegisterCSSString(Control host, string key, string css, bool duringRendering)
 			{
 				Control root = duringRendering ? host : host.Page.Header;
-				UnionCSSStyleControl macro = null;
+				UnionCSSStyleControl styleControl = null;
 				int i = 0;
 				// The loop keeps the last style control found if there is more than one.
 				for (i = 0; i < root.Controls.Count; ++i)
@@ -315,15 +315,15 @@ namespace Jaldevex.Common.Common
 					Control ctrl = root.Controls[i];
 					if (ctrl is UnionCSSStyleControl)
 					{
-						macro = (UnionCSSStyleControl)ctrl;
+						styleControl = (UnionCSSStyleControl)ctrl;
 					}
 				}
-				if (macro == null)
+				if (styleControl == null)
 				{
-					macro = new UnionCSSStyleControl();
-					root.Controls.Add(macro);
+					styleControl = new UnionCSSStyleControl();
+					root.Controls.Add(styleControl);
 				}
-				macro.RegisterCSSString(css, key);
+				styleControl.RegisterCSSString(css, key);
 			}
 
 			private class ControlWithUniqueKey : Control, IResourceRegisterer
