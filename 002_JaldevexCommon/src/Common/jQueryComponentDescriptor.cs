@@ -124,12 +124,12 @@ namespace Jaldevex.Common.Common
                         scriptBuilder.Append(",");
                     }
 
-                    bool isFirstProperty = true;
+                    bool isFirstEvent = true;
                     foreach (var pair in _events)
                     {
-                        if (isFirstProperty)
+                        if (isFirstEvent)
                         {
-                            isFirstProperty = false;
+                            isFirstEvent = false;
                         }
                         else
                         {
