@@ -2372,20 +2372,20 @@ namespace Jaldevex.Common
 
                         if (includeADGroup) //判断是否ActiveDirectory组
                         {
-                            bool isContains1 = false;
-                            bool reachedMax1 = false;
+                            bool inADGroup = false;
+                            bool reachedMax = false;
                             try
                             {
                                 // Expands the group through the people picker, recursing into
                                 // nested security groups; any error here is treated as "not a
                                 // member" so the directory lookups below still run.
-                                isContains1 = IsUserInADGroup(currentWeb, userOrGroup, loginUserName, out reachedMax1);
+                                inADGroup = IsUserInADGroup(currentWeb, userOrGroup, loginUserName, out reachedMax);
                             }
                             catch
                             {
                             }
 
-                            if (isContains1)
+                            if (inADGroup)
                             {
                                 return UserIncludedType.InGroup;
                             }
@@ -2406,10 +2406,10 @@ namespace Jaldevex.Common
                             try
                             {
                                 using (DirectoryEntry entry = new DirectoryEntry("WinNT://" + domain))
-                                using (DirectoryEntry users = entry.Children.Find(name, "user"))
+                                using (DirectoryEntry userEntry = entry.Children.Find(name, "user"))
                                 using (DirectoryEntry sharepointAdGroup = entry.Children.Find(groupName, "group"))
                                 {
-                                    if ((bool)sharepointAdGroup.Invoke("IsMember", new object[] { users.Path.ToString() }))
+                                    if ((bool)sharepointAdGroup.Invoke("IsMember", new object[] { userEntry.Path.ToString() }))
                                     {
                                         return UserIncludedType.InGroup;
                                     }
@@ -2422,10 +2422,10 @@ namespace Jaldevex.Common
                             try
                             {
                                 using (DirectoryEntry entry = new DirectoryEntry("LDAP://" + domain))
-                                using (DirectoryEntry users = entry.Children.Find(name, "user"))
+                                using (DirectoryEntry userEntry = entry.Children.Find(name, "user"))
                                 using (DirectoryEntry sharepointAdGroup = entry.Children.Find(groupName, "group"))
                                 {
-                                    if ((bool)sharepointAdGroup.Invoke("IsMember", new object[] { users.Path.ToString() }))
+                                    if ((bool)sharepointAdGroup.Invoke("IsMember", new object[] { userEntry.Path.ToString() }))
                                     {
                                         return UserIncludedType.InGroup;
                                     }
