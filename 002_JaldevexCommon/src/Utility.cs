@@ -233,9 +233,9 @@ namespace Jaldevex.Common
         /// 通过字段InternalName访问字段
         /// </summary>
         /// <param name="fields"></param>
-        /// <param name="fieldIntenalName"></param>
+        /// <param name="fieldInternalName"></param>
         /// <returns></returns>
-        public static SPField GetFieldByInternalName(SPFieldCollection fields, string fieldIntenalName)
+        public static SPField GetFieldByInternalName(SPFieldCollection fields, string fieldInternalName)
         {
             SPField field = null;
             try
@@ -245,7 +245,7 @@ namespace Jaldevex.Common
                     // A field whose InternalName is null throws here, and the empty catch ends the
                     // search with null.
                     if (curField != null &&
-                        curField.InternalName.Equals(fieldIntenalName, StringComparison.InvariantCulture))
+                        curField.InternalName.Equals(fieldInternalName, StringComparison.InvariantCulture))
                     {
                         return curField;
                     }
@@ -1541,14 +1541,14 @@ namespace Jaldevex.Common
                                 {
                                     // Each entry is a serialized string; only objects reporting
                                     // IsValide are attached, and the rest are silently skipped.
-                                    SPObject spOjbect = SPObject.Deserialize(attachmentKey);
-                                    if (spOjbect.IsValide)
+                                    SPObject spObject = SPObject.Deserialize(attachmentKey);
+                                    if (spObject.IsValide)
                                     {
-                                        SPFile spFile = spOjbect.File;
+                                        SPFile spFile = spObject.File;
 
-                                        Stream stream = spOjbect.File.OpenBinaryStream();
+                                        Stream stream = spObject.File.OpenBinaryStream();
                                         openingStreams.Add(stream);//使用后释放
-                                        bindingFiles.Add(spOjbect);//使用后释放
+                                        bindingFiles.Add(spObject);//使用后释放
                                         System.Net.Mail.Attachment mailAttachment2 = new System.Net.Mail.Attachment(stream, spFile.Name);
                                         message.Attachments.Add(mailAttachment2);
                                     }
@@ -2537,36 +2537,36 @@ namespace Jaldevex.Common
                     // web.config change is made.
                     if (!Utility.IsSharePoint2010)
                     {
-                        SPWebConfigModification modfiy =
+                        SPWebConfigModification modification =
                             new SPWebConfigModification
                             {
                                 Name = "add[@path='ScriptResource.axd']",
                                 Path = @"configuration/system.web/httpHandlers"
                             };
                         string typeName = typeScriptResourceHandler.AssemblyQualifiedName;
-                        modfiy.Value =
+                        modification.Value =
                             string.Format(
                                 "<add verb=\"GET,HEAD\" path=\"ScriptResource.axd\" type=\"{0}\" validate=\"false\"/>",
                                 typeName);
                         // Owner is the executing assembly's full name, so removal matches only
                         // entries added by this same assembly version.
-                        modfiy.Owner = System.Reflection.Assembly.GetExecutingAssembly().FullName;
-                        modfiy.Sequence = 0;
-                        modfiy.Type = SPWebConfigModification.SPWebConfigModificationType.EnsureChildNode;
+                        modification.Owner = System.Reflection.Assembly.GetExecutingAssembly().FullName;
+                        modification.Sequence = 0;
+                        modification.Type = SPWebConfigModification.SPWebConfigModificationType.EnsureChildNode;
                         bool bUpdate = false;
                         if (removeMod)
                         {
-                            if (app.WebConfigModifications.Contains(modfiy))
+                            if (app.WebConfigModifications.Contains(modification))
                             {
-                                app.WebConfigModifications.Remove(modfiy);
+                                app.WebConfigModifications.Remove(modification);
                                 bUpdate = true;
                             }
                         }
                         else
                         {
-                            if (!app.WebConfigModifications.Contains(modfiy))
+                            if (!app.WebConfigModifications.Contains(modification))
                             {
-                                app.WebConfigModifications.Add(modfiy);
+                                app.WebConfigModifications.Add(modification);
                                 bUpdate = true;
                             }
                         }
