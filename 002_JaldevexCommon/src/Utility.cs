@@ -569,7 +569,7 @@ namespace Jaldevex.Common
         {
             // Filters on the ID field in CAML instead of calling GetItemById, so a missing ID
             // gives null rather than an exception.
-            string strSameResult = QueryBuilder.BuildQueryOperand(GetFieldByInternalName(list.Fields, "ID"), itemId.ToString(CultureInfo.InvariantCulture),
+            string idCondition = QueryBuilder.BuildQueryOperand(GetFieldByInternalName(list.Fields, "ID"), itemId.ToString(CultureInfo.InvariantCulture),
                                                                         QueryBuilder.ArithmeticOperator.Eq);
             string templateField = @"<FieldRef Name='{0}'/>";
             StringBuilder sbViewFields = new StringBuilder("");
@@ -594,7 +594,7 @@ namespace Jaldevex.Common
                                         @"
 <Where>
     {0}
-</Where>", strSameResult),
+</Where>", idCondition),
                                     ViewFields = sbViewFields.ToString()
                                 };
             SPListItemCollection collection = list.GetItems(query);
@@ -2200,8 +2200,8 @@ namespace Jaldevex.Common
                 string url = GetListFormUrl(web, list, pageType, bServerRelative);
                 // Adds "&" when the form URL already has a query string, as the listform.aspx
                 // fallback always does.
-                string semicolon = (url.IndexOf(@"?") > 0 ? @"&" : @"?");
-                return url + string.Format(@"{0}ID={1}", semicolon, itemId);
+                string separator = (url.IndexOf(@"?") > 0 ? @"&" : @"?");
+                return url + string.Format(@"{0}ID={1}", separator, itemId);
             }
 
             /// <summary>
