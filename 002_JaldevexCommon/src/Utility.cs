@@ -129,8 +129,7 @@ namespace Jaldevex.Common
                 {
                     using (SPSite site = new SPSite(elevatedSite.ID))
                     {
-                        OpenWebHandler handler = null;
-                        BuildAllWebsRecursive(site.RootWeb, handler = delegate(SPWeb _web)
+                        BuildAllWebsRecursive(site.RootWeb, delegate(SPWeb _web)
                         {
                             // The permission check is made for the original caller's login while
                             // the walk runs elevated, so only webs the caller may see are listed.
@@ -157,7 +156,6 @@ namespace Jaldevex.Common
         /// <returns></returns>
         public static SPField GetFieldByDisplayName(SPFieldCollection fields, string fieldDisplayName)
         {
-            SPField field = null;
             try
             {
                 foreach (SPField curField in fields)
@@ -175,7 +173,7 @@ namespace Jaldevex.Common
             {
             }
 
-            return field;
+            return null;
         }
 
         /// <summary>
@@ -186,7 +184,6 @@ namespace Jaldevex.Common
         /// <returns></returns>
         public static SPField GetFieldById(SPFieldCollection fields, Guid fieldId)
         {
-            SPField field = null;
             if (!Guid.Empty.Equals(fieldId))
             {
                 try
@@ -204,7 +201,7 @@ namespace Jaldevex.Common
                 }
             }
 
-            return field;
+            return null;
         }
 
         /// <summary>
@@ -286,14 +283,13 @@ namespace Jaldevex.Common
         public static double? GetFieldDoubleValue(SPListItem item, SPField field)
         {
             double doubleValue;
-            double? result = null;
             // Tries in order: a stored double, then any value whose string parses in the current
             // culture, then a "type;#value" pair such as "float;#3.5", parsed in the invariant
             // culture.
             object val = item[field.Id];
             if (val == null)
             {
-                return result;
+                return null;
             }
             else if (val is double)
             {
@@ -307,7 +303,7 @@ namespace Jaldevex.Common
             string str = val as string;
             if (string.IsNullOrEmpty(str))
             {
-                return result;
+                return null;
             }
             string[] strVectors = str.Split(new string[] { ";#" }, StringSplitOptions.None);
             // Formula results that report "error" before ";#" are treated as having no value.
@@ -519,8 +515,7 @@ namespace Jaldevex.Common
               {
                   using (SPSite siteAsSystem = new SPSite(site.ID))
                   {
-                      OpenWebHandler handler = null;
-                      BuildAllWebsRecursive(siteAsSystem.RootWeb, handler = delegate(SPWeb _web)
+                      BuildAllWebsRecursive(siteAsSystem.RootWeb, delegate(SPWeb _web)
                       {
                           // Checks the caller's permissions while enumerating as system;
                           // site.RootWeb belongs to the caller's own SPSite object, not the
@@ -927,7 +922,7 @@ namespace Jaldevex.Common
                     SPSite site = (SPSite)typeof(SPSite).GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic,
                        null, new Type[] { typeof(SPFarm), typeof(Uri), typeof(bool) }, null).Invoke(System.Reflection.BindingFlags.NonPublic,
                        null, new object[] { SPFarm.Local, uri, true }, CultureInfo.CurrentCulture);
-                    web = (SPWeb)site.OpenWeb(properties.RelativeWebUrl);
+                    web = site.OpenWeb(properties.RelativeWebUrl);
                 });
             }
             return web;
@@ -2021,11 +2016,10 @@ namespace Jaldevex.Common
 
             public static string GetAbsoluteUrl(string url, SPSite site)
             {
-                string result = url;
                 Uri uri;
                 if (Uri.TryCreate(url, UriKind.Absolute, out uri))
                 {
-                    return result;
+                    return url;
                 }
                 return site.MakeFullUrl(url);
             }
