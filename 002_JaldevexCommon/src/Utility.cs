@@ -1322,7 +1322,7 @@ namespace Jaldevex.Common
                 }
                 if (!string.IsNullOrEmpty(cc))
                 {
-                    // 2261: Asks the WinNT provider whether the group holds the user's path; any
+                    // Asks the WinNT provider whether the group holds the user's path; any
                     // failure along the way (unknown domain, user or group, or a non-boolean
                     // result) is swallowed so that the LDAP attempt below still runs.
                     properties["cc"] = cc;
