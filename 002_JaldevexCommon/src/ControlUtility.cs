@@ -53,25 +53,25 @@ namespace Jaldevex.Common
             AddItemToDropDown(ddlList, items, value);
         }
 
-        public static void AddItemToDropDown(ListControl ddlList, List<ListItem> str, string value)
+        public static void AddItemToDropDown(ListControl ddlList, List<ListItem> items, string value)
         {
-            AddItemToDropDown(ddlList, str, value, true);
+            AddItemToDropDown(ddlList, items, value, true);
         }
 
-        public static void AddItemToDropDown(ListControl ddlList, List<ListItem> str, string value, bool sort)
+        public static void AddItemToDropDown(ListControl ddlList, List<ListItem> items, string value, bool sort)
         {
             // With no items nothing is selected here, so a value set earlier, such as the empty
             // option, stays unchanged.
-            if (str.Count > 0)
+            if (items.Count > 0)
             {
                 if (sort)
                 {
                     // Uses culture-sensitive comparison on the display text; items with equal text
                     // are not guaranteed to keep their order.
-                    str.Sort((ListItem item1, ListItem item2) => item1.Text.CompareTo(item2.Text));
+                    items.Sort((ListItem item1, ListItem item2) => item1.Text.CompareTo(item2.Text));
                 }
 
-                ddlList.Items.AddRange(str.ToArray());
+                ddlList.Items.AddRange(items.ToArray());
                 SetDropDownSelectedValue(ddlList, value);
             }
         }
@@ -287,7 +287,7 @@ namespace Jaldevex.Common
             // smaller and makes reads return the default.
             if ((null != value) && !value.Equals(valueDefault))
             {
-                viewstate[key] = (object)value;
+                viewstate[key] = value;
             }
             else
             {
