@@ -81,9 +81,7 @@ namespace Jaldevex.Common.AD
         /// </summary>
         protected string GetValueStringRepresentative(object value)
         {
-            string result = null;
-
-            if (null == value) return result;
+            if (null == value) return null;
 
             if (value is Boolean)
             {
@@ -108,7 +106,6 @@ namespace Jaldevex.Common.AD
             foreach (KeyValuePair<string, string> keyValue in DefaultValues)
             {
                 string key = keyValue.Key;
-                string defaultValue = keyValue.Value;
 
                 // Empty or absent properties are skipped, leaving the dictionary without that key
                 // so reads fall through to the default.
@@ -227,8 +224,6 @@ namespace Jaldevex.Common.AD
 
         public static T EnsureSettings(SPWeb web, bool loadWithPrivileges, bool force)
         {
-            T settings = default(T);
-
             if (loadWithPrivileges)
             {
                 return LoadWithPrivileges(web);
@@ -249,9 +244,9 @@ namespace Jaldevex.Common.AD
         /// </summary>
         public static T GetCurrent(SPWeb web)
         {
-            bool hasFullControl = web.DoesUserHavePermissions(SPBasePermissions.ViewFormPages);
+            bool canViewFormPages = web.DoesUserHavePermissions(SPBasePermissions.ViewFormPages);
 
-            return GetCurrent(web, !hasFullControl);
+            return GetCurrent(web, !canViewFormPages);
         }
 
         public static T GetCurrent(SPWeb web, bool loadWithPrivileges)
