@@ -194,14 +194,14 @@ namespace Jaldevex.Common.AD
 		{
 			get
 			{
-                bool flag = false;
+                bool lockedRecently = false;
                 if (this.Lockout)
                 {
                     DateTime? dt = m_principal.LastBadPasswordAttempt;
                     if ((true == dt.HasValue) && ((DateTime.UtcNow - dt) < TimeSpan.FromMinutes(1)))
-                        flag = true;
+                        lockedRecently = true;
                 }
-                return flag;
+                return lockedRecently;
 			}
 		}
 
@@ -235,10 +235,10 @@ namespace Jaldevex.Common.AD
 		{
 			get
             {
-                bool flag = false;
+                bool neverExpires = false;
                 if (this.IsInitialized)
-                    flag = m_principal.PasswordNeverExpires;
-                return flag;
+                    neverExpires = m_principal.PasswordNeverExpires;
+                return neverExpires;
 			}
 		}
 		#endregion public property
