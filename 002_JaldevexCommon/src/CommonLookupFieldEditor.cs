@@ -35,31 +35,31 @@ namespace Jaldevex.Common
 
         protected abstract CommonLookupRelationshipsEditor LoadLookupRelationshipsEditor();
 
-        protected void AddItemToDropDown(ListControl ddlList, List<ListItem> str, string value)
+        protected void AddItemToDropDown(ListControl ddlList, List<ListItem> items, string value)
         {
-            this.AddItemToDropDown(ddlList, str, value, true);
+            this.AddItemToDropDown(ddlList, items, value, true);
         }
 
-        protected void AddItemToDropDown(ListControl ddlList, List<ListItem> str, string value, bool sort)
+        protected void AddItemToDropDown(ListControl ddlList, List<ListItem> items, string value, bool sort)
         {
             // An empty list leaves the control empty and its selection unchanged.
-            if (str.Count > 0)
+            if (items.Count > 0)
             {
                 if (sort)
                 {
-                    str.Sort((item1, item2) => item1.Text.CompareTo(item2.Text));
+                    items.Sort((item1, item2) => item1.Text.CompareTo(item2.Text));
                 }
-                ddlList.Items.AddRange(str.ToArray());
-                ListItem item3 = null;
+                ddlList.Items.AddRange(items.ToArray());
+                ListItem selectedItem = null;
                 if (!string.IsNullOrEmpty(value))
                 {
-                    item3 = ddlList.Items.FindByValue(value);
+                    selectedItem = ddlList.Items.FindByValue(value);
                 }
                 if (!(ddlList is CheckBoxList))
                 {
                     // When the value is empty or not found, the first item is selected. Check box
                     // lists keep their selection untouched, so none are selected here.
-                    ddlList.SelectedIndex = (item3 != null) ? ddlList.Items.IndexOf(item3) : 0;
+                    ddlList.SelectedIndex = (selectedItem != null) ? ddlList.Items.IndexOf(selectedItem) : 0;
                 }
             }
         }
