@@ -66,11 +66,10 @@ namespace Jaldevex.Common
 
         private bool CanBeDisplayedInPickerDialog(SPField field)
         {
-            bool flag = false;
             // Fields that are missing, hidden or in the _Hidden group are never offered.
             if ((field == null) || field.Hidden || !(field.Group != "_Hidden"))
             {
-                return flag;
+                return false;
             }
             switch (field.Type)
             {
@@ -103,7 +102,6 @@ namespace Jaldevex.Common
         /// </summary>
         protected bool CanFieldBeLookupTarget(SPField field, bool includeHiddenGroup)
         {
-            bool flag = false;
             if ((field != null) && (!field.Hidden && (field.Group != "_Hidden" || includeHiddenGroup)))
             {
                 switch (field.Type)
@@ -121,7 +119,7 @@ namespace Jaldevex.Common
                         return ((SPFieldComputed)field).EnableLookup;
                 }
             }
-            return flag;
+            return false;
         }
 
         protected void ClearPickerSelectedItems()
