@@ -147,15 +147,15 @@ namespace Jaldevex.Common
             SPWeb web = current.Web;
             // Generated column titles are cut to 255 characters. For example, a primary title plus
             // prefix plus source title that comes to 300 characters keeps its first 255.
-            int num = 0xff;
+            int maxTitleLength = 0xff;
             SPAddFieldOptions addFieldOptions = 0;
             if (list != null)
             {
                 // Survey lists never add dependent columns to a content type. Other lists add them
                 // to the default content type only while content types are disabled. With content
                 // types enabled, no content type gets them.
-                bool flag = list.BaseTemplate != SPListTemplateType.Survey;
-                if (!flag)
+                bool isNotSurvey = list.BaseTemplate != SPListTemplateType.Survey;
+                if (!isNotSurvey)
                 {
                     addFieldOptions = SPAddFieldOptions.AddToNoContentType;
                 }
@@ -171,40 +171,40 @@ namespace Jaldevex.Common
             // Each key is the internal name of a source field in the lookup list, and its value is
             // that field's display title. The value is HTML-decoded before it goes into the
             // generated column title.
-            foreach (string str in htSelectedItems.AllKeys)
+            foreach (string sourceFieldName in htSelectedItems.AllKeys)
             {
-                string text = htSelectedItems.Get(str);
-                if (!string.IsNullOrEmpty(text))
+                string sourceTitle = htSelectedItems.Get(sourceFieldName);
+                if (!string.IsNullOrEmpty(sourceTitle))
                 {
-                    text = SPHttpUtility.HtmlDecode(text, true);
+                    sourceTitle = SPHttpUtility.HtmlDecode(sourceTitle, true);
                 }
-                string str3 = spPrimaryField.Title + ResourceUtility.GetResourceString("fldedit_dependentcolumns_nameprefix", new object[0]) + text;
-                if (str3.Length > num)
+                string columnTitle = spPrimaryField.Title + ResourceUtility.GetResourceString("fldedit_dependentcolumns_nameprefix", new object[0]) + sourceTitle;
+                if (columnTitle.Length > maxTitleLength)
                 {
-                    str3 = str3.Substring(0, num);
+                    columnTitle = columnTitle.Substring(0, maxTitleLength);
                 }
-                SPFieldLookup lookup2 = (SPFieldLookup)list.Fields.CreateNewField(SPFieldType.Lookup.ToString(), str3);
-                if (lookup2 == null)
+                SPFieldLookup dependentField = (SPFieldLookup)list.Fields.CreateNewField(SPFieldType.Lookup.ToString(), columnTitle);
+                if (dependentField == null)
                 {
                     throw new SPException(SPResource.GetString("CannotCreateFieldOfGivenType", new object[] { SPFieldType.Lookup.ToString() }));
                 }
-                lookup2.LookupList = spPrimaryField.LookupList;
-                lookup2.LookupWebId = spPrimaryField.LookupWebId;
-                lookup2.LookupField = str;
-                lookup2.PrimaryFieldId = spPrimaryField.Id.ToString();
+                dependentField.LookupList = spPrimaryField.LookupList;
+                dependentField.LookupWebId = spPrimaryField.LookupWebId;
+                dependentField.LookupField = sourceFieldName;
+                dependentField.PrimaryFieldId = spPrimaryField.Id.ToString();
                 // Dependent columns are read-only projections of the primary lookup. They share
                 // its list, web and multi-value settings, and they are tied to it through
                 // PrimaryFieldId.
-                lookup2.ReadOnlyField = true;
-                lookup2.AllowMultipleValues = spPrimaryField.AllowMultipleValues;
-                lookup2.UnlimitedLengthInDocumentLibrary = spPrimaryField.UnlimitedLengthInDocumentLibrary;
+                dependentField.ReadOnlyField = true;
+                dependentField.AllowMultipleValues = spPrimaryField.AllowMultipleValues;
+                dependentField.UnlimitedLengthInDocumentLibrary = spPrimaryField.UnlimitedLengthInDocumentLibrary;
                 if (web.RegionalSettings.IsRightToLeft)
                 {
-                    lookup2.Direction = spPrimaryField.Direction;
+                    dependentField.Direction = spPrimaryField.Direction;
                 }
                 if (list != null)
                 {
-                    list.Fields.AddFieldAsXml(lookup2.SchemaXml, bAddToDefaultView, addFieldOptions);
+                    list.Fields.AddFieldAsXml(dependentField.SchemaXml, bAddToDefaultView, addFieldOptions);
                 }
             }
         }
