@@ -218,11 +218,11 @@ namespace Jaldevex.Common
             string data = lookupField.Helper.GetPropertyValue("AddDependentColumnsData") as string;
             if (!string.IsNullOrEmpty(data))
             {
-                DependentLokupFieldData data2 = XMLSerializer.Deserialize(data, typeof(DependentLokupFieldData)) as DependentLokupFieldData;
-                if (data2 != null)
+                DependentLokupFieldData dependentData = XMLSerializer.Deserialize(data, typeof(DependentLokupFieldData)) as DependentLokupFieldData;
+                if (dependentData != null)
                 {
-                    NameValueCollection htSelectedItems = data2.Columns;
-                    CreateDependentLookups(lookupField, htSelectedItems, data2.AddToDefaultView);
+                    NameValueCollection htSelectedItems = dependentData.Columns;
+                    CreateDependentLookups(lookupField, htSelectedItems, dependentData.AddToDefaultView);
                 }
             }
         }
@@ -235,26 +235,26 @@ namespace Jaldevex.Common
         internal static string DeleteDependentLookups(SPFieldLookup spField)
         {
             StringBuilder builder = new StringBuilder();
-            bool flag = true;
+            bool isFirst = true;
             if ((spField != null) && (!spField.IsDependentLookup && (((SPField)spField).ParentList != null)))
             {
-                foreach (string str in spField.GetDependentLookupInternalNames().ToArray())
+                foreach (string internalName in spField.GetDependentLookupInternalNames().ToArray())
                 {
                     try
                     {
-                        ((SPField)spField).ParentList.Fields.Delete(str);
+                        ((SPField)spField).ParentList.Fields.Delete(internalName);
                         continue;
                     }
                     catch (Exception)
                     {
                         // A failed delete is reported only when the column still exists. The first
                         // title is added without a leading newline.
-                        SPField fieldByInternalName = Utility.GetFieldByInternalName(((SPField)spField).ParentList.Fields, str);
+                        SPField fieldByInternalName = Utility.GetFieldByInternalName(((SPField)spField).ParentList.Fields, internalName);
                         if (fieldByInternalName != null)
                         {
-                            if (flag)
+                            if (isFirst)
                             {
-                                flag = false;
+                                isFirst = false;
                                 builder.Append(fieldByInternalName.Title);
                                 continue;
                             }
@@ -329,16 +329,16 @@ namespace Jaldevex.Common
             {
                 throw new ArgumentNullException();
             }
-            List<string> list2 = new List<string>();
+            List<string> showFieldNames = new List<string>();
             foreach (SPField field in list.Fields)
             {
                 SPFieldLookup lookup = field as SPFieldLookup;
                 if (((lookup != null) && lookup.IsDependentLookup) && (ConvertUtility.IsGuid(lookup.PrimaryFieldId) && (new Guid(lookup.PrimaryFieldId) == fieldLookup.Id)))
                 {
-                    list2.Add(lookup.LookupField);
+                    showFieldNames.Add(lookup.LookupField);
                 }
             }
-            return list2;
+            return showFieldNames;
         }
 
         internal NameValueCollection GetSelectedDependentLookupNames()
