@@ -356,16 +356,16 @@ namespace Jaldevex.Common
 
         protected void InitializeDocumentFilteringSection(SPList targetList, int folderId)
         {
-            bool flag = (targetList != null) && (targetList.BaseType == SPBaseType.DocumentLibrary);
-            this.FormDocumentItemTypesControl.Visible = flag;
-            this.FormFilterBySubFolderControl.Visible = flag;
+            bool isDocumentLibrary = (targetList != null) && (targetList.BaseType == SPBaseType.DocumentLibrary);
+            this.FormDocumentItemTypesControl.Visible = isDocumentLibrary;
+            this.FormFilterBySubFolderControl.Visible = isDocumentLibrary;
             this.DropDownFoldersControl.Items.Clear();
-            if (flag)
+            if (isDocumentLibrary)
             {
                 List<ListItem> listFolders = new List<ListItem>();
                 this.ProcessFolders(targetList.RootFolder, listFolders, "");
-                string str = (0 < folderId) ? folderId.ToString() : "";
-                this.AddItemToDropDown(this.DropDownFoldersControl, listFolders, str);
+                string selectedFolder = (0 < folderId) ? folderId.ToString() : "";
+                this.AddItemToDropDown(this.DropDownFoldersControl, listFolders, selectedFolder);
             }
         }
 
@@ -399,8 +399,8 @@ namespace Jaldevex.Common
                 // postbacks, view state keeps the user's edits.
                 if (!base.IsPostBack)
                 {
-                    bool flag = fieldLookup == null;
-                    if (!flag)
+                    bool isNewField = fieldLookup == null;
+                    if (!isNewField)
                     {
                         this.ShowFieldsInPicker = fieldLookup.PickerShowFields;
                         this.CheckAllowMultiValueControl.Checked = fieldLookup.AllowMultipleValues;
@@ -414,10 +414,10 @@ namespace Jaldevex.Common
                             this.TextRowLimitControl.Text = fieldLookup.PickerRowLimit;
                         }
                     }
-                    bool flag2 = ((SPContext.Current != null) && (SPContext.Current.List != null)) && (SPContext.Current.List.BaseType == SPBaseType.DocumentLibrary);
-                    this.SpanDocLibWarningControl.Visible = flag2;
-                    this.SpanLengthWarningControl.Visible = flag2;
-                    this.UnlimitedLengthInDocLibControl.Visible = flag2;
+                    bool isDocumentLibrary = ((SPContext.Current != null) && (SPContext.Current.List != null)) && (SPContext.Current.List.BaseType == SPBaseType.DocumentLibrary);
+                    this.SpanDocLibWarningControl.Visible = isDocumentLibrary;
+                    this.SpanLengthWarningControl.Visible = isDocumentLibrary;
+                    this.UnlimitedLengthInDocLibControl.Visible = isDocumentLibrary;
                     if (this.SupporPickerDialog)
                     {
                         AttributeCollection attributes = this.ButtonUpControl.Attributes;
@@ -426,15 +426,15 @@ namespace Jaldevex.Common
                         // argument is the picker's client ID with _m appended, given without
                         // quotes as a script variable.
                         attributes["onclick"] = string.Format("{0}('{1}','{2}','{3}',{4}_m);return false;", args);
-                        AttributeCollection attributes2 = this.ButtonDownControl.Attributes;
-                        object[] objArray2 = new object[] { "CrossSiteLookup_Down", this.SelectResultControl.ClientID, this.ButtonUpControl.ClientID, this.ButtonDownControl.ClientID, this.PickerShowFieldsPickerControl.ClientID };
-                        attributes2["onclick"] = string.Format("{0}('{1}','{2}','{3}',{4}_m);return false;", objArray2);
+                        AttributeCollection downAttributes = this.ButtonDownControl.Attributes;
+                        object[] downArgs = new object[] { "CrossSiteLookup_Down", this.SelectResultControl.ClientID, this.ButtonUpControl.ClientID, this.ButtonDownControl.ClientID, this.PickerShowFieldsPickerControl.ClientID };
+                        downAttributes["onclick"] = string.Format("{0}('{1}','{2}','{3}',{4}_m);return false;", downArgs);
                     }
-                    this.CheckUseFilterByFoldersControl.Checked = !flag && fieldLookup.UseFilterBySubFolder;
+                    this.CheckUseFilterByFoldersControl.Checked = !isNewField && fieldLookup.UseFilterBySubFolder;
                     // A new field, where fieldLookup is null, starts with the default document
                     // view mode and ReadOnly database mode.
-                    LookupDocumentViewMode docs = flag ? CommonLookupField.DEFAULT_DOCUMENTVIEWMODE : fieldLookup.DocumentViewMode;
-                    DatabaseMode databaseMode = flag ? DatabaseMode.ReadOnly : fieldLookup.DatabaseMode;
+                    LookupDocumentViewMode documentViewMode = isNewField ? CommonLookupField.DEFAULT_DOCUMENTVIEWMODE : fieldLookup.DocumentViewMode;
+                    DatabaseMode databaseMode = isNewField ? DatabaseMode.ReadOnly : fieldLookup.DatabaseMode;
                     List<ListItem> listItemsSorted = new List<ListItem>();
                     // Each option's value is its array index, which OnSaveChange casts back to the
                     // enum. The string arrays must therefore follow the enum order.
@@ -442,29 +442,29 @@ namespace Jaldevex.Common
                     {
                         ListItem item = new ListItem {
                             Text = this.STRINGS_DocumentViewModes[i],
-                            Value = ((int) i).ToString()
+                            Value = i.ToString()
                         };
                         listItemsSorted.Add(item);
                     }
-                    this.AddItemToDropDown(this.DocumentRadioItemTypesControl, listItemsSorted, ((int) docs).ToString(), false);
-                    List<ListItem> list2 = new List<ListItem>();
+                    this.AddItemToDropDown(this.DocumentRadioItemTypesControl, listItemsSorted, ((int) documentViewMode).ToString(), false);
+                    List<ListItem> databaseModeItems = new List<ListItem>();
                     for (int j = 0; j < this.STRINGS_DatabaseModes.Length; j++)
                     {
-                        ListItem item2 = new ListItem {
+                        ListItem item = new ListItem {
                             Text = this.STRINGS_DatabaseModes[j],
                             Value = j.ToString()
                         };
-                        list2.Add(item2);
+                        databaseModeItems.Add(item);
                     }
-                    this.AddItemToDropDown(this.DatabaseModeControl, list2, ((int) databaseMode).ToString(), false);
-                    bool flag3 = !flag && fieldLookup.LookupEditItem;
+                    this.AddItemToDropDown(this.DatabaseModeControl, databaseModeItems, ((int) databaseMode).ToString(), false);
+                    bool allowItemEditing = !isNewField && fieldLookup.LookupEditItem;
                     if (this.ItemsEditingControl != null)
                     {
-                        List<ListItem> list3 = new List<ListItem> {
+                        List<ListItem> itemEditingChoices = new List<ListItem> {
                             new ListItem(this.STRING_AllowItemEditing_None, "0"),
                             new ListItem(this.STRING_AllowItemEditing_Custom, "1")
                         };
-                        this.AddItemToDropDown(this.ItemsEditingControl, list3, flag3 ? "1" : "0", false);
+                        this.AddItemToDropDown(this.ItemsEditingControl, itemEditingChoices, allowItemEditing ? "1" : "0", false);
                     }
                     if (this.LookupField != null)
                     {
