@@ -513,14 +513,14 @@ namespace Jaldevex.Common
                     NameValueCollection selectedDependentLookupNames = this.GetSelectedDependentLookupNames();
                     if (selectedDependentLookupNames.Count > 0)
                     {
-                        DependentLokupFieldData obj2 = new DependentLokupFieldData();
+                        DependentLokupFieldData dependentData = new DependentLokupFieldData();
                         // The add-to-default-view checkbox belongs to the host page, not this
                         // control. Its ID is built with the page's separator character.
                         string id = string.Format("OptionalSettings{0}onetidIOAddToDefView", this.IdSeparator);
                         CheckBox box = this.Parent.FindControl(id) as CheckBox;
-                        obj2.AddToDefaultView = (box != null) && box.Checked;
-                        obj2.Columns = selectedDependentLookupNames;
-                        string data = XMLSerializer.Serialize(obj2, typeof(DependentLokupFieldData));
+                        dependentData.AddToDefaultView = (box != null) && box.Checked;
+                        dependentData.Columns = selectedDependentLookupNames;
+                        string data = XMLSerializer.Serialize(dependentData, typeof(DependentLokupFieldData));
                         fieldLookup.Helper.SetPropertyValue("AddDependentColumnsData", data, isNewField);
                     }
                 }
@@ -535,10 +535,10 @@ namespace Jaldevex.Common
         {
             if ((fieldLookup != null) && !this.LookupField.IsDependentLookup)
             {
-                string str = DeleteDependentLookups(this.LookupField);
-                if (!string.IsNullOrEmpty(str))
+                string notDeletedTitles = DeleteDependentLookups(this.LookupField);
+                if (!string.IsNullOrEmpty(notDeletedTitles))
                 {
-                    throw new SPException(SPResource.GetString("DependentLookupsNotDeleted", new object[0]) + "\n" + str);
+                    throw new SPException(SPResource.GetString("DependentLookupsNotDeleted", new object[0]) + "\n" + notDeletedTitles);
                 }
             }
         }
@@ -558,8 +558,8 @@ namespace Jaldevex.Common
             TryCatch.Run(delegate {
                 if (this.Page.IsPostBack)
                 {
-                    string str = this.Page.Request.Form["__EVENTTARGET"];
-                    Button control = this.Page.FindControl(str) as Button;
+                    string eventTarget = this.Page.Request.Form["__EVENTTARGET"];
+                    Button control = this.Page.FindControl(eventTarget) as Button;
                     // The delete button is handled here in OnLoad, and only after the form digest
                     // validates, so dependent columns are removed before the field itself.
                     if ((control != null) && ((control.ID == "onetidDeleteItem") && SPUtility.ValidateFormDigest()))
@@ -594,13 +594,13 @@ namespace Jaldevex.Common
         protected virtual void OnSaveChange(CommonLookupField fieldLookup, bool isNewField)
         {
             TryCatch.Run(delegate {
-                string empty;
+                string listViewId;
                 string propertyValue;
-                string str;
-                bool flag;
+                string selectedFolder;
+                bool lookupEditItem;
                 // An empty view ID is stored when filtering by view is off or no view is selected.
-                empty = (!this.CheckUseFilterByViewControl.Checked || (this.DropDownViewControl.SelectedItem == null)) ? "" : this.DropDownViewControl.SelectedValue;
-                fieldLookup.Helper.SetPropertyValue(CommonLookupField.PROPERTY_FILTER_LISTVIEW, empty, isNewField);
+                listViewId = (!this.CheckUseFilterByViewControl.Checked || (this.DropDownViewControl.SelectedItem == null)) ? "" : this.DropDownViewControl.SelectedValue;
+                fieldLookup.Helper.SetPropertyValue(CommonLookupField.PROPERTY_FILTER_LISTVIEW, listViewId, isNewField);
                 fieldLookup.Helper.SetPropertyValue(CommonLookupField.PROPERTY_FILTER_USEBYLISTVIEW, this.CheckUseFilterByViewControl.Checked, isNewField);
                 if (this.SupporPickerDialog)
                 {
@@ -611,33 +611,33 @@ namespace Jaldevex.Common
                 fieldLookup.LookupField = this.DropDownFieldControl.SelectedValue;
                 // This reads CountRelated before it is reassigned below. When CountRelated was
                 // previously true, multiple values are forced off.
-                bool flag4 = !fieldLookup.CountRelated && this.CheckAllowMultiValueControl.Checked;
-                bool flag5 = this.UnlimitedLengthInDocLibControl.Checked;
-                fieldLookup.UnlimitedLengthInDocumentLibrary = flag5;
+                bool allowMultipleValues = !fieldLookup.CountRelated && this.CheckAllowMultiValueControl.Checked;
+                bool unlimitedLengthInDocumentLibrary = this.UnlimitedLengthInDocLibControl.Checked;
+                fieldLookup.UnlimitedLengthInDocumentLibrary = unlimitedLengthInDocumentLibrary;
                 // IsCountRelated always returns false, so CountRelated always ends up false here.
                 fieldLookup.CountRelated = this.IsCountRelated(fieldLookup.LookupField, fieldLookup.LookupList);
-                fieldLookup.AllowMultipleValues = flag4;
+                fieldLookup.AllowMultipleValues = allowMultipleValues;
                 fieldLookup.DefaultValue = this.TextDefaultValueControl.Text.Trim();
                 this.LookupRelationshipsEditor.OnSaveChange(fieldLookup);
                 if (!isNewField)
                 {
-                    this.UpdateDependentLookups(fieldLookup, flag4, flag5);
+                    this.UpdateDependentLookups(fieldLookup, allowMultipleValues, unlimitedLengthInDocumentLibrary);
                 }
-                bool flag6 = false;
-                int num = 0;
+                bool useFilterBySubFolder = false;
+                int subFolderId = CommonLookupField.DEFAULT_FILTER_SUBFOLDER;
                 // The folder filter is saved only when the folder section is visible and checked.
                 // Otherwise folder 0 and false are stored.
                 if (this.FormFilterBySubFolderControl.Visible && this.CheckUseFilterByFoldersControl.Checked)
                 {
-                    str = this.DropDownFoldersControl.SelectedValue;
-                    if (!string.IsNullOrEmpty(str))
+                    selectedFolder = this.DropDownFoldersControl.SelectedValue;
+                    if (!string.IsNullOrEmpty(selectedFolder))
                     {
-                        flag6 = true;
-                        num = int.Parse(str);
+                        useFilterBySubFolder = true;
+                        subFolderId = int.Parse(selectedFolder);
                     }
                 }
-                fieldLookup.Helper.SetPropertyValue(CommonLookupField.PROPERTY_FILTER_SUBFOLDER, num, isNewField);
-                fieldLookup.Helper.SetPropertyValue(CommonLookupField.PROPERTY_FILTER_USEBYSUBFOLDER, flag6, isNewField);
+                fieldLookup.Helper.SetPropertyValue(CommonLookupField.PROPERTY_FILTER_SUBFOLDER, subFolderId, isNewField);
+                fieldLookup.Helper.SetPropertyValue(CommonLookupField.PROPERTY_FILTER_USEBYSUBFOLDER, useFilterBySubFolder, isNewField);
                 if (this.FormDocumentItemTypesControl.Visible)
                 {
                     LookupDocumentViewMode mode = (LookupDocumentViewMode) int.Parse(this.DocumentRadioItemTypesControl.SelectedValue);
@@ -645,18 +645,18 @@ namespace Jaldevex.Common
                 }
                 // This assumes the radio values are the indexes set in InitializeWithField. A
                 // missing selection makes int.Parse throw.
-                DatabaseMode mode2 = (DatabaseMode) int.Parse(this.DatabaseModeControl.SelectedValue);
-                fieldLookup.Helper.SetPropertyValue(CommonLookupField.PROPERTY_DATABASEMODE, (int)mode2, isNewField);
+                DatabaseMode databaseMode = (DatabaseMode) int.Parse(this.DatabaseModeControl.SelectedValue);
+                fieldLookup.Helper.SetPropertyValue(CommonLookupField.PROPERTY_DATABASEMODE, (int)databaseMode, isNewField);
                 if (this.ItemsEditingControl != null)
                 {
-                    flag = this.ItemsEditingControl.SelectedValue == "1";
+                    lookupEditItem = this.ItemsEditingControl.SelectedValue == "1";
                     // Item editing is always saved as off when multiple values or the picker
                     // dialog is in use, whatever the radio choice.
                     if (this.CheckAllowMultiValueControl.Checked || ((this.CheckUsePickerDialogControl != null) && this.CheckUsePickerDialogControl.Checked))
                     {
-                        flag = false;
+                        lookupEditItem = false;
                     }
-                    fieldLookup.Helper.SetPropertyValue("LookupEditItem", flag, isNewField);
+                    fieldLookup.Helper.SetPropertyValue("LookupEditItem", lookupEditItem, isNewField);
                 }
                 if (this.TextRowLimitControl != null)
                 {
