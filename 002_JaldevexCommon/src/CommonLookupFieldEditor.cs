@@ -668,38 +668,38 @@ namespace Jaldevex.Common
         private void ProcessFolders(SPFolder folder, List<ListItem> listFolders, string parentFolderPath)
         {
             TryCatch.RunCode code;
-            TryCatch.RunCode code2;
+            TryCatch.RunCode processSubFolder;
             SPFolderCollection folders = folder.SubFolders;
             code = null;
-            code2 = null;
+            processSubFolder = null;
             for (int i = 0; i < folders.Count; i++)
             {
                 if (code == null)
                 {
-                    if (code2 == null)
+                    if (processSubFolder == null)
                     {
                         // The delegate captures the loop variable i. It is created once and
                         // reused, so each run reads the current value of i.
-                        code2 = delegate {
-                            SPFolder folder1 = folders[i];
-                            SPListItem item = folder1.Item;
+                        processSubFolder = delegate {
+                            SPFolder subFolder = folders[i];
+                            SPListItem item = subFolder.Item;
                             if (item != null)
                             {
-                                string name = folder1.Name;
+                                string name = subFolder.Name;
                                 // The path is built as a breadcrumb. For example, folder B inside
                                 // folder A shows as "A > B", with the folder's item ID as the
                                 // value.
-                                string str2 = string.IsNullOrEmpty(parentFolderPath) ? name : string.Format("{0} > {1}", parentFolderPath, name);
-                                ListItem item2 = new ListItem {
-                                    Text = str2,
+                                string folderPath = string.IsNullOrEmpty(parentFolderPath) ? name : string.Format("{0} > {1}", parentFolderPath, name);
+                                ListItem folderOption = new ListItem {
+                                    Text = folderPath,
                                     Value = item.ID.ToString()
                                 };
-                                listFolders.Add(item2);
-                                this.ProcessFolders(folder1, listFolders, str2);
+                                listFolders.Add(folderOption);
+                                this.ProcessFolders(subFolder, listFolders, folderPath);
                             }
                         };
                     }
-                    code = code2;
+                    code = processSubFolder;
                 }
                 // A folder that throws is skipped without stopping the walk over its siblings.
                 TryCatch.RunWithoutException(code);
@@ -711,15 +711,15 @@ namespace Jaldevex.Common
             TryCatch.Run(delegate {
                 if (this.SupporPickerDialog)
                 {
-                    string str = string.Format("CrossSiteLookup_BeforeSelectionChanged( '{0}', '{1}', '{2}' );", this.SelectResultControl.ClientID, this.ButtonUpControl.ClientID, this.ButtonDownControl.ClientID);
+                    string script = string.Format("CrossSiteLookup_BeforeSelectionChanged( '{0}', '{1}', '{2}' );", this.SelectResultControl.ClientID, this.ButtonUpControl.ClientID, this.ButtonDownControl.ClientID);
                     // The selection-change script is put in front of any existing handler, so it
                     // runs first. This is done in Render, so handlers added earlier are all
                     // included.
-                    this.SelectResultControl.Attributes["onchange"] = str + this.SelectResultControl.Attributes["onchange"];
-                    this.SelectResultControl.Attributes["ondblclick"] = str + this.SelectResultControl.Attributes["ondblclick"];
-                    this.SelectCandidateControl.Attributes["ondblclick"] = str + this.SelectCandidateControl.Attributes["ondblclick"];
-                    this.AddButtonControl.Attributes["onclick"] = str + this.AddButtonControl.Attributes["onclick"];
-                    this.RemoveButtonControl.Attributes["onclick"] = str + this.RemoveButtonControl.Attributes["onclick"];
+                    this.SelectResultControl.Attributes["onchange"] = script + this.SelectResultControl.Attributes["onchange"];
+                    this.SelectResultControl.Attributes["ondblclick"] = script + this.SelectResultControl.Attributes["ondblclick"];
+                    this.SelectCandidateControl.Attributes["ondblclick"] = script + this.SelectCandidateControl.Attributes["ondblclick"];
+                    this.AddButtonControl.Attributes["onclick"] = script + this.AddButtonControl.Attributes["onclick"];
+                    this.RemoveButtonControl.Attributes["onclick"] = script + this.RemoveButtonControl.Attributes["onclick"];
                 }
             });
             base.Render(writer);
@@ -743,7 +743,7 @@ namespace Jaldevex.Common
 			this.DropDownFieldControl.Items.Clear();
 			this.CheckListDependentLookupFieldsControl.Items.Clear();
 			List<ListItem> listItemsSorted = new List<ListItem>();
-			List<ListItem> listItemsSorted2 = new List<ListItem>();
+			List<ListItem> dependentItemsSorted = new List<ListItem>();
 			Utility.GoToAllFields(fields, delegate(SPField field) {
 				if (this.CanFieldBeLookupTarget(field, includeHiddenGroup)) {
 					// The drop-down and the checkbox list each get their own ListItem instances.
@@ -755,7 +755,7 @@ namespace Jaldevex.Common
 					item = new ListItem();
 					item.Text = field.Title + " " + field.AuthoringInfo + " ";
 					item.Value = field.InternalName;
-					listItemsSorted2.Add(item);
+					dependentItemsSorted.Add(item);
 				}
 			});
 			// When the list has no suitable column, ID is offered so that the drop-down is never
@@ -764,7 +764,7 @@ namespace Jaldevex.Common
 				listItemsSorted.Add(new ListItem("ID", "ID"));
 			}
 			this.AddItemToDropDown(this.DropDownFieldControl, listItemsSorted, targetColumnID);
-			this.AddItemToDropDown(this.CheckListDependentLookupFieldsControl, listItemsSorted2, "");
+			this.AddItemToDropDown(this.CheckListDependentLookupFieldsControl, dependentItemsSorted, "");
 		}
 
         protected virtual void SetTargetListView(SPList list, string targetListViewId)
@@ -800,8 +800,8 @@ namespace Jaldevex.Common
             string[] internalNames = field.GetDependentLookupInternalNames().ToArray();
             for (int i = 0; i < internalNames.Length; i++)
             {
-                string str = internalNames[i];
-                SPFieldLookup fieldByInternalName = (SPFieldLookup) Utility.GetFieldByInternalName(list.Fields, str);
+                string internalName = internalNames[i];
+                SPFieldLookup fieldByInternalName = (SPFieldLookup) Utility.GetFieldByInternalName(list.Fields, internalName);
                 if ((fieldByInternalName != null) && fieldByInternalName.IsDependentLookup)
                 {
                     // A dependent column whose source field is no longer checked is deleted. Every
@@ -809,7 +809,7 @@ namespace Jaldevex.Common
                     // selections remain afterwards.
                     if (selectedDependentLookupNames.Get(fieldByInternalName.LookupField) == null)
                     {
-                        list.Fields.Delete(str);
+                        list.Fields.Delete(internalName);
                         continue;
                     }
                     // A sealed dependent column keeps its own group, direction and value settings
@@ -831,13 +831,13 @@ namespace Jaldevex.Common
                     // column, or the two disagree.
                     if (((list != null) && list.AllowContentTypes) && !list.ContentTypesEnabled)
                     {
-                        SPContentType type = list.ContentTypes[0];
+                        SPContentType contentType = list.ContentTypes[0];
                         SPFieldLink link = null;
                         try
                         {
                             // The indexer throws ArgumentException when the link is missing. That
                             // case is treated the same as no link.
-                            link = type.FieldLinks[((SPField) fieldByInternalName).InternalName];
+                            link = contentType.FieldLinks[((SPField) fieldByInternalName).InternalName];
                         }
                         catch (ArgumentException)
                         {
@@ -845,7 +845,7 @@ namespace Jaldevex.Common
                         if (link != null)
                         {
                             link.Required = ((SPField) fieldByInternalName).Required;
-                            type.Update();
+                            contentType.Update();
                         }
                     }
                     // After the loop, the collection holds only checked source fields that have no
@@ -1004,25 +1004,25 @@ namespace Jaldevex.Common
 
             protected override string GetNewFieldJaldevexType(SPField field)
             {
-                string str = "";
+                string typeName = "";
                 SPFieldLookup lookup = field as SPFieldLookup;
                 if (lookup != null)
                 {
-                    str = lookup.AllowMultipleValues ? this.LookupMultiFieldTypeName : this.LookupFieldTypeName;
+                    typeName = lookup.AllowMultipleValues ? this.LookupMultiFieldTypeName : this.LookupFieldTypeName;
                 }
-                return str;
+                return typeName;
 
             }
 
             protected override string GetNewFieldCustomType(SPField field)
             {
-                string str = "";
+                string typeName = "";
                 SPFieldLookup lookup = field as SPFieldLookup;
                 if (lookup != null)
                 {
-                    str = lookup.AllowMultipleValues ? "LookupMulti" : "Lookup";
+                    typeName = lookup.AllowMultipleValues ? "LookupMulti" : "Lookup";
                 }
-                return str;
+                return typeName;
             }
 
             protected abstract string LookupFieldTypeName { get; }
@@ -1062,13 +1062,13 @@ namespace Jaldevex.Common
                     this.DisplayNames = null;
                     if (value != null)
                     {
-                        foreach (string str in value.AllKeys)
+                        foreach (string internalName in value.AllKeys)
                         {
                             // Setting the property to null above resets both lists, so the
                             // InternalNames and DisplayNames getters create fresh empty lists
                             // here. Keys and values stay paired by index.
-                            this.InternalNames.Add(str);
-                            this.DisplayNames.Add(value.Get(str));
+                            this.InternalNames.Add(internalName);
+                            this.DisplayNames.Add(value.Get(internalName));
                         }
                     }
                 }
