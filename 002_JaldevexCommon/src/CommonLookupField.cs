@@ -141,14 +141,14 @@ namespace Jaldevex.Common
 			{
 				// OpenLookupWebWithParams returns null when no lookup list is set or the list or
 				// field cannot be found; the caller always gets a list, possibly empty.
-				IList<int> a = OpenLookupWebWithParams<IList<int>>(this,
+				IList<int> itemIds = OpenLookupWebWithParams<IList<int>>(this,
 					GetFilteredItemIds,
 					GetFilterParam());
-				if (null == a)
+				if (null == itemIds)
 				{
-					a = new List<int>();
+					itemIds = new List<int>();
 				}
-				return a;
+				return itemIds;
 			}
 		}
 		IList<int> GetFilteredItemIds(SPWeb web, SPList list, SPField field, object param)
