@@ -219,7 +219,7 @@ namespace Jaldevex.Common
 			SPQuery query = new SPQuery();
 			// Scope 0 equals SPViewScope.Default, which adds no Scope attribute to the query
 			// below.
-			SPViewScope scope = 0;
+			SPViewScope scope = SPViewScope.Default;
 			//View
 			if ( ! string.IsNullOrEmpty( viewId ) )
 			{
@@ -247,7 +247,7 @@ namespace Jaldevex.Common
 				switch(filter.DocumentViewMode)
 				{
 				case LookupDocumentViewMode.ItemsAndFolders:
-					scope = 0;  //default.
+					scope = SPViewScope.Default;  //default.
 					break;
 				case LookupDocumentViewMode.ItemsAndFoldersRecursively:
 					scope = SPViewScope.RecursiveAll;
@@ -259,7 +259,7 @@ namespace Jaldevex.Common
 					scope = SPViewScope.Recursive;
 					break;
 				case LookupDocumentViewMode.FoldersOnly:
-					scope = 0;  //default.
+					scope = SPViewScope.Default;  //default.
 					break;
 				case LookupDocumentViewMode.FoldersOnlyRecursively:
 					scope = SPViewScope.RecursiveAll;
