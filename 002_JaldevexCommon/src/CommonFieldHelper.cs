@@ -271,7 +271,7 @@ namespace Jaldevex.Common
         /// </summary>
         public string GetFieldAttributeValue(string attrName)
         {
-            string str = "";
+            string attrValue = "";
             if (GetIsFieldInitialized())
             {
                 return GetFieldAttributeValue(Field, attrName);
@@ -280,13 +280,13 @@ namespace Jaldevex.Common
             // are pending.
             if (staticFieldAttributeList.ContainsKey(ContextId) && staticFieldAttributeList[ContextId].ContainsKey(attrName))
             {
-                object obj2 = staticFieldAttributeList[ContextId][attrName];
-                if (obj2 != null)
+                object pendingValue = staticFieldAttributeList[ContextId][attrName];
+                if (pendingValue != null)
                 {
-                    str = ToFieldAttributeValue(obj2);
+                    attrValue = ToFieldAttributeValue(pendingValue);
                 }
             }
-            return str;
+            return attrValue;
         }
 
         public static string GetFieldAttributeValue(SPField field, string attrName)
@@ -459,8 +459,8 @@ namespace Jaldevex.Common
 
         public void RegisterFieldProperty(string propertyName, bool addToAttribute, object defaultValue)
         {
-            EAttributeDuplicationType dt = addToAttribute ? EAttributeDuplicationType.OnDemand : EAttributeDuplicationType.None;
-            var fieldProperty = new FieldProperty(propertyName, defaultValue, dt);
+            EAttributeDuplicationType duplicationType = addToAttribute ? EAttributeDuplicationType.OnDemand : EAttributeDuplicationType.None;
+            var fieldProperty = new FieldProperty(propertyName, defaultValue, duplicationType);
             _fieldCustomPropertyNames.Add(fieldProperty);
         }
 
