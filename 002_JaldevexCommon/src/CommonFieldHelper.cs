@@ -349,8 +349,7 @@ namespace Jaldevex.Common
             try
             {
                 var wrapperId = field.Id;
-                Guid emptyGuid = Guid.Empty;
-                initialized = !emptyGuid.Equals(wrapperId);
+                initialized = !Guid.Empty.Equals(wrapperId);
             }
             catch
             {
@@ -688,10 +687,9 @@ namespace Jaldevex.Common
         /// </summary>
         private static string ToFieldAttributeValue(object value)
         {
-            string sValue = "";
             if (value == null)
             {
-                return sValue;
+                return "";
             }
             if (value is Boolean)
             {
