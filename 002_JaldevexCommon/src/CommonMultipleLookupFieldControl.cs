@@ -81,11 +81,11 @@ namespace Jaldevex.Common
                     {
 
 
-                        var valueText = this.ItemIds[i];
+                        var itemId = this.ItemIds[i];
 
-                        if (foundItemIDsToEnsureVisable.ContainsKey(valueText))
+                        if (foundItemIDsToEnsureVisable.ContainsKey(itemId))
                         {
-                            picker.AddSelectedItem(valueText.ToString(CultureInfo.InvariantCulture), foundItemIDsToEnsureVisable[valueText]);
+                            picker.AddSelectedItem(itemId.ToString(CultureInfo.InvariantCulture), foundItemIDsToEnsureVisable[itemId]);
                         }
                     }
 
