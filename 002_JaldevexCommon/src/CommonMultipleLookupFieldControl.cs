@@ -98,8 +98,7 @@ namespace Jaldevex.Common
         {
             get
             {
-                object result = base.Value;
-               return result;
+                return base.Value;
             }
             set
             {
