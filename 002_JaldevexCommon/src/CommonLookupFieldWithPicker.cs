@@ -98,11 +98,9 @@ namespace Jaldevex.Common
                         SPFieldLookupValueCollection lookupValueCollection = value as SPFieldLookupValueCollection;
                         foreach (SPFieldLookupValue item in lookupValueCollection)
                         {
-                            SPFieldLookupValue fieldLookupValue = item;
-
                             // IDs the editor cannot resolve are skipped rather than failing the
                             // whole assignment.
-                            PickerEntity pickerEntity = this.lookupEditor.GetEntityById(fieldLookupValue.LookupId);
+                            PickerEntity pickerEntity = this.lookupEditor.GetEntityById(item.LookupId);
                             if (pickerEntity != null)
                                 pickerEntities.Add(pickerEntity);
                         }
@@ -176,7 +174,7 @@ namespace Jaldevex.Common
 
                 if (this.lookupEditor == null)
                 {
-                    return (SPFieldLookupValueCollection)null;
+                    return null;
                 }
                 else
                 {
