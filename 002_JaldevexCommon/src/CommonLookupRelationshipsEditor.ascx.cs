@@ -178,15 +178,15 @@ namespace Jaldevex.Common
 					// index slots are limited, so the count is checked before taking one.
 					if (bRIEnforced && !lookupField.Indexed)
 					{
-						int num = 0;
-						foreach (SPField field2 in SPContext.Current.List.Fields)
+						int indexedFieldCount = 0;
+						foreach (SPField field in SPContext.Current.List.Fields)
 						{
-							if (field2.Indexed)
+							if (field.Indexed)
 							{
-								num++;
+								indexedFieldCount++;
 							}
 						}
-						if (num >= SPFieldIndexCollection.Capacity)
+						if (indexedFieldCount >= SPFieldIndexCollection.Capacity)
 						{
 							throw new SPException(SPResource.GetString("TooManyIndexedFieldsFromFldEdit", new object[] { SPFieldIndexCollection.Capacity }));
 						}
