@@ -50,10 +50,10 @@ namespace Jaldevex.Common
             {
                 // The text box takes priority; the drop-down gets an onchange hook so the link
                 // follows the selection, placed before any existing handler.
-                control = (WebControl)_text;
+                control = _text;
                 if (control == null && _list != null)
                 {
-                    control = (WebControl)_list;
+                    control = _list;
 
                     string onchange = control.Attributes["onchange"];
                     control.Attributes["onchange"] = "Lookup_UpdateEditLink(this);" + (string.IsNullOrEmpty(onchange) ? "" : onchange);
