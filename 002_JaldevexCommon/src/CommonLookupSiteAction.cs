@@ -26,9 +26,9 @@ namespace Jaldevex.Common
             /// </summary>
             protected override string GetFieldTypeInDatabase(SPField field)
             {
-                CommonLookupField intField = (CommonLookupField)field;
+                CommonLookupField lookupField = (CommonLookupField)field;
 
-                if (!intField.AllowMultipleValues)
+                if (!lookupField.AllowMultipleValues)
                 {
                     return SPFieldType.Lookup.ToString();
                 }
